@@ -1,0 +1,7 @@
+namespace At
+{
+    /// <summary>
+    /// Callback with no arguments for drawing.
+    /// </summary>
+    public delegate void DrawEvent();
+}
