@@ -10,6 +10,7 @@ namespace At
 	[Flags]
 	public enum AlignFlags
 	{
+        None	        = 0,
         Left	        = 0x0001,
         Right	        = 0x0002,
         HCenter	        = 0x0004,

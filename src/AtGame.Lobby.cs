@@ -158,7 +158,7 @@ namespace At
             GraphicsDevice degice = game.GraphicsDevice;
             int spacing = 2;
             SpriteBatch sb = game.spriteBatch;
-            SpriteFont sf = game.menu_font;
+            AtgFont sf = game.menu_font;
 
             game.SpriteBegin();
 
@@ -328,7 +328,7 @@ namespace At
             // gamer in AllGamers order.
             PacketWriter p = new PacketWriter(1000);
 
-            p.Write((byte)NetworkCommand.LOBBY_MAP_INFO);
+            p.Write((byte)NetworkCommand.MAP_INFO);
             map_info.WriteTo(p);
 
             p.Write((byte)ns.AllGamers.Count);

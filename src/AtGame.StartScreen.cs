@@ -57,7 +57,7 @@ namespace At
         {
             GraphicsDevice degice = game.GraphicsDevice;
             SpriteBatch sb = game.spriteBatch;
-            SpriteFont sf = game.menu_font;
+            AtgFont sf = game.menu_font;
 
             double t = gameTime.ElapsedRealTime.TotalSeconds;
             // Capped so a long frame cannot jump the window far past the texture edge.

@@ -796,7 +796,7 @@ namespace At
         {
             AtgFont.EmitSprite ese = delegate(Texture2D tex2, float x0, float x1, float y0, float y1, float u0, float u1, float v0, float v1)
             {
-                sprite_batch.Add(new Sprite(sf.Texture, new FRectangle(x0, y0, x1 - x0, y1 - y0), new FRectangle(u0, v0, u1 - u0, v1 - v0), color, SpriteEffect.FlipVertically, 0.0f));
+                sprite_batch.Add(new Sprite(sf.Texture, new FRectangle(x0, y0, x1 - x0, y1 - y0), new FRectangle(u0, v0, u1 - u0, v1 - v0), color, SpriteEffect.NormalText, 0.0f));
             };
 
             // Special glyphs are in the range 0xF000 and up. The offset from 0xF000 indexes
@@ -848,23 +848,23 @@ namespace At
                 sprite_batch.Add(new Sprite(sf.TextureSpecialChars,
                     new FRectangle(XX, YY, SCX, SCY),
                     new FRectangle(u0, v0, u1 - u0, v1 - v0),
-                    Color.White, SpriteEffect.FlipVertically, 0.0f));
+                    Color.White, SpriteEffect.NormalText, 0.0f));
 
                 sprite_batch.Add(new Sprite(sf.TextureSpecialCharsPressed,
                     new FRectangle(XX, YY, SCX, SCY),
                     new FRectangle(u0, v0, u1 - u0, v1 - v0),
-                    new Color(255, 255, 255, (byte)(color.A * pressed_opacity)), SpriteEffect.FlipVertically, 0.0f));
+                    new Color(255, 255, 255, (byte)(color.A * pressed_opacity)), SpriteEffect.NormalText, 0.0f));
             };                   
 
             AtgFont.WriteOpt opts = new AtgFont.WriteOpt
             {
-                Flags = ((flags & AlignFlags.WrapText) == 0 ? 0 : AtgFont.WriteOpt.Flag.FLAG_WRAP)
-                        | ((flags & AlignFlags.Top) != 0 ? AtgFont.WriteOpt.Flag.FLAG_VALIGN_TOP : 0)
-                        | ((flags & AlignFlags.Bottom) != 0 ? AtgFont.WriteOpt.Flag.FLAG_VALIGN_BOTTOM : 0)
-                        | ((flags & AlignFlags.VCenter) != 0 ? AtgFont.WriteOpt.Flag.FLAG_VALIGN_MIDDLE : 0)
-                        | ((flags & AlignFlags.Left) != 0 ? AtgFont.WriteOpt.Flag.FLAG_ALIGN_LEFT : 0)
-                        | ((flags & AlignFlags.Right) != 0 ? AtgFont.WriteOpt.Flag.FLAG_ALIGN_RIGHT : 0)
-                        | ((flags & AlignFlags.HCenter) != 0 ? AtgFont.WriteOpt.Flag.FLAG_ALIGN_CENTER : 0),
+                Flags = ((flags & AlignFlags.WrapText) == 0 ? 0 : AtgFont.WriteOpt.Flag.WrapText)
+                        | ((flags & AlignFlags.Top) != 0 ? AtgFont.WriteOpt.Flag.VAlignTop : 0)
+                        | ((flags & AlignFlags.Bottom) != 0 ? AtgFont.WriteOpt.Flag.VAlignBottom : 0)
+                        | ((flags & AlignFlags.VCenter) != 0 ? AtgFont.WriteOpt.Flag.VAlignCenter : 0)
+                        | ((flags & AlignFlags.Left) != 0 ? AtgFont.WriteOpt.Flag.HAlignLeft : 0)
+                        | ((flags & AlignFlags.Right) != 0 ? AtgFont.WriteOpt.Flag.HAlignRight : 0)
+                        | ((flags & AlignFlags.HCenter) != 0 ? AtgFont.WriteOpt.Flag.HAlignCenter : 0),
                 Left = tr.X,
                 Right = tr.X + tr.Width,
                 Top = tr.Y,

@@ -64,13 +64,13 @@ namespace At
             base.Init(m);
 
             // Marks the tile so free-position searches avoid it; Destroyed clears the same flag.
-            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.PickUp;
+            match.TileAttributes[ShipX, ShipY].Flags |= TileAttributeFlags.Pickup;
         }
 
         public override void Destroyed()
         {
             base.Destroyed();
-            match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.PickUp;
+            match.TileAttributes[ShipX, ShipY].Flags &= ~TileAttributeFlags.Pickup;
         }
 
         public virtual void Taken(Player p)

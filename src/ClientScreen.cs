@@ -307,75 +307,75 @@ namespace At
         {
             switch (op)
             {
-                case (ushort)RemoteScreenOp.InitMap:
+                case (ushort)RemoteOps.InitMap:
                     OnInitMap(r);
                     break;
 
-                case (ushort)RemoteScreenOp.CursorMoved:
+                case (ushort)RemoteOps.CursorMoved:
                     OnCursorMoved(r);
                     break;
 
-                case (ushort)RemoteScreenOp.SetTargetTiles:
+                case (ushort)RemoteOps.SetTargetTiles:
                     OnSetTargetTiles(r);
                     break;
 
-                case (ushort)RemoteScreenOp.SetVisitedPorts:
+                case (ushort)RemoteOps.SetVisitedPorts:
                     OnSetVisitedPorts(r);
                     break;
 
-                case (ushort)RemoteScreenOp.AddTileAnimation:
+                case (ushort)RemoteOps.AddTileAnimation:
                     OnAddTileAnimation(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlayersChanged:
+                case (ushort)RemoteOps.PlayersChanged:
                     OnPlayersChanged(r);
                     break;
 
-                case (ushort)RemoteScreenOp.GameScreenChanged:
+                case (ushort)RemoteOps.GameScreenChanged:
                     OnGameScreenChanged(r);
                     break;
 
-                case (ushort)RemoteScreenOp.AddVisibleTile:
+                case (ushort)RemoteOps.AddVisibleTile:
                     OnAddVisibleTile(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlayerStartMove:
+                case (ushort)RemoteOps.PlayerStartMove:
                     OnPlayerStartMove(r);
                     break;
 
-                case (ushort)RemoteScreenOp.AddMessage:
+                case (ushort)RemoteOps.AddMessage:
                     OnAddMessage(r);
                     break;
 
-                case (ushort)RemoteScreenOp.RemoveMessage:
+                case (ushort)RemoteOps.RemoveMessage:
                     OnRemoveMessage(r);
                     break;
 
-                case (ushort)RemoteScreenOp.SetCurrentPlayer:
+                case (ushort)RemoteOps.SetCurrentPlayer:
                     OnSetCurrentPlayer(r);
                     break;
 
-                case (ushort)RemoteScreenOp.ShowPlayerInfo:
+                case (ushort)RemoteOps.ShowPlayerInfo:
                     OnShowPlayerInfo(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlayerInPort:
+                case (ushort)RemoteOps.PlayerInPort:
                     OnPlayerInPort(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlayerInFight:
+                case (ushort)RemoteOps.PlayerInFight:
                     OnPlayerInFight(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlayerGamepad:
+                case (ushort)RemoteOps.PlayerGamepad:
                     OnPlayerGamepad(r);
                     break;
 
-                case (ushort)RemoteScreenOp.PlaySoundCue:
+                case (ushort)RemoteOps.PlaySoundCue:
                     OnPlaySoundCue(r);
                     break;
 
-                case (ushort)RemoteScreenOp.GameOver:
+                case (ushort)RemoteOps.GameOver:
                     OnGameOver(r);
                     break;
             }
@@ -855,7 +855,7 @@ namespace At
                         color.PackedValue = goi.PlayerMapIconMaskColor[p];
                         Icon mask_icon = game.GetIcon(goi.PlayerMapIconMask[p]);
                         FRectangle mrect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
-                        game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, color, SpriteEffect.ColorMask, 0);
+                        game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, color, SpriteEffect.Overlay, 0);
                     }
 
                     game.DrawTextToRectangle((p + 1).ToString(), numper_rect + prect[p], game.game_font, 2, 2, font_color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
@@ -881,14 +881,14 @@ namespace At
             FRectangle vanish_rect = vanish_icon.ComputeFRectangle(vanish_icon.TextureHandle.Width, vanish_icon.TextureHandle.Height);
             game.eff_sprites.Parameters["CardMask"].SetValue(new Vector4(card_rect.X, card_rect.Y, card_rect.Width, card_rect.Height));
             game.eff_sprites.Parameters["VanishMask"].SetValue(new Vector4(vanish_rect.X, vanish_rect.Y, vanish_rect.Width, vanish_rect.Height));
-            game.DrawIconToRectangle(card_icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.VMirror : 0), SpriteEffect.Vanish, 0);            
+            game.DrawIconToRectangle(card_icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.VMirror : 0), SpriteEffect.VanishCard, 0);            
             game.SpriteEnd();
             game.SpriteBegin();
         }
 
         private void DrawCard(FRectangle dest_rect, Color col, Color number_color, string button_text, bool flip, bool disable_button_animation, int attack_level, string attack_icon)
         {
-            game.DrawIconToRectangle(attack_icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.VMirror : 0), SpriteEffect.None, 0);
+            game.DrawIconToRectangle(attack_icon, dest_rect, col, AlignFlags.FillKeepRatio | (flip ? AlignFlags.VMirror : 0), SpriteEffect.Normal, 0);
 
             String level_str = String.Format("{0}", attack_level);
             bool saved_animation_enable_state = game.SpecialCharsAnimationEnabled;
@@ -926,7 +926,7 @@ namespace At
             if (s != null)
             {
                 game.SpriteBegin();
-                if (PlayerInFight.CombatState == (int)Combat.State.EndOfFight)
+                if (PlayerInFight.CombatState == (int)Combat.State.FightFinished)
                 {
                     ////////////////////////////////////////////////////////////////////////////
                     // END OF FIGHT
@@ -983,11 +983,11 @@ namespace At
                         double alpha_angle = 2 * game.RealTime + 2.34;
                         cloud_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 - 100;
                         cloud_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + (float)Math.Sin(alpha_angle) * 4;
-                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, 0);
+                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
                         alpha_angle = 2 * game.RealTime + 4.45;
                         cloud_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 + 64 - 100;
                         cloud_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + 32 + (float)Math.Sin(alpha_angle) * 4;
-                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, 0);
+                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
                     };
                     Combat.State combat_state = (Combat.State)PlayerInFight.CombatState;
                     switch (combat_state)
@@ -1002,7 +1002,7 @@ namespace At
                             Color top_col = Color.White;
                             top_col.A = col.A;
                             game.DrawIconToRegion(s, PlayerInFight.AttackerIcon, "TopPicture", top_col, AlignFlags.FillKeepRatio | AlignFlags.HMirror);
-                            game.DrawIconToRectangle(PlayerInFight.AttackerBigIcon, top_rect, col, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.Clip, top_rect_angle);
+                            game.DrawIconToRectangle(PlayerInFight.AttackerBigIcon, top_rect, col, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, top_rect_angle);
                             game.DrawTextToRegion(s, PlayerInFight.AttackerName, "TopName", game.game_font, text_padding, text_padding, attacker_active ? border_col : font_color, AlignFlags.HCenter | AlignFlags.VCenter);
                             font_color_n = new Color(font_color_n.R, font_color_n.G, font_color_n.B, Math.Min(text_anim_alpha, col.A));
                             for (int i = 0; i < PlayerInFight.PIAttackerAttackCount; i++)
@@ -1018,7 +1018,7 @@ namespace At
                             Color bottom_col = Color.White;
                             bottom_col.A = col.A;
                             game.DrawIconToRegion(s, PlayerInFight.VictimIcon, "BottomPicture", bottom_col, AlignFlags.FillKeepRatio);
-                            game.DrawIconToRectangle(PlayerInFight.VictimBigIcon, bottom_rect, col, AlignFlags.FillKeepRatio, SpriteEffect.Clip, bottom_rect_angle);
+                            game.DrawIconToRectangle(PlayerInFight.VictimBigIcon, bottom_rect, col, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, bottom_rect_angle);
                             game.DrawTextToRegion(s, PlayerInFight.VictimName, "BottomName", game.game_font, text_padding, text_padding, victim_active ? border_col : font_color, AlignFlags.HCenter | AlignFlags.VCenter);                            
                             for (int i = 0; i < PlayerInFight.PIVictimAttackCount; i++)
                             {
@@ -1105,14 +1105,14 @@ namespace At
                             top_rect.X += attacker_offset.X;
                             top_rect.Y += attacker_offset.Y;
                             game.DrawIconToRegion(s, PlayerInFight.AttackerIcon, "TopPicture", Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror);                            
-                            game.DrawIconToRectangle(PlayerInFight.AttackerBigIcon, top_rect, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.Clip, top_rect_angle);
+                            game.DrawIconToRectangle(PlayerInFight.AttackerBigIcon, top_rect, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, top_rect_angle);
                             game.DrawTextToRegion(s, PlayerInFight.AttackerName, "TopName", game.game_font, text_padding, text_padding, border_col, AlignFlags.HCenter | AlignFlags.VCenter);
 
                             // VICTIM
                             bottom_rect.X += victim_offset.X;
                             bottom_rect.Y += victim_offset.Y;
                             game.DrawIconToRegion(s, PlayerInFight.VictimIcon, "BottomPicture", Color.White, AlignFlags.FillKeepRatio);                            
-                            game.DrawIconToRectangle(PlayerInFight.VictimBigIcon, bottom_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.Clip, bottom_rect_angle);
+                            game.DrawIconToRectangle(PlayerInFight.VictimBigIcon, bottom_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, bottom_rect_angle);
                             game.DrawTextToRegion(s, PlayerInFight.VictimName, "BottomName", game.game_font,text_padding, text_padding, border_col, AlignFlags.HCenter | AlignFlags.VCenter);                            
 
                             attacker_active = true;
@@ -1485,7 +1485,7 @@ namespace At
                         game.SpriteDraw(icon.TextureHandle, rect, srcRect, Color.White, 0, 0);
                         Icon mask_icon = game.GetIcon(ShowPlayerInfo.PMask[p]);
                         FRectangle mrect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
-                        game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, ShowPlayerInfo.PColor[p], SpriteEffect.ColorMask, 0);
+                        game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, ShowPlayerInfo.PColor[p], SpriteEffect.Overlay, 0);
                         game.DrawTextToRectangle((p + 1).ToString(), numper_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
                         game.DrawTextToRectangle(ShowPlayerInfo.PName[p], name_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
                         game.DrawTextToRectangle(ShowPlayerInfo.PWealth[p].ToString(), wealth_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
@@ -1625,7 +1625,7 @@ namespace At
                         icon_name = "arrow_up";
                     else
                         icon_name = "arrow_down"; 
-                    game.DrawIcon(icon_name, dest, col, SpriteEffect.None);
+                    game.DrawIcon(icon_name, dest, col, SpriteEffect.Normal);
                 }
             }
             FastPaths = keeps;  
@@ -1829,7 +1829,7 @@ namespace At
                             }
                             dest.X = x + (start_x + 1) * 128 - view_x;
                             dest.Y = y + (start_y + 1) * 128 - view_y;
-                            game.DrawIcon(icon_name, dest, Color.White, SpriteEffect.None);
+                            game.DrawIcon(icon_name, dest, Color.White, SpriteEffect.Normal);
                         }
                     }
                 }
@@ -1902,7 +1902,7 @@ namespace At
             {
                 cursor_icon = "cursor_no_action";
             }
-            game.DrawIcon(cursor_icon, dest, new Color((byte)255, (byte)255, (byte)255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.None);
+            game.DrawIcon(cursor_icon, dest, new Color((byte)255, (byte)255, (byte)255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.Normal);
             gd.Viewport = saved_viewport;
             game.SpriteEnd();
         }
@@ -1963,7 +1963,7 @@ namespace At
                 {
                     Icon mask_icon = game.GetIcon(pi.mask);
                     FRectangle mrect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
-                    game.SpriteDraw(mask_icon.TextureHandle, dest, mrect, pi.mask_color, SpriteEffect.ColorMask, icon_angle);
+                    game.SpriteDraw(mask_icon.TextureHandle, dest, mrect, pi.mask_color, SpriteEffect.Overlay, icon_angle);
                 }
 
                 if (pi.ShowLevel)
@@ -2000,7 +2000,7 @@ namespace At
                 dest.Y = y + (ta.Y + 1) * 128 - view_y;
                 Icon icon = game.GetIcon(ta.Icon);
                 ta.GetSubTile(time, icon, out icon.TextureTileX, out icon.TextureTileY);
-                game.DrawIcon(icon, dest, Color.White, SpriteEffect.None);
+                game.DrawIcon(icon, dest, Color.White, SpriteEffect.Normal);
             }
             gd.Viewport = saved_viewport;
             game.SpriteEnd();
@@ -2046,7 +2046,7 @@ namespace At
                         FRectangle to_rect = s.GetRegion("background").GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
                         to_rect.X += cx;
                         to_rect.Y += cy;
-                        game.DrawIcon(icon, to_rect, Color.White, SpriteEffect.None);
+                        game.DrawIcon(icon, to_rect, Color.White, SpriteEffect.Normal);
                         Rectangle to_rect2 = game.GetVirtualScreenRectangle();
                         to_rect2.X += cx;
                         to_rect2.Y += cy;
@@ -2111,7 +2111,7 @@ namespace At
                 dest.Y = y + (tile.y + 1) * 128 - view_y;
                 dest.Width = 128;
                 dest.Height = 128;
-                game.DrawIcon(move_hl, dest, col, SpriteEffect.None);
+                game.DrawIcon(move_hl, dest, col, SpriteEffect.Normal);
             }
 
             gd.Viewport = saved_viewport;
@@ -2137,7 +2137,7 @@ namespace At
                 dest.Y = y + (it.Y + 1) * 128 - view_y - 64;
                 dest.Width = (it.Mask.Width + 1) * 128;
                 dest.Height = (it.Mask.Height + 1) * 128;
-                game.DrawIcon(it.Icon, dest, Color.White, SpriteEffect.None);
+                game.DrawIcon(it.Icon, dest, Color.White, SpriteEffect.Normal);
             }
 
             gd.Viewport = saved_viewport;
@@ -2191,7 +2191,7 @@ namespace At
                 rect.Y = y + (1 + it.Y) * tile_w - tile_w / 2;
                 rect.Width = (it.Mask.Width + 1) * tile_w;
                 rect.Height = (it.Mask.Height + 1) * tile_w;
-                game.DrawIcon(it.Icon, rect, Color.White, SpriteEffect.None);
+                game.DrawIcon(it.Icon, rect, Color.White, SpriteEffect.Normal);
             }
 
             Icon ship_icon = game.GetIcon("ship_symbol");
@@ -2228,12 +2228,12 @@ namespace At
                 rect = new FRectangle(x + (int)(pos.X) + 1 * tile_w, y + (int)(pos.Y) + 1 * tile_w, w, w);
                 if (pi.IsMonster)
                 {
-                    game.DrawIcon(monster_icon, rect, Color.Red, SpriteEffect.None);
+                    game.DrawIcon(monster_icon, rect, Color.Red, SpriteEffect.Normal);
                 }
                 else if (!String.IsNullOrEmpty(pi.mask))
                 {
                     Color mask = new Color(pi.mask_color.R, pi.mask_color.G, pi.mask_color.B, (byte)255);
-                    game.DrawIcon(ship_icon, rect, mask, SpriteEffect.None);
+                    game.DrawIcon(ship_icon, rect, mask, SpriteEffect.Normal);
                 }
             }
 
@@ -2254,7 +2254,7 @@ namespace At
                     {
                         rect.X = x + j * tile_w;
                         ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
-                        game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.None);
+                        game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
                     }
                 }
             }
@@ -2263,14 +2263,14 @@ namespace At
             ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
             ssrect.Width = rect.Width / minimap_rect.Width * srcRect.Width;
             ssrect.Height = rect.Height / minimap_rect.Height * srcRect.Height;
-            game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.None);
+            game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
 
             rect = new FRectangle(x + map_width + tile_w, minimap_rect.Y, minimap_rect.X - tile_w + minimap_rect.Width - (x + map_width), minimap_rect.Height);
             ssrect.Y = (float)(rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
             ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
             ssrect.Width = rect.Width / minimap_rect.Width * srcRect.Width;
             ssrect.Height = rect.Height / minimap_rect.Height * srcRect.Height;
-            game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.None);
+            game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
             game.SpriteEnd();
         }
 
@@ -2344,7 +2344,7 @@ namespace At
                     dest.Y = y + 128 - view_y + 1024 * i - 128;
                     dest.Width = 2048;
                     dest.Height = 1024;
-                    game.DrawIcon("big_paper", dest, Color.White, SpriteEffect.None);
+                    game.DrawIcon("big_paper", dest, Color.White, SpriteEffect.Normal);
                 }
             }
             dest = new FRectangle(0, 0, 128, 128);
@@ -2446,28 +2446,28 @@ namespace At
                 uint k = (uint)ix;
                 text_dest_rect.X = x + 128 * k + 64 - view_x;
                 text_dest_rect.Y = y + 64 - view_y + 20;
-                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter);
+                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter, 1);
             }
             foreach (int ix in bottom_indices)
             {
                 uint k = (uint)ix;
                 text_dest_rect.X = x + 128 * k + 64 - view_x;
                 text_dest_rect.Y = y + 128 * (1 + MapHeight) + 64 - view_y - 10;
-                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter);
+                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter, 1);
             }
             foreach (int ix in left_indices)
             {
                 uint k = (uint)ix;
                 text_dest_rect.Y = y + 128 * k + 64 - view_y;
                 text_dest_rect.X = x + 64 - view_x + 20;
-                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter);
+                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter, 1);
             }
             foreach (int ix in right_indices)
             {
                 uint k = (uint)ix;
                 text_dest_rect.Y = y + 128 * k + 64 - view_y;
                 text_dest_rect.X = x + 128 * (1 + MapWidth) + 64 - view_x - 20;
-                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter);
+                game.DrawTextToRectangle((k * 10).ToString(), text_dest_rect, game.ruler_font, 0, 0, rcol, AlignFlags.HCenter | AlignFlags.VCenter, 1);
             }
             gd.Viewport = saved_viewport;
             game.SpriteEnd();

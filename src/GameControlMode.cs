@@ -204,11 +204,11 @@ public class GameControlMode : ControlMode
             double a = game.match.t*2 + 2.34;
             r.X = clip_rect.X + (float)(Math.Cos(a)*8) - 100;
             r.Y = clip_rect.Y+clip_rect.Height - 128 + (float)(Math.Sin(a)*4);
-            game.DrawIconToRectangle("wave", r, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.FlipHorizontally, 0);
+            game.DrawIconToRectangle("wave", r, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
             a = game.match.t*2 + 4.45;
             r.X = clip_rect.X + (float)(Math.Cos(a)*8) + 64 - 100;
             r.Y = clip_rect.Y+clip_rect.Height - 128 + 32 + (float)(Math.Sin(a)*4);
-            game.DrawIconToRectangle("wave", r, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.FlipHorizontally, 0);
+            game.DrawIconToRectangle("wave", r, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
         };
 
         Combat.State combat_state = combat.state;
@@ -247,7 +247,7 @@ public class GameControlMode : ControlMode
                     c.A = dialog_color.A;
 
                     game.DrawIconToRegion(scr, game.match.combat.attacker.Icon, "TopPicture", c, AlignFlags.FillKeepRatio | AlignFlags.HMirror);
-                    game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_pic_rect, dialog_color, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.FlipHorizontally, attacker_rotation_angle);
+                    game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, attacker_pic_rect, dialog_color, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, attacker_rotation_angle);
                     game.DrawTextToRegion(scr, game.match.combat.attacker.Name, "TopName", game.game_font, text_scale, text_scale, attack_active ? font_color : font_color_inactive, AlignFlags.VCenter | AlignFlags.HCenter);
 
                     // draw cards
@@ -273,7 +273,7 @@ public class GameControlMode : ControlMode
                     c.A = dialog_color.A;
 
                     game.DrawIconToRegion(scr, combat.victim.Icon, "BottomPicture", c, AlignFlags.FillKeepRatio);
-                    game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_pic_rect, dialog_color, AlignFlags.FillKeepRatio, SpriteEffect.FlipHorizontally, victim_rotation_angle);
+                    game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_pic_rect, dialog_color, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, victim_rotation_angle);
                     game.DrawTextToRegion(scr, combat.victim.Name, "BottomName", game.game_font, text_scale, text_scale, attack_active ? font_color : font_color_inactive, AlignFlags.VCenter | AlignFlags.HCenter);
                     Color number_color = new Color(font_color_number.R, font_color_number.G, font_color_number.B, (byte)Math.Min(alpha2, dialog_color.A));
                     for (int i = 0 ; i < attacks.Count ; i++)
@@ -353,13 +353,13 @@ public class GameControlMode : ControlMode
 
                 AttackerOffset = attacker_pic_rect + AttackerOffset;
                 game.DrawIconToRegion(scr, combat.attacker.Icon, "TopPicture", Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror);
-                game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, AttackerOffset, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.FlipHorizontally, attacker_rotation_angle);
+                game.DrawIconToRectangle(game.match.combat.attacker.BigIcon, AttackerOffset, Color.White, AlignFlags.FillKeepRatio | AlignFlags.HMirror, SpriteEffect.NormalClipped, attacker_rotation_angle);
                 game.DrawTextToRegion(scr, combat.attacker.Name, "TopName", game.game_font, text_scale, text_scale, font_color, AlignFlags.VCenter | AlignFlags.HCenter);
 
 
                 VictimOffset = victim_pic_rect + VictimOffset;
                 game.DrawIconToRegion(scr, combat.victim.Icon, "BottomPicture", Color.White, AlignFlags.FillKeepRatio);
-                game.DrawIconToRectangle(game.match.combat.victim.BigIcon, VictimOffset, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.FlipHorizontally, victim_rotation_angle);
+                game.DrawIconToRectangle(game.match.combat.victim.BigIcon, VictimOffset, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, victim_rotation_angle);
                 game.DrawTextToRegion(scr, combat.victim.Name, "BottomName", game.game_font, text_scale, text_scale, font_color, AlignFlags.VCenter | AlignFlags.HCenter);
 
                 bool attack_active = true;
@@ -547,7 +547,7 @@ public class GameControlMode : ControlMode
     {
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -612,7 +612,7 @@ public class GameControlMode : ControlMode
     {
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -634,8 +634,7 @@ public class GameControlMode : ControlMode
             for (int tx = tile_x1 ; tx < tile_x2 ; tx++)
             {
                 Vector3 col;
-                // Debug colours: corners are fuchsia, edges are firebrick, and inside tiles add
-                // red, green and blue for the land, coast and sea flags.
+                // Debug colours: corners are fuchsia, edges are firebrick, and land inside is red.
                 if (tx == 0)
                 {
                     if (ty == 0) col = Color.Fuchsia.ToVector3();
@@ -660,9 +659,7 @@ public class GameControlMode : ControlMode
                 {
                     TileAttributeFlags attr = ma.TileAttributes[tx-1,ty-1].Flags; 
                     col = new Vector3(0,0,0);
-                    if ((attr & TileAttributeFlags.Land) != 0) col += Color.Red.ToVector3();
-                    if ((attr & TileAttributeFlags.Coast) != 0) col += Color.Green.ToVector3();
-                    if ((attr & TileAttributeFlags.Sea) != 0) col += Color.Blue.ToVector3();
+                    if ((attr & TileAttributeFlags.Obstacle) != 0) col += Color.Red.ToVector3();
                 }
 
                 rect.X = scr_x + tx*128 - view_x;
@@ -737,7 +734,7 @@ public class GameControlMode : ControlMode
 
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -775,7 +772,7 @@ public class GameControlMode : ControlMode
 
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -962,7 +959,7 @@ public class GameControlMode : ControlMode
 
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -982,7 +979,7 @@ public class GameControlMode : ControlMode
             // GetSubTile writes the current animation frame into the icon's tile fields just
             // before the draw, so the fetched icon holds that frame.
             ta.GetSubTile(game.match.t, icon, out icon.TextureTileX, out icon.TextureTileY);
-            game.DrawIcon(icon, r, Color.White, SpriteEffect.None);
+            game.DrawIcon(icon, r, Color.White, SpriteEffect.Normal);
         }
 
         gd.Viewport = saved_viewport;
@@ -994,7 +991,7 @@ public class GameControlMode : ControlMode
 
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -1013,7 +1010,7 @@ public class GameControlMode : ControlMode
             r.Y = scr_y + (i.Y+1)*128 - view_y - 64;
             r.Width = (i.Mask.Width+1)*128;
             r.Height = (i.Mask.Height+1)*128;
-            game.DrawIcon(i.Icon, r, Color.White, SpriteEffect.None);
+            game.DrawIcon(i.Icon, r, Color.White, SpriteEffect.Normal);
         }
 
         gd.Viewport = saved_viewport;
@@ -1024,7 +1021,7 @@ public class GameControlMode : ControlMode
     {
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -1059,7 +1056,7 @@ public class GameControlMode : ControlMode
                 rect.Y = scr_y + 128 - view_y + 1024*j - 128;
                 rect.Width  = 2048;
                 rect.Height = 1024;
-                game.DrawIcon("big_paper", rect, Color.White, SpriteEffect.None);
+                game.DrawIcon("big_paper", rect, Color.White, SpriteEffect.Normal);
             }
         }
 
@@ -1204,7 +1201,7 @@ public class GameControlMode : ControlMode
 
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.game_font;
+        AtgFont font = game.game_font;
         Match ma = game.match;
 
         int scr_x, scr_y, scr_w, scr_h;
@@ -1263,7 +1260,7 @@ public class GameControlMode : ControlMode
                 FRectangle r = scr.GetRegion("background").GetRectangle(new Vector2(0,0),game.GetVirtualScreenSize(), scr);
                 r.X += x;
                 r.Y += y;
-                game.DrawIcon(port_icon, r, Color.White, SpriteEffect.None);
+                game.DrawIcon(port_icon, r, Color.White, SpriteEffect.Normal);
 
                 Rectangle scr_rect = game.GetVirtualScreenRectangle();
                 scr_rect.X += x;
@@ -1354,7 +1351,7 @@ public class GameControlMode : ControlMode
                 else if (dy < 0) image = "arrow_up";
                 else image = "arrow_down";
 
-                game.DrawIcon(image, rect, col, SpriteEffect.None);
+                game.DrawIcon(image, rect, col, SpriteEffect.Normal);
             }
         }
 
@@ -1407,7 +1404,7 @@ public class GameControlMode : ControlMode
                 else if (dy < 0) image = "arrow_up";
                 else image = "arrow_down";
 
-                game.DrawIcon(image, rect, Color.White, SpriteEffect.None);
+                game.DrawIcon(image, rect, Color.White, SpriteEffect.Normal);
             }
           }
 
@@ -1455,7 +1452,7 @@ public class GameControlMode : ControlMode
                     }
                 }
                 // Opacity runs from CursorMinOpacity at t = 0 up to 255 at t = 1.
-                game.DrawIcon(hp.CurrentCursor, rect, new Color(255, 255, 255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.None);
+                game.DrawIcon(hp.CurrentCursor, rect, new Color(255, 255, 255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.Normal);
             }
           }
         }
@@ -1524,7 +1521,7 @@ public class GameControlMode : ControlMode
                     move_icon,
                     rect, 
                     white_color,
-                    SpriteEffect.None
+                    SpriteEffect.Normal
                 );
             }
           }
@@ -1589,12 +1586,12 @@ public class GameControlMode : ControlMode
                     var icon = game.GetIcon(pi.MapIcon);
                     FRectangle r = icon.ComputeFRectangle(icon.TextureHandle.Width, icon.TextureHandle.Height);
 
-                    game.SpriteDraw(icon.TextureHandle, rect, r, Color.White, SpriteEffect.None, 0);
+                    game.SpriteDraw(icon.TextureHandle, rect, r, Color.White, SpriteEffect.Normal, 0);
                     if (!String.IsNullOrEmpty(pi.MapIconMask))
                     {
                         var icon2 = game.GetIcon(pi.MapIconMask);
                         FRectangle r2 = icon2.ComputeFRectangle(icon2.TextureHandle.Width, icon2.TextureHandle.Height);
-                        game.SpriteDraw(icon2.TextureHandle, rect, r2, pi.MapIconMaskColor, SpriteEffect.FlipHorizontally|SpriteEffect.FlipVertically, 0);
+                        game.SpriteDraw(icon2.TextureHandle, rect, r2, pi.MapIconMaskColor, SpriteEffect.Overlay, 0);
                     }
 
                     // The level badge is shown only for non-human players that have attacks.
@@ -1604,7 +1601,7 @@ public class GameControlMode : ControlMode
                         FRectangle xrect = new FRectangle(rect.X + rect.Width/8*5, rect.Y + rect.Width/4, rect.Width/4, rect.Height/4);
                         var icon3 = game.GetIcon(string.Format("level_{0}", pi.DisplayLevel-1));
                         FRectangle r3 = icon3.ComputeFRectangle(icon3.TextureHandle.Width, icon3.TextureHandle.Height);
-                        game.SpriteDraw(icon3.TextureHandle, xrect, r3, Color.White, SpriteEffect.None, 0);
+                        game.SpriteDraw(icon3.TextureHandle, xrect, r3, Color.White, SpriteEffect.Normal, 0);
                     }
 
                     if (DebugShowAI && pi is HumanPlayer)
@@ -1675,7 +1672,7 @@ public class GameControlMode : ControlMode
                 r.Y = (border + i.Y)*8-4;
                 r.Width = (i.Mask.Width+1)*8;
                 r.Height = (i.Mask.Height+1)*8;
-                game.DrawIcon(i.Icon, r, Color.White, SpriteEffect.None);
+                game.DrawIcon(i.Icon, r, Color.White, SpriteEffect.Normal);
             }
             Icon ship_icon = game.GetIcon("ship_symbol");
             Icon pirate_icon = game.GetIcon("monster_symbol");
@@ -1696,11 +1693,11 @@ public class GameControlMode : ControlMode
                 {
                     var q = i as HumanPlayer;
                     c = new Color(q.MapIconMaskColor.R, q.MapIconMaskColor.G, q.MapIconMaskColor.B, (byte)255);
-                    game.DrawIcon(ship_icon, r, c, SpriteEffect.None);
+                    game.DrawIcon(ship_icon, r, c, SpriteEffect.Normal);
                 }
                 else
                 {
-                    game.DrawIcon(pirate_icon, r, c, SpriteEffect.None);
+                    game.DrawIcon(pirate_icon, r, c, SpriteEffect.Normal);
                 }
             }
             // The first batch is ended before the fog pass because the fog pass sets effect
@@ -1737,7 +1734,7 @@ public class GameControlMode : ControlMode
                             if (!human_player.VisibleBitmap[xi,yi])
                             {
                                 r.X = x-2; 
-                                game.SpriteDraw(map_cloud_mask, r, uv, white_color, SpriteEffect.FlipVertically);
+                                game.SpriteDraw(map_cloud_mask, r, uv, white_color, SpriteEffect.NormalText);
                             }
                         }
                     }
@@ -2378,7 +2375,7 @@ public class GameControlMode : ControlMode
                     r.Y += r.Height - 40;
                     r.Width  = 52;
                     r.Height = 52;
-                    game.DrawIconToRectangle("pointer", r, Color.White, AlignFlags.HCenter|AlignFlags.VCenter|AlignFlags.FillKeepRatio, SpriteEffect.None, 0);
+                    game.DrawIconToRectangle("pointer", r, Color.White, AlignFlags.HCenter|AlignFlags.VCenter|AlignFlags.FillKeepRatio, SpriteEffect.Normal, 0);
                 }
             }
             if (p.CurrentPort.Quests.Count > 0)
@@ -2391,7 +2388,7 @@ public class GameControlMode : ControlMode
                     r.Y += r.Height - 40;
                     r.Width  = 52;
                     r.Height = 52;
-                    game.DrawIconToRectangle("pointer", r, Color.White, AlignFlags.HCenter|AlignFlags.VCenter|AlignFlags.FillKeepRatio, SpriteEffect.None, 0);
+                    game.DrawIconToRectangle("pointer", r, Color.White, AlignFlags.HCenter|AlignFlags.VCenter|AlignFlags.FillKeepRatio, SpriteEffect.Normal, 0);
                 }
             }
         }
@@ -2441,7 +2438,7 @@ public class GameControlMode : ControlMode
     {
         GraphicsDevice gd = game.GraphicsDevice;
         SpriteBatch sb = game.spriteBatch;
-        SpriteFont font = game.menu_font;
+        AtgFont font = game.menu_font;
         Match ma = game.match;
 
         Microsoft.Xna.Framework.Graphics.Viewport vp = game.GraphicsDevice.Viewport;
@@ -2520,7 +2517,7 @@ public class GameControlMode : ControlMode
 
         AlignFlags card_align = AlignFlags.FillKeepRatio;
         if (flip) card_align |= AlignFlags.HMirror;
-        game.DrawIconToRectangle(card_icon, dest_rect, col, card_align, SpriteEffect.Vanish, 0);
+        game.DrawIconToRectangle(card_icon, dest_rect, col, card_align, SpriteEffect.VanishCard, 0);
 
         game.SpriteEnd();
         game.SpriteBegin();
@@ -2532,7 +2529,7 @@ public class GameControlMode : ControlMode
 
         AlignFlags card_align = AlignFlags.FillKeepRatio;
         if (flip) card_align |= AlignFlags.HMirror;
-        game.DrawIconToRectangle(attack.card.Icon, dest_rect, col, card_align, SpriteEffect.None, 0);
+        game.DrawIconToRectangle(attack.card.Icon, dest_rect, col, card_align, SpriteEffect.Normal, 0);
 
         string level_text = string.Format("{0}", attack.level);
 
@@ -2659,12 +2656,12 @@ public class GameControlMode : ControlMode
                     FRectangle ricon = icon + regions[pi];
                     var ship_icon = game.GetIcon(hp.MapIcon);
                     FRectangle ship_icon_rect = ship_icon.ComputeFRectangle(ship_icon.TextureHandle.Width, ship_icon.TextureHandle.Height);
-                    game.SpriteDraw(ship_icon.TextureHandle, ricon, ship_icon_rect, Color.White, SpriteEffect.None, 0);
+                    game.SpriteDraw(ship_icon.TextureHandle, ricon, ship_icon_rect, Color.White, SpriteEffect.Normal, 0);
                     if (!String.IsNullOrEmpty(hp.MapIconMask))
                     {
                         var mask_icon = game.GetIcon(hp.MapIconMask);
                         FRectangle mask_icon_rect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
-                        game.SpriteDraw(mask_icon.TextureHandle, ricon, mask_icon_rect, hp.MapIconMaskColor, SpriteEffect.FlipHorizontally|SpriteEffect.FlipVertically, 0);
+                        game.SpriteDraw(mask_icon.TextureHandle, ricon, mask_icon_rect, hp.MapIconMaskColor, SpriteEffect.Overlay, 0);
                     }
                     game.DrawTextToRectangle((pi+1).ToString(), number + regions[pi], game.game_font, 2, 2, color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
                     game.DrawTextToRectangle(hp.Name, name + regions[pi], game.game_font, 2, 2, color, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
@@ -2991,7 +2988,7 @@ public class GameControlMode : ControlMode
 
         game.SpriteBegin();
         // A 3840x1080 rectangle covers the whole virtual screen.
-        game.DrawIcon("white", new FRectangle(0,0,3840,1080), col, SpriteEffect.FlipHorizontally|SpriteEffect.FlipVertically);
+        game.DrawIcon("white", new FRectangle(0,0,3840,1080), col, SpriteEffect.Overlay);
         game.SpriteEnd();
     }
 
@@ -2999,7 +2996,7 @@ public class GameControlMode : ControlMode
     {
         Color col = Global.Settings.BackgroundFadeColor;
         game.SpriteBegin();
-        game.DrawIcon("white", new FRectangle(0,0,3840,1080), col, SpriteEffect.FlipHorizontally|SpriteEffect.FlipVertically);
+        game.DrawIcon("white", new FRectangle(0,0,3840,1080), col, SpriteEffect.Overlay);
         game.SpriteEnd();
 
         game_menu.Draw(gt);
@@ -3081,12 +3078,12 @@ public class GameControlMode : ControlMode
                     FRectangle ricon = icon + regions[pi];
                     var ship_icon = game.GetIcon(hp.MapIcon);
                     FRectangle ship_icon_rect = ship_icon.ComputeFRectangle(ship_icon.TextureHandle.Width, ship_icon.TextureHandle.Height);
-                    game.SpriteDraw(ship_icon.TextureHandle, ricon, ship_icon_rect, Color.White, SpriteEffect.None, 0);
+                    game.SpriteDraw(ship_icon.TextureHandle, ricon, ship_icon_rect, Color.White, SpriteEffect.Normal, 0);
                     if (!String.IsNullOrEmpty(hp.MapIconMask))
                     {
                         var mask_icon = game.GetIcon(hp.MapIconMask);
                         FRectangle mask_icon_rect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
-                        game.SpriteDraw(mask_icon.TextureHandle, ricon, mask_icon_rect, hp.MapIconMaskColor, SpriteEffect.FlipHorizontally|SpriteEffect.FlipVertically, 0);
+                        game.SpriteDraw(mask_icon.TextureHandle, ricon, mask_icon_rect, hp.MapIconMaskColor, SpriteEffect.Overlay, 0);
                     }
                     game.DrawTextToRectangle(
                         (pi+1).ToString(),

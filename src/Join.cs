@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Input.Touch;
 
 namespace At
 {
@@ -94,7 +93,7 @@ namespace At
         {
             GraphicsDevice device = game.GraphicsDevice;
             SpriteBatch spriteBatch = game.spriteBatch;
-            SpriteFont minecraftFont = game.menu_font;
+            AtgFont minecraftFont = game.menu_font;
 
             game.SpriteBegin();
 

@@ -66,7 +66,7 @@ namespace At
 
         if (lng != null && LocalDataChanged && time - LastDataSent > 0.5)
         {
-          pw.Write((byte)NetworkCommand.LOCAL_INFO);
+          pw.Write((byte)NetworkCommand.LOBBY_PLAYER_CLASS_CHANGE);
           // Requires characters to already hold this gamer's id; the input code below always sets
           // it before LocalDataChanged can be read here.
           pw.Write(characters[lng.Id]);
@@ -195,7 +195,7 @@ namespace At
       GraphicsDevice gd = game.GraphicsDevice;
       SpriteBatch sb = game.spriteBatch;
 
-      BitmapFont f = game.menu_font;
+      AtgFont f = game.menu_font;
       game.SpriteBegin();
       Screen s = game.GetScreen("Lobby");
       if (s != null)

@@ -159,7 +159,7 @@ namespace At
 			int w = game.GraphicsDevice.Viewport.Width;
 			int h = game.GraphicsDevice.Viewport.Height;
 			SpriteBatch sb = game.spriteBatch;
-			SpriteFont sf = game.menu_font;
+			AtgFont sf = game.menu_font;
 
 			TimeSpan elapsedTime = gameTime.ElapsedRealTime;
 			double Δ = elapsedTime.TotalSeconds;

@@ -329,6 +329,109 @@ namespace At
 
 
 
+  /// <summary>
+  /// The sea map of a match: size, islands and their ports, graphics and the rules for filling it.
+  /// </summary>
+  public class Map
+  {
+    public class CreateOptions
+    {
+      public int MapWidth;
+      public int MapHeight;
+      public bool UseWidthAndHeight;
+
+      public void SetSize(string map_size)
+      {
+      }
+    }
+
+    public Match match;
+    public int Width;
+    public int Height;
+    public List<Island> Islands = new List<Island>();
+    public List<Port> Ports = new List<Port>();
+    public List<GraphicObject> Decorations = new List<GraphicObject>();
+    public List<GraphicObject> Stains = new List<GraphicObject>();
+    public List<TileAnimation> TileAnimations = new List<TileAnimation>();
+    public List<MapStartPosition> OverrideStartPositions;
+    public MapPathPoint TeaCenter = new MapPathPoint();
+    public MapPathPoint SpiceCenter = new MapPathPoint();
+    public MapPathPoint FruitCenter = new MapPathPoint();
+    public int PickupMaxCount = -1;
+    public int MonsterMaxCount = -1;
+    public int QuestMaxCount = -1;
+    public int OverridePlayerMoney = -1;
+
+    public void Create(AtGame game, CreateOptions co)
+    {
+    }
+
+    public void CreateFromTemplate(AtGame game, string map_name)
+    {
+    }
+
+    public void CreateFromTemplateAfterInit(AtGame game, string map_name)
+    {
+    }
+
+    public void AddHumanPlayers(int[] characters)
+    {
+    }
+
+    public void AddHotSeatHumanPlayers(PlayerIndex player_index, int[] characters)
+    {
+    }
+
+    public void AddNetworkHumanPlayers(PlayerIndex pi, NetworkSession ns, Dictionary<byte, byte> characters)
+    {
+    }
+
+    public void AddComputerPlayers(int count, int level, int money, int[] taken_characters)
+    {
+    }
+
+    public void AddMonsters(int count)
+    {
+    }
+
+    public Monster AddMonster()
+    {
+      return null;
+    }
+
+    public Monster AddFinalMonster()
+    {
+      return null;
+    }
+
+    public void ComputeStaticMapData(Match m)
+    {
+    }
+
+    public void TileAnimationsFrame(double t)
+    {
+    }
+
+    public int Distance(int x0, int y0, int x1, int y1)
+    {
+      return Math.Abs(x1 - x0) + Math.Abs(y1 - y0);
+    }
+
+    public int PriceByDistance(int distance, int price_range, int max_price)
+    {
+      return max_price;
+    }
+
+    public void WriteTo(BinaryWriter w)
+    {
+    }
+
+    public void ReadFrom(BinaryReader r)
+    {
+    }
+  }
+
+
   #region animation classes
 
   [Serializable]

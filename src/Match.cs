@@ -265,7 +265,7 @@ namespace At
 				y = rnd.Next(MapHeight);
 				// Only tiles with no flags at all count as free; after 1000 misses this returns -1
 				// with (0, 0).
-				if (TileAttributes[x, y].Flags == TileAttributeFlags.TILE_FLAG_NONE)
+				if (TileAttributes[x, y].Flags == TileAttributeFlags.Nothing)
 				{
 					return 0;
 				}
@@ -505,7 +505,7 @@ namespace At
 				{
 					if (hp.gamepad != null)
 					{
-						upsell.player_index = hp.gamepad.GetPlayerIndex();
+						upsell.player_index = (PlayerIndex)hp.gamepad.GetPlayerIndex();
 						break;
 					}
 				}
@@ -1011,11 +1011,11 @@ namespace At
 					for (int x = 0; x < island.Mask.Width; x++)
 						if (island.Mask.IsUsed(x, y) == true)
 							TileAttributes[island.X + x, island.Y + y].Flags |= 
-								TileAttributeFlags.TILE_FLAG_ISLAND;
+								TileAttributeFlags.Obstacle;
 
 			foreach (Port port in Map.Ports)
 				TileAttributes[port.X, port.Y].Flags |= 
-					TileAttributeFlags.TILE_FLAG_PORT;
+					TileAttributeFlags.Port;
 
 			IslandsDirty = true;
 		}

@@ -286,8 +286,7 @@ public void DrawMessage(AtGame game, string msg, double start_time) {
                   new FRectangle(0.0f,0.0f,
                                  3.0f * 1280.0f, 1080.0f),
                   back_color,
-                  SpriteEffect.FlipVertically |
-                  SpriteEffect.FlipHorizontally);
+                  SpriteEffect.Overlay);
 
     Screen scr = game.GetScreen("PlayerControlMessageBig");
     if (scr != null) {
@@ -397,7 +396,7 @@ public MenuScreen( AtGame g, params Object[] args )
 public override void Draw() {
     Screen scr = game.GetScreen(screens[cur_screen]);
     if (scr != null) {
-        game.DrawScreen(game.GetVirtualScreenRectangle(), scr, "menu");
+        game.DrawScreen(game.GetVirtualScreenRectangle(), scr, "menu", 1);
     }
 }
 public override void Update( GameTime gt )
@@ -607,7 +606,7 @@ public override void Draw( GameTime gameTime )
             BaseRegion region = scr.GetRegion("MenuItem" + i);
             if (region != null) {
                 FRectangle r = region.GetRectangle(new Vector2(0f,0f), game.GetVirtualScreenSize(), scr);
-                game.DrawTextToRectangle(mi.text, r, font, sh_offset, sh_offset, color, GetTextAlignFlags());
+                game.DrawTextToRectangle(mi.text, r, font, sh_offset, sh_offset, color, GetTextAlignFlags(), 1);
 
                 if (mi.flag) {
                     float w = r.Height * 0.75f;

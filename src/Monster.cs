@@ -150,7 +150,7 @@ namespace At
 			Speed = 3;
 			Cargo = 0;
 			Money = 0;
-			this.Goods[(int)Goodz.wood] = this.Goods[(int)Goodz.stone] = this.Goods[(int)Goodz.gold] = 0;
+			this.Goods[(int)MatchGood.Tea] = this.Goods[(int)MatchGood.Spice] = this.Goods[(int)MatchGood.Fruit] = 0;
 
 			WaitTurns = 0;
 			DontAttackTurns = 0;
@@ -303,7 +303,7 @@ namespace At
 					(x, y, mp) =>
 					{
 						// free tile
-						if (match.TileAttributes[x, y].Flags == TileAttributeFlags.None)
+						if (match.TileAttributes[x, y].Flags == TileAttributeFlags.Nothing)
 						{
 							// and it is in the sphere
 							if (match.Map.Distance(x, y, GuardX, GuardY) <= GuardRadius)
@@ -363,7 +363,7 @@ namespace At
 					(x, y, mp) =>
 					{
 						// free tile
-						if (match.TileAttributes[x, y].Flags == TileAttributeFlags.None)
+						if (match.TileAttributes[x, y].Flags == TileAttributeFlags.Nothing)
 						{
 							// find free path in desired direction
 							float dx = x - ShipX;

@@ -34,12 +34,12 @@ namespace At
 					{
 						localNetworkGamer.ReceiveData(pr, out NetworkGamer sender);
 						uint num = pr.ReadUInt32();
-						if (num == 3824254047u)
+						if (num == NetSyncServer.GAME_PREPARE)
 						{
 							game.match = null;
 							gameControlMode.SetupNetworkGame(ns, NetworkPlayerIndex);
 						}
-						else if (num == 1925046291u)
+						else if (num == NetSyncServer.GAME_START)
 						{
 							flag = false;
 							game.SwitchControlMode("GameControlMode");

@@ -67,7 +67,7 @@ namespace At
       GraphicsDevice gd = game.GraphicsDevice;
       SpriteBatch sb = game.spriteBatch;
 
-      BitmapFont f = game.menu_font;
+      AtgFont f = game.menu_font;
       game.SpriteBegin();
       Screen s = game.GetScreen("Lobby");
       if (s != null)

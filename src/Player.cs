@@ -640,7 +640,7 @@ namespace At
 					Attack ca = c.last_attacker_attack;
 					Attack va = c.last_victim_attack;
 
-					if (c.last_fight_result == Combat.FightResult.AttackerWin) {
+					if (c.last_fight_result == Combat.FightResult.AttackerWon) {
 						c.attacker.PlaySound(ca.card.Sound);
 						c.attacker.PlaySound(va.card.Sound + "_lose");
 						c.victim.PlaySound(ca.card.Sound);
@@ -1892,12 +1892,12 @@ namespace At
 
 			public CommandHumanUpgrade()
 			{
-				id = (int)Net.Command.Id.HumanBuy;
+				id = (int)Net.Command.Id.HumanUpgrade;
 			}
 
 			public CommandHumanUpgrade(int i)
 			{
-				id = (int)Net.Command.Id.HumanBuy;
+				id = (int)Net.Command.Id.HumanUpgrade;
 				index = (byte)i;
 			}
 			public override void WriteTo(Microsoft.Xna.Framework.Net.PacketWriter pw)

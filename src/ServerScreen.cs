@@ -367,16 +367,16 @@ namespace At
 			else if (fight)
 			{
 				byte pstate =
-					last_in_fight != null ? last_in_fight.CombatState : (byte)CombatState.None;
+					last_in_fight != null ? last_in_fight.CombatState : (byte)Combat.State.None;
 				RemotePlayerInFight rpif = new RemotePlayerInFight(human_player);
 				if (last_in_fight == null || !rpif.IsEqual(last_in_fight))
 				{
 					send = true;
 					last_in_fight = rpif;
-					// Entering the Prepare state marks the attacks as chosen and flags the state
+					// Entering the Fight state marks the attacks as chosen and flags the state
 					// change, so the remote side can react once.
-					if (last_in_fight.CombatState == (byte)CombatState.Prepare
-						&& pstate != (byte)CombatState.Prepare)
+					if (last_in_fight.CombatState == (byte)Combat.State.Fight
+						&& pstate != (byte)Combat.State.Fight)
 						last_in_fight.AttacksChosen = true;
 					if (pstate != last_in_fight.CombatState)
 						last_in_fight.StateChanged = true;

@@ -44,7 +44,7 @@ namespace At
     {
       GraphicsDevice device = game.GraphicsDevice;
       SpriteBatch sb = game.spriteBatch;
-      SpriteFont font = game.menu_font;
+      AtgFont font = game.menu_font;
 
       Screen s = game.GetScreen(Screen);
 

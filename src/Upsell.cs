@@ -77,7 +77,7 @@ namespace At
 		{
 			GraphicsDevice device = game.GraphicsDevice;
 			SpriteBatch sb = game.spriteBatch;
-			SpriteFont font = game.menu_font;
+			AtgFont font = game.menu_font;
 
 			game.SpriteBegin();
 			Screen screen = game.GetScreen("Upsell");
