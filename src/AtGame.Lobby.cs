@@ -223,6 +223,9 @@ namespace At
             // block.
             map_info.ai_count = byte.Parse(m.GetEnumValueById("ai"));
 
+            // Made first, so B leaves even when no session could be created.
+            gamepad = new AtGamePad(NetworkPlayerIndex);
+
             try
             {
                 if (join)
@@ -233,8 +236,6 @@ namespace At
                 {
                     ns = NetworkSession.Create(NetworkSessionType.SystemLink, 1, 4);
                 }
-
-                gamepad = new AtGamePad(NetworkPlayerIndex);
 
                 ns.GamerJoined += GamerJoined;
                 ns.GamerLeft += GamerLeft;

@@ -1442,10 +1442,21 @@ namespace At
 
         public void SaveSettings()
         {
+            using (FileStream f = new FileStream(SettingsPath, FileMode.Create, FileAccess.Write))
+                Helpers.CreateXmlSerializer(typeof(Settings)).Serialize(f, CurrentSettings);
         }
 
+        // A missing or unreadable file keeps the defaults.
         public void LoadSettings()
         {
+            try
+            {
+                using (FileStream f = new FileStream(SettingsPath, FileMode.Open, FileAccess.Read))
+                    CurrentSettings = (Settings)Helpers.CreateXmlSerializer(typeof(Settings)).Deserialize(f);
+            }
+            catch (Exception)
+            {
+            }
         }
 
 

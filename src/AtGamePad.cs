@@ -114,36 +114,46 @@ namespace At {
 	}
 
 	/// <summary>
-	/// Keyboard state object whose queries all report false and whose Clear and Update do nothing.
+	/// Keyboard state of this frame and the last; a key value of 0 stands for no key and is never down.
 	/// </summary>
 	public class AtKeyboard
 	{
+		KeyboardState state, last_state;
+
+		bool Down(KeyboardState ks, Keys k)
+		{
+			return k != 0 && ks.IsKeyDown(k);
+		}
+
 		public bool KeyReleased(Keys k)
 		{
-			return false;
+			return !Down(state, k) && Down(last_state, k);
 		}
 
 		public bool KeyPressed(Keys k)
 		{
-			return false;
+			return Down(state, k) && !Down(last_state, k);
 		}
 
 		public bool KeyUp(Keys k)
 		{
-			return false;
+			return !Down(state, k);
 		}
 
 		public bool KeyDown(Keys k)
 		{
-			return false;
+			return Down(state, k);
 		}
 
 		public void Clear()
 		{
+			state = last_state = new KeyboardState();
 		}
 
 		public void Update()
 		{
+			last_state = state;
+			state = Keyboard.GetState();
 		}
 	}
 
@@ -160,6 +170,11 @@ namespace At {
 		{
 			gp = new AtGamePad(pi);
 			kb = new ATGamepadPcKeyboard();
+		}
+
+		public override int GetPlayerIndex()
+		{
+			return gp.GetPlayerIndex();
 		}
 
 		public override void Clear()

@@ -61,6 +61,7 @@ namespace At
 			victim_attacks_left = victim.GetAttacks();
 			last_attacker_attack = new Attack();
 			last_victim_attack = new Attack();
+			last_player_input_start = m.t;
 			ChangeState(State.PlayerInput);
 		}
 
@@ -85,22 +86,41 @@ namespace At
 			draw_victim_chosen_attack_index = -1;
 		}
 
+		// Copies of the lists and chosen cards as they were before the round, for the fight animation.
 		public void SetDrawAttacks()
 		{
+			draw_attacker_attacks_left = new List<Attack>(attacker_attacks_left);
+			draw_victim_attacks_left = new List<Attack>(victim_attacks_left);
+			draw_attacker_chosen_attack_index = attacker_chosen_attack;
+			draw_victim_chosen_attack_index = victim_chosen_attack;
+			draw_attacker_chosen_attack = attacker_attacks_left[attacker_chosen_attack];
+			draw_victim_chosen_attack = victim_attacks_left[victim_chosen_attack];
 		}
 
+		// Bonus of a card of type a against one of type b: stone beats scissors, scissors beat paper,
+		// paper beats stone.
 		public static int GetBonus(AttackType a, AttackType b)
 		{
-			return 0;
+			return (int)b == ((int)a + 2) % 3 ? 2 : 0;
 		}
 
+		// The round is won at random, with the chance Player.GetWinProbability gives from levels and bonus.
 		public FightResult FightCompute()
 		{
-			return FightResult.AttackerWon;
+			float p = Player.GetWinProbability(attacker_attacks_left[attacker_chosen_attack], victim_attacks_left[victim_chosen_attack]);
+			return match.Rnd.NextDouble() < p ? FightResult.AttackerWon : FightResult.VictimWon;
 		}
 
+		// The loser of the round loses the card it played.
 		public void Fight(FightResult res, int attacker_attack, int victim_attack)
 		{
+			last_fight_result = res;
+			last_attacker_attack = attacker_attacks_left[attacker_attack];
+			last_victim_attack = victim_attacks_left[victim_attack];
+			if (res == FightResult.AttackerWon)
+				victim_attacks_left.RemoveAt(victim_attack);
+			else
+				attacker_attacks_left.RemoveAt(attacker_attack);
 		}
 	}
 }

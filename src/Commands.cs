@@ -38,9 +38,21 @@ namespace At
 
 		public override void Execute(AtGame game, Player player)
 		{
-			game.match.GameOver = true;
-			game.match.WinnerId = winner_id;
-			game.match.GameOverStartTime = game.RealTime;
+			Match m = game.match;
+			m.GameOver = true;
+			m.WinnerId = winner_id;
+			m.GameOverStartTime = game.RealTime;
+			foreach (HumanPlayer hp in new ValidHumanPlayers(m))
+				if (hp.sscr != null)
+					hp.sscr.GameOver(winner_id);
+			// A campaign map won by its single human player is remembered, and the main menu is
+			// rebuilt so its flag shows.
+			if (m.WinSetMap >= 0 && m.single_human_player != null && m.single_human_player.Id == winner_id)
+			{
+				game.CurrentSettings.FinishMap(m.WinSetMap, m.WinSetDiff);
+				game.SaveSettings();
+				((MainMenu)game.GetControlMode("MainMenu")).BuildMenu();
+			}
 		}
 	}
 
@@ -115,6 +127,8 @@ namespace At
 		}
 	}
 
+	// The target is a new monster at the quest level on a free tile near the port, guarding it;
+	// the time windows follow the exploration quest's settings at the same level.
 	public class CommandFightQuest : Net.Command
 	{
 		public Port port;
@@ -126,19 +140,41 @@ namespace At
 			this.port = port;
 			this.level = level;
 		}
+
+		public override void Execute(AtGame game, Player player)
+		{
+			Match m = game.match;
+			Settings s = Global.Settings;
+			int x, y;
+			m.FindFreePosition(out x, out y, m.Rnd, 20, (tx, ty, f) => f == TileAttributeFlags.Nothing && m.Map.Distance(tx, ty, port.X, port.Y) <= 6, p => p is HumanPlayer);
+			Monster monster = game.CreateMonster(x, y, level, level);
+			monster.SetAI_Guard(x, y, 3, 2);
+			m.AddPlayer(monster);
+			port.Quests.Add(new FightQuest(m, level, port, (int)(s.QuestExplorationTurnsToAccept - level * s.QuestExplorationTurnsToAcceptDecreasePerLevel),
+				(int)(s.QuestExplorationTurnsToFinish - level * s.QuestExplorationTurnsToFinishDecreasePerLevel), monster.Id));
+		}
 	}
 
+	// The host picks the destination here: any other port.
 	public class CommandExploreQuest : Net.Command
 	{
-		public Port port;
+		public Port port, target;
 
 		public CommandExploreQuest(Match m, Port port)
 		{
 			id = (int)Net.Command.Id.ExploreQuest;
 			this.port = port;
+			List<Port> others = m.Map.Ports.FindAll(p => p != port);
+			target = others[m.Rnd.Next(others.Count)];
+		}
+
+		public override void Execute(AtGame game, Player player)
+		{
+			port.Quests.Add(new ExplorationQuest(game.match, target, port));
 		}
 	}
 
+	// Pays the reward and tells the player; x, y is the port the quest named.
 	public class CommandFightQuestFinished : Net.Command
 	{
 		public uint player_id;
@@ -152,20 +188,21 @@ namespace At
 			this.y = y;
 			this.reward = reward;
 		}
+
+		public override void Execute(AtGame game, Player player)
+		{
+			Match m = game.match;
+			Player p = m.GetPlayerById(player_id);
+			p.Money += reward;
+			m.ShowPlayerMessage(string.Format(game.GetText("QuestFinished"), m.Map.Ports.Find(pt => pt.X == x && pt.Y == y).Name, reward), null, p);
+		}
 	}
 
-	public class CommandExploreQuestFinished : Net.Command
+	public class CommandExploreQuestFinished : CommandFightQuestFinished
 	{
-		public uint player_id;
-		public int x, y, reward;
-
-		public CommandExploreQuestFinished(uint player_id, int x, int y, int reward)
+		public CommandExploreQuestFinished(uint player_id, int x, int y, int reward) : base(player_id, x, y, reward)
 		{
 			id = (int)Net.Command.Id.ExploreQuestFinished;
-			this.player_id = player_id;
-			this.x = x;
-			this.y = y;
-			this.reward = reward;
 		}
 	}
 }

@@ -25,9 +25,10 @@ namespace At
         {
             // check if some gamepads have been connected
             for( int i = 0; i < 4; ++i ) {
-                if( GamePad.GetState((PlayerIndex)i).IsConnected ) {
+                // Player one also plays from the PC keys, with or without a pad.
+                if( GamePad.GetState((PlayerIndex)i).IsConnected || i == 0 ) {
                     if( gp[i] == null ) {
-                        gp[i] = new AtGamePad((PlayerIndex)i);
+                        gp[i] = i == 0 ? new ATCompositeGamepadKeyboard(PlayerIndex.One) : new AtGamePad((PlayerIndex)i);
                     }
                 }                    
                 else {

@@ -340,8 +340,15 @@ namespace At
       public int MapHeight;
       public bool UseWidthAndHeight;
 
+      /// <summary>
+      /// The menu's map size (small, medium, anything else is large) at medium difficulty.
+      /// </summary>
       public void SetSize(string map_size)
       {
+        Settings s = Global.Settings;
+        MapWidth = map_size == "small" ? s.GeneratedMediumSmallMapWidth : map_size == "medium" ? s.GeneratedMediumMediumMapWidth : s.GeneratedMediumLargeMapWidth;
+        MapHeight = map_size == "small" ? s.GeneratedMediumSmallMapHeight : map_size == "medium" ? s.GeneratedMediumMediumMapHeight : s.GeneratedMediumLargeMapHeight;
+        UseWidthAndHeight = true;
       }
     }
 
@@ -362,54 +369,302 @@ namespace At
     public int QuestMaxCount = -1;
     public int OverridePlayerMoney = -1;
 
+    List<AiPlayerInit> ai_init;
+    int next_start_position;
+    // Layout and looks only; match events use match.Rnd.
+    Random rnd = new Random();
+
     public void Create(AtGame game, CreateOptions co)
     {
+      if (!co.UseWidthAndHeight)
+        co.SetSize("medium");
+      Width = co.MapWidth;
+      Height = co.MapHeight;
+
+      // Island templates in shuffled turn, each at a random place that keeps a tile of sea to
+      // the map edge and to every other island.
+      List<IslandTemplate> tl = game.islands.islands.OrderBy(i => rnd.Next()).ToList();
+      for (int tries = 0; tries < 500 && Islands.Count < Width * Height / 60; tries++)
+      {
+        IslandTemplate it = tl[Islands.Count % tl.Count];
+        int x = rnd.Next(1, Width - it.Mask.Width);
+        int y = rnd.Next(1, Height - it.Mask.Height);
+        if (!Islands.Any(i => x <= i.X + i.Mask.Width && i.X <= x + it.Mask.Width && y <= i.Y + i.Mask.Height && i.Y <= y + it.Mask.Height))
+          AddIsland(it.CreateIsland(game, x, y));
+      }
+      foreach (Port p in Ports)
+        p.UpgradeAttack = (AttackType)rnd.Next((int)AttackType.COUNT);
+      // The three artefacts lie in three different ports.
+      List<Port> pl = Ports.OrderBy(p => rnd.Next()).ToList();
+      for (int i = 0; i < 3 && i < pl.Count; i++)
+        pl[i].ArtefactInPort = i;
+
+      // Each resource centre keeps IndependentResourceCenterShift tiles from those before it.
+      MapPathPoint[] c = { TeaCenter, SpiceCenter, FruitCenter };
+      for (int i = 0; i < c.Length; i++)
+        for (int tries = 0; tries < 100; tries++)
+        {
+          c[i].x = rnd.Next(Width);
+          c[i].y = rnd.Next(Height);
+          if (c.Take(i).All(o => Distance(o.x, o.y, c[i].x, c[i].y) >= Global.Settings.IndependentResourceCenterShift))
+            break;
+        }
+      AddGraphics(game);
     }
 
     public void CreateFromTemplate(AtGame game, string map_name)
     {
+      MapTemplate t = game.maps_dictionary[map_name];
+      Width = t.Width;
+      Height = t.Height;
+      foreach (MapTemplateIsland ti in t.Island)
+      {
+        Island island = game.islands_dictionary[ti.Name].CreateIsland(game, ti.X, ti.Y);
+        // The template's Port entries go to the island's ports in order.
+        for (int i = 0; i < island.Ports.Count && i < ti.Port.Count; i++)
+          island.Ports[i].UpgradeAttack = (AttackType)Enum.Parse(typeof(AttackType), ti.Port[i].UpgradeAttack);
+        AddIsland(island);
+      }
+      TeaCenter = new MapPathPoint(t.TeaResourceCenterX, t.TeaResourceCenterY);
+      SpiceCenter = new MapPathPoint(t.SpiceResourceCenterX, t.SpiceResourceCenterY);
+      FruitCenter = new MapPathPoint(t.FruitResourceCenterX, t.FruitResourceCenterY);
+      foreach (MapTemplateArtefact a in t.Artefacts)
+        Ports.Find(p => p.Name == a.Port).ArtefactInPort = a.Artefact;
+      OverrideStartPositions = t.StartPositions;
+      ai_init = t.AiInit;
+      PickupMaxCount = t.PickupMaxCount;
+      MonsterMaxCount = t.MonsterMaxCount;
+      QuestMaxCount = t.QuestMaxCount;
+      OverridePlayerMoney = t.OverridePlayerMoney;
+      AddGraphics(game);
     }
 
+    /// <summary>
+    /// The template's match objects, signalled as match commands and flushed at once, so the
+    /// ships and monsters added later find their tiles taken; a generated map adds nothing.
+    /// </summary>
     public void CreateFromTemplateAfterInit(AtGame game, string map_name)
     {
+      MapTemplate t;
+      if (!game.maps_dictionary.TryGetValue(map_name, out t))
+        return;
+      match.Rnd = new Random(t.RandomSeed);
+      foreach (MapTemplateWanderMonster w in t.WanderMonsters)
+      {
+        Monster m = TemplateMonster(game, w.Name, w.X, w.Y, w.Level);
+        m.SetAI_Wander(w.AttackRadius, w.WanderTurns);
+        match.SignalCommand(new CommandSpawnMonster(m));
+      }
+      foreach (MapTemplateGuardMonster g in t.GuardMonsters)
+      {
+        Monster m = TemplateMonster(game, g.Name, g.X, g.Y, g.Level);
+        m.SetAI_Guard(g.GuardX, g.GuardY, g.GuardRadius, g.AttackRadius);
+        match.SignalCommand(new CommandSpawnMonster(m));
+      }
+      foreach (MapTemplateQuestFight q in t.FightQuests)
+        match.SignalCommand(new CommandFightQuest(match, Ports.Find(p => p.Name == q.TargetPort), q.Level));
+      foreach (MapTemplateQuestExplore q in t.ExploreQuests)
+        match.SignalCommand(new CommandExploreQuest(match, Ports.Find(p => p.Name == q.TargetPort)));
+      foreach (MapTemplatePickup p in t.Pickups)
+        match.SignalCommand(new CommandSpawnPickup(p.X, p.Y, p.Type));
+      match.FlushLocalCommands();
     }
 
+    // CreateMonster picks the cards; the template's Name gives the looks.
+    Monster TemplateMonster(AtGame game, string name, int x, int y, int level)
+    {
+      Monster m = game.CreateMonster(x, y, level, level);
+      MonsterDef md = game.MonsterDefinitions.All.Find(d => d.Name == name);
+      m.Set(x, y, game.GetText(md.Name), md.Avatar, md.Icon, md.FightIcon);
+      return m;
+    }
+
+    // Island templates give their ports relative to the island's corner.
+    void AddIsland(Island island)
+    {
+      Islands.Add(island);
+      foreach (Port p in island.Ports)
+      {
+        p.X += island.X;
+        p.Y += island.Y;
+        Ports.Add(p);
+      }
+    }
+
+    void AddGraphics(AtGame game)
+    {
+      Decorations = new StainGenerator(game, this).Generate(game.DecorationDefinitions.All);
+      Stains = new StainGenerator(game, this).Generate(game.StainDefinitions.All);
+    }
+
+    /// <summary>
+    /// characters holds one entry per pad, -1 for none; each pad plays its own ship.
+    /// </summary>
     public void AddHumanPlayers(int[] characters)
     {
+      for (int i = 0; i < characters.Length; i++)
+        if (characters[i] >= 0)
+          AddShip(new HumanPlayer(Player.GetSignedInPlayerName((PlayerIndex)i), characters[i], PlayerColor(false, i), Pad((PlayerIndex)i)));
     }
 
+    /// <summary>
+    /// One ship per filled seat, all played in turn from the one pad.
+    /// </summary>
     public void AddHotSeatHumanPlayers(PlayerIndex player_index, int[] characters)
     {
+      for (int i = 0; i < characters.Length; i++)
+        if (characters[i] >= 0)
+          AddShip(new HumanPlayer(match.Game.CurrentSettings.GetPlayerName(i), characters[i], PlayerColor(false, i), Pad(player_index)));
     }
 
+    // Player one also plays from the PC keys.
+    static AtBaseGamePad Pad(PlayerIndex pi)
+    {
+      return pi == PlayerIndex.One ? new ATCompositeGamepadKeyboard(pi) : (AtBaseGamePad)new AtGamePad(pi);
+    }
+
+    /// <summary>
+    /// One ship per gamer with the character picked in the lobby: the local gamer plays from pad pi,
+    /// a remote one from the states its machine sends. Each gets the screen that sends it its ops,
+    /// starting with the map, no target tiles and what it sees; the gamer's Tag holds the ship.
+    /// </summary>
     public void AddNetworkHumanPlayers(PlayerIndex pi, NetworkSession ns, Dictionary<byte, byte> characters)
     {
+      for (int i = 0; i < ns.AllGamers.Count; i++)
+      {
+        NetworkGamer g = ns.AllGamers[i];
+        HumanPlayer hp = new HumanPlayer(g.Gamertag, characters[g.Id], PlayerColor(false, i), g.IsLocal ? Pad(pi) : new PlaybackGamepad(g));
+        AddShip(hp);
+        g.Tag = hp;
+        hp.sscr = new ServerScreen(match.Game, hp);
+        hp.sscr.InitMap();
+        hp.sscr.SetTargetTiles();
+        for (int y = 0; y < Height + 2; y++)
+          for (int x = 0; x < Width + 2; x++)
+            if (hp.VisibleBitmap[x, y])
+              hp.sscr.AddVisibleTile(x, y, 0, 0);
+      }
     }
 
+    /// <summary>
+    /// Computer players take the characters nobody has taken (any once all four are). A money of
+    /// -1 gives the usual starting money, scaled by the template's AiInit entry if there is one.
+    /// </summary>
     public void AddComputerPlayers(int count, int level, int money, int[] taken_characters)
     {
+      List<int> taken = new List<int>(taken_characters);
+      for (int i = 0; i < count; i++)
+      {
+        int ch = Enumerable.Range(0, 4).Where(c => !taken.Contains(c)).DefaultIfEmpty(i % 4).First();
+        taken.Add(ch);
+        string name = String.Format(match.Game.GetText("LobbyPlayerName"), new ValidHumanPlayers(match).Count() + 1);
+        ComputerPlayer cp = new ComputerPlayer(name, ch, PlayerColor(true, i), level);
+        if (money >= 0)
+          cp.Money = money;
+        else if (ai_init != null && i < ai_init.Count)
+          cp.Money = (int)(cp.Money * ai_init[i].MoneyMultiplier);
+        AddShip(cp);
+      }
+    }
+
+    static Color PlayerColor(bool computer, int i)
+    {
+      Settings s = Global.Settings;
+      Color[] c = computer
+        ? new[] { s.ComputerPlayerColor0, s.ComputerPlayerColor1, s.ComputerPlayerColor2, s.ComputerPlayerColor3 }
+        : new[] { s.HumanPlayerColor0, s.HumanPlayerColor1, s.HumanPlayerColor2, s.HumanPlayerColor3 };
+      return c[i % 4];
+    }
+
+    /// <summary>
+    /// Ships take the template's start positions in the order they are added, then free sea far
+    /// from the other ships. The view (pixels) starts at the ship's tile.
+    /// </summary>
+    void AddShip(HumanPlayer hp)
+    {
+      if (OverrideStartPositions != null && next_start_position < OverrideStartPositions.Count)
+      {
+        hp.ShipX = OverrideStartPositions[next_start_position].X;
+        hp.ShipY = OverrideStartPositions[next_start_position].Y;
+      }
+      else
+        match.FindFreePosition(out hp.ShipX, out hp.ShipY, match.Rnd, 50, (x, y, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+      next_start_position++;
+      hp.CursorX = hp.ShipX;
+      hp.CursorY = hp.ShipY;
+      hp.ViewX = hp.ShipX * Match.TILE_SIZE;
+      hp.ViewY = hp.ShipY * Match.TILE_SIZE;
+      match.AddPlayer(hp);
     }
 
     public void AddMonsters(int count)
     {
+      for (int i = 0; i < count; i++)
+      {
+        match.SignalCommand(new CommandSpawnMonster(AddMonster()));
+        // Each monster stands on its tile before the next one looks for a free one.
+        match.FlushLocalCommands();
+      }
     }
 
+    /// <summary>
+    /// A new wandering monster, far from the human players, at the levels the match asks for; the
+    /// caller spawns it.
+    /// </summary>
     public Monster AddMonster()
     {
-      return null;
+      int x, y, level_min, level_max;
+      match.FindFreePosition(out x, out y, match.Rnd, 20, (tx, ty, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+      match.GetAttackLevelsForNewMonster(out level_min, out level_max);
+      Monster m = match.Game.CreateMonster(x, y, level_min, level_max);
+      m.SetAI_Wander(2, 4);
+      return m;
     }
 
+    /// <summary>
+    /// The final monster, far from the human players; it has no AI, so it waits where it is.
+    /// </summary>
     public Monster AddFinalMonster()
     {
-      return null;
+      int x, y;
+      Settings s = Global.Settings;
+      match.FindFreePosition(out x, out y, match.Rnd, 50, (tx, ty, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+      Monster m = match.Game.CreateMonster(x, y, s.FinalMonsterAttackLevel, s.FinalMonsterAttackLevel, s.FinalMonsterAttackCount, true);
+      if (s.FinalMonsterOneAttackWeaker)
+        m.Attacks[0].level--;
+      return m;
     }
 
+    /// <summary>
+    /// Port prices: a good costs 1 at its resource centre and more with distance, up to MaxPrice.
+    /// </summary>
     public void ComputeStaticMapData(Match m)
     {
+      MapPathPoint[] c = { TeaCenter, SpiceCenter, FruitCenter };
+      foreach (Port p in Ports)
+        for (int g = 0; g < (int)MatchGood.Count; g++)
+          p.StaticGoodsPrices[g] = 1 + PriceByDistance(Distance(p.X, p.Y, c[g].x, c[g].y), Global.Settings.PriceRange, Global.Settings.MaxPrice - 1);
     }
 
+    /// <summary>
+    /// Up to one animation per TileAnimationsDensity tiles, each started on a random open sea tile
+    /// and dropped TileAnimationsPause seconds after it ends; one starts per frame at most.
+    /// </summary>
     public void TileAnimationsFrame(double t)
     {
+      TileAnimations.RemoveAll(a => t > a.StartTime + a.Duration + Global.Settings.TileAnimationsPause);
+      if (TileAnimations.Count >= Width * Height / Global.Settings.TileAnimationsDensity)
+        return;
+      TileAnimation ta = new TileAnimation(t);
+      ta.X = rnd.Next(Width);
+      ta.Y = rnd.Next(Height);
+      if (match.TileAttributes[ta.X, ta.Y].Flags != TileAttributeFlags.Nothing)
+        return;
+      ta.SetAnimation(match.Game, "animated_dolphin");
+      TileAnimations.Add(ta);
+      foreach (HumanPlayer hp in new ValidHumanPlayers(match))
+        if (hp.sscr != null)
+          hp.sscr.AddTileAnimation(ta);
     }
 
     public int Distance(int x0, int y0, int x1, int y1)
@@ -417,17 +672,56 @@ namespace At
       return Math.Abs(x1 - x0) + Math.Abs(y1 - y0);
     }
 
+    /// <summary>
+    /// Rises linearly from 0 at distance 0 to max_price at price_range tiles and beyond.
+    /// </summary>
     public int PriceByDistance(int distance, int price_range, int max_price)
     {
-      return max_price;
+      return Math.Min(distance, price_range) * max_price / price_range;
     }
 
+    /// <summary>
+    /// Size, islands with their ports, decorations, stains and resource centres; ReadFrom reads
+    /// them in the same order.
+    /// </summary>
     public void WriteTo(BinaryWriter w)
     {
+      w.Write(Width);
+      w.Write(Height);
+      w.Write(Islands.Count);
+      foreach (Island i in Islands)
+        i.WriteTo(w);
+      foreach (List<GraphicObject> l in new[] { Decorations, Stains })
+      {
+        w.Write(l.Count);
+        foreach (GraphicObject o in l)
+          o.WriteTo(w);
+      }
+      foreach (MapPathPoint c in new[] { TeaCenter, SpiceCenter, FruitCenter })
+        c.WriteTo(w);
     }
 
     public void ReadFrom(BinaryReader r)
     {
+      Width = r.ReadInt32();
+      Height = r.ReadInt32();
+      for (int n = r.ReadInt32(); n > 0; n--)
+      {
+        Island island = new Island();
+        island.ReadFrom(r);
+        island.Ports.ForEach(p => p.Island = island);
+        Islands.Add(island);
+        Ports.AddRange(island.Ports);
+      }
+      foreach (List<GraphicObject> l in new[] { Decorations, Stains })
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+          GraphicObject o = new GraphicObject();
+          o.ReadFrom(r);
+          l.Add(o);
+        }
+      foreach (MapPathPoint c in new[] { TeaCenter, SpiceCenter, FruitCenter })
+        c.ReadFrom(r);
     }
   }
 

@@ -61,13 +61,34 @@ namespace At
 		{
 		}
 
+		// An acceptor out of time (no turns left) fails; an offer nobody holds ends after ExpireTurn.
 		public virtual void Update()
 		{
+			foreach (PlayerQuest pq in Accepted.FindAll(q => Match.Turn >= q.StartTurn + TurnsToFinish))
+			{
+				HumanPlayer h = Match.GetPlayerById(pq.PlayerId) as HumanPlayer;
+				Accepted.Remove(pq);
+				h.Quests.Remove(this);
+				h.FailedQuests.Add(this);
+			}
+			if (Accepted.Count == 0 && Match.Turn > ExpireTurn)
+				CurState = State.Finished;
 		}
 
+		// 0: accepted; -1: already accepted; -2: the offer has expired, or the player holds the four
+		// quests the info screen can list.
 		public int AcceptByPlayer(HumanPlayer h)
 		{
-			return -1;
+			if (Accepted.Exists(q => q.PlayerId == h.Id))
+				return -1;
+			if (Match.Turn > ExpireTurn || h.Quests.Count >= 4)
+				return -2;
+			PlayerQuest pq = new PlayerQuest();
+			pq.PlayerId = h.Id;
+			pq.StartTurn = Match.Turn;
+			Accepted.Add(pq);
+			h.Quests.Add(this);
+			return 0;
 		}
 	}
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using At;
 using Microsoft.Xna.Framework.GamerServices;
@@ -14,13 +16,34 @@ namespace At.Tests
 	/// </summary>
 	public static class GameRun
 	{
-		public static string Play(string script, bool paid = false, Action<AtGame> after = null)
+		// Feeds the script; a line "#do" (a comment to the game) first runs the next hook.
+		class HookedInput : StringReader
+		{
+			public Queue<Action<AtGame>> hooks;
+			public HookedInput(string s, Action<AtGame>[] h) : base(s) { hooks = new Queue<Action<AtGame>>(h); }
+			public override string ReadLine()
+			{
+				string l = base.ReadLine();
+				if (l == "#do")
+					hooks.Dequeue()(AtGame.Instance);
+				return l;
+			}
+		}
+
+		// Play with hooks on the running match, each at its "#do" line, between two frames.
+		public static string PlayHooked(string script, params Action<Match>[] hooks)
+		{
+			return Play(script, false, null, hooks.Select(h => (Action<AtGame>)(g => h(g.match))).ToArray());
+		}
+
+		public static string Play(string script, bool paid = false, Action<AtGame> after = null, params Action<AtGame>[] hooks)
 		{
 			Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 			TextReader old_in = Console.In;
 			TextWriter old_out = Console.Out;
 			StringWriter output = new StringWriter();
-			Console.SetIn(new StringReader(script));
+			HookedInput input = new HookedInput(script, hooks);
+			Console.SetIn(input);
 			Console.SetOut(output);
 			Guide.SimulateTrialMode = !paid;
 			try
@@ -38,6 +61,7 @@ namespace At.Tests
 				Console.SetOut(old_out);
 				Guide.SimulateTrialMode = true;
 			}
+			Assert.Empty(input.hooks);
 			return output.ToString();
 		}
 
@@ -46,6 +70,17 @@ namespace At.Tests
 		{
 			FieldInfo f = typeof(AtGame).GetField("current_control_mode", BindingFlags.NonPublic | BindingFlags.Instance);
 			return ((ControlMode)f.GetValue(game)).Name;
+		}
+
+		// Asserts the parts stand in the log in this order.
+		public static void InOrder(string log, params string[] parts)
+		{
+			int i = 0;
+			foreach (string p in parts)
+			{
+				i = log.IndexOf(p, i);
+				Assert.True(i >= 0, p);
+			}
 		}
 
 		// Counts the occurrences of s in the output.

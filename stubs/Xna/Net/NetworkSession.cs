@@ -206,7 +206,12 @@ namespace Microsoft.Xna.Framework.Net
                         m.conn.t.Close();
                         return false;
                     }
-                    g = new NetworkGamer(this, next_id++, r.ReadString(), false, false);
+                    // Copies of the program on one machine sign in the same gamertag; the
+                    // joining one is renamed after its Id.
+                    string tag = r.ReadString();
+                    if (all.Exists(a => a.Gamertag == tag))
+                        tag = "Player" + (next_id + 1);
+                    g = new NetworkGamer(this, next_id++, tag, false, false);
                     Broadcast(Pack('j', w => { w.Write(g.Id); w.Write(g.Gamertag); }));
                     m.conn.gamer = g;
                     conns.Add(m.conn);
