@@ -65,20 +65,15 @@ namespace At.Tests
 		// map with the ports, which it has seen.
 		static void InMatch(int x, int y, Action<Match, ComputerPlayer> body, params Port[] ports)
 		{
-			GameRun.Play("wait 10\n", after: g =>
+			GameRun.InMatch(10, 3, (g, m) =>
 			{
-				Map map = new Map { Width = 10, Height = 3 };
-				map.Ports.AddRange(ports);
-				Match m = new Match();
-				m.MapInit(g, map);
-				g.match = m;
 				ComputerPlayer cp = new ComputerPlayer("cp", 1, Color.White, 1) { ShipX = x, ShipY = y };
 				m.AddPlayer(cp);
 				for (int i = 0; i < 12; i++)
 					for (int j = 0; j < 5; j++)
 						cp.VisibleBitmap[i, j] = true;
 				body(m, cp);
-			});
+			}, ports);
 		}
 
 		// The ship in the port makes its deals until it leaves.

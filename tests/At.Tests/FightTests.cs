@@ -29,18 +29,6 @@ namespace At.Tests
 			}
 		}
 
-		// Runs body on a loaded game with a match on an empty 8x8 map.
-		static void InMatch(Action<AtGame, Match> body)
-		{
-			GameRun.Play("wait 10\n", after: g =>
-			{
-				Match m = new Match();
-				m.MapInit(g, new Map { Width = 8, Height = 8 });
-				g.match = m;
-				body(g, m);
-			});
-		}
-
 		static Monster NewMonster(AtGame g, Match m, int level, params string[] cards)
 		{
 			Monster mon = new Monster();
@@ -138,7 +126,7 @@ namespace At.Tests
 			Assert.Equal(0, Combat.GetBonus(AttackType.SCISSORS, AttackType.STONE));
 			Assert.Equal(0, Combat.GetBonus(AttackType.STONE, AttackType.STONE));
 
-			InMatch((g, m) =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
 				// The human's cards are stone, paper, scissors at level 1; the monster's scissors,
 				// stone at level 1 and paper at level 3.
@@ -167,7 +155,7 @@ namespace At.Tests
 		[Fact]
 		public void TheLoserOfARoundLosesItsCardAndTheLastCardEndsTheFight()
 		{
-			InMatch((g, m) =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
 				HumanPlayer h = NewHuman(m);
 				Monster mon = NewMonster(g, m, 2, "card_stone_1", "card_paper_1");
@@ -197,7 +185,7 @@ namespace At.Tests
 		[Fact]
 		public void EachPadButtonPlaysTheCardThatShowsIt()
 		{
-			InMatch((g, m) =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
 				HumanPlayer h = NewHuman(m);
 				HumanPlayer v = NewHuman(m);
@@ -222,7 +210,7 @@ namespace At.Tests
 		[Fact]
 		public void ABeatenShipIsNotSunkAMonsterTakesHalfItsCargoAndAnAttackerGoesBack()
 		{
-			InMatch((g, m) =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
 				HumanPlayer h = NewHuman(m);
 				Monster mon = NewMonster(g, m, 1, "card_stone_1");

@@ -65,6 +65,20 @@ namespace At.Tests
 			return output.ToString();
 		}
 
+		// Runs body on a loaded game in a new match on an empty w x h map with the given ports.
+		public static void InMatch(int w, int h, Action<AtGame, Match> body, params Port[] ports)
+		{
+			Play("wait 10\n", after: g =>
+			{
+				Map map = new Map { Width = w, Height = h };
+				map.Ports.AddRange(ports);
+				Match m = new Match();
+				m.MapInit(g, map);
+				g.match = m;
+				body(g, m);
+			});
+		}
+
 		// The name of the control mode the game was in when it stopped.
 		public static string Mode(AtGame game)
 		{

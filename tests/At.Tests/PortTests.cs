@@ -75,19 +75,14 @@ namespace At.Tests
 		// Runs body on a loaded game with a human in the first of the given ports of an 8x8 map.
 		static void InPort(Action<AtGame, Match, HumanPlayer> body, params Port[] ports)
 		{
-			GameRun.Play("wait 10\n", after: g =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
-				Map map = new Map { Width = 8, Height = 8 };
-				map.Ports.AddRange(ports);
-				Match m = new Match();
-				m.MapInit(g, map);
-				g.match = m;
 				HumanPlayer h = new HumanPlayer();
 				h.InitAttacks();
 				m.AddPlayer(h);
 				h.CurrentPort = ports[0];
 				body(g, m, h);
-			});
+			}, ports);
 		}
 
 		[Fact]

@@ -128,11 +128,8 @@ namespace At.Tests
 		// A loaded game with a match on an empty 8x8 map (nothing spawns), humans at (0,0) and (7,7).
 		static void InMatch(Action<AtGame, Match, HumanPlayer[]> body)
 		{
-			GameRun.Play("wait 10\n", after: g =>
+			GameRun.InMatch(8, 8, (g, m) =>
 			{
-				Match m = new Match();
-				m.MapInit(g, new Map { Width = 8, Height = 8 });
-				g.match = m;
 				m.PickupMaxCount = m.MonsterMaxCount = 0;
 				HumanPlayer[] h = new HumanPlayer[2];
 				for (int i = 0; i < 2; i++)
