@@ -63,8 +63,7 @@ namespace At
 		// artefact it can pay for, selling the cargo or fetching the best pair's goods, unseen sea.
 		MapPathPoint ChooseTarget(int moves)
 		{
-			match.ComputePath(new MapPathPoint(ShipX, ShipY), new MapPathPoint(), match.MapWidth * match.MapHeight,
-				TileAttributeFlags.Obstacle, TileAttributeFlags.Port | TileAttributeFlags.Pickup | TileAttributeFlags.Player, out paths);
+			ComputeWay(new MapPathPoint(), match.MapWidth * match.MapHeight, out paths);
 			Player victim = ChooseVictim(moves);
 			Port port = null;
 			if (victim != null) {
@@ -245,17 +244,11 @@ namespace At
 			return best;
 		}
 
-		bool CanPay(int what, int money)
-		{
-			int price = UpgradePrice(what);
-			return price > 0 && price != int.MaxValue && price <= money;
-		}
-
 		// A quest not yet taken that pays: a fight with a monster weaker than the ship, or a
 		// known port reached in the turns it gives.
 		bool CanDo(Quest q)
 		{
-			if (q.Accepted.Exists(pq => pq.PlayerId == Id) || Quests.Count >= 4 || match.Turn > q.ExpireTurn || q.ComputeQuestReward() <= 0)
+			if (q.CheckAccept(this) < 0 || q.ComputeQuestReward() <= 0)
 				return false;
 			if (q is FightQuest)
 				return q.Level < DisplayLevel;

@@ -55,8 +55,7 @@ namespace At
 			}
 			if (PortTradeMenuDirty)
 				UpdatePortTradeMenu();
-			int dx = (g.DPadRightPressed || g.LeftThumbStickRightPressed ? 1 : 0) - (g.DPadLeftPressed || g.LeftThumbStickLeftPressed ? 1 : 0);
-			int dy = (g.DPadDownPressed || g.LeftThumbStickDownPressed ? 1 : 0) - (g.DPadUpPressed || g.LeftThumbStickUpPressed ? 1 : 0);
+			int dx = PadDX(), dy = PadDY();
 			bool a = g.ButtonReleased(Buttons.A);
 			if (dx != 0) {
 				PortMenuTab = Math.Max(0, Math.Min(2, PortMenuTab + dx));
@@ -133,10 +132,9 @@ namespace At
 		// what: 0..2 the attack of that type, 3 cargo, 4 speed, 5 the port's artefact.
 		public bool Upgrade(int what)
 		{
-			int price = UpgradePrice(what);
-			if (price <= 0 || price == int.MaxValue || price > Money)
+			if (!CanPay(what, Money))
 				return false;
-			Money -= price;
+			Money -= UpgradePrice(what);
 			PortTradeMenuDirty = true;
 			switch (what) {
 			case 3: Cargo++; break;
@@ -154,6 +152,13 @@ namespace At
 			default: GetAttackByType((AttackType)what).level++; break;
 			}
 			return true;
+		}
+
+		// Whether the upgrade is for sale here at a price within the money.
+		protected bool CanPay(int what, int money)
+		{
+			int price = UpgradePrice(what);
+			return price > 0 && price != int.MaxValue && price <= money;
 		}
 
 		// The price of the next level, -1 at the top level; for the artefact int.MaxValue when the

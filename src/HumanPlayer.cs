@@ -84,17 +84,8 @@ namespace At
 				return;
 			}
 
-			int x = CursorX, y = CursorY;
-			if (gamepad.DPadLeftPressed || gamepad.LeftThumbStickLeftPressed)
-				x--;
-			if (gamepad.DPadRightPressed || gamepad.LeftThumbStickRightPressed)
-				x++;
-			if (gamepad.DPadUpPressed || gamepad.LeftThumbStickUpPressed)
-				y--;
-			if (gamepad.DPadDownPressed || gamepad.LeftThumbStickDownPressed)
-				y++;
-			x = Math.Max(0, Math.Min(match.MapWidth - 1, x));
-			y = Math.Max(0, Math.Min(match.MapHeight - 1, y));
+			int x = Math.Max(0, Math.Min(match.MapWidth - 1, CursorX + PadDX()));
+			int y = Math.Max(0, Math.Min(match.MapHeight - 1, CursorY + PadDY()));
 			if (x != CursorX || y != CursorY)
 				SignalCommand(new CommandHumanCursorMove(x, y));
 			else if (gamepad.ButtonReleased(Buttons.A)) {
@@ -106,6 +97,24 @@ namespace At
 				else
 					SignalCommand(new CommandHumanMoveTowards());
 			}
+		}
+
+		// The step the DPad or the stick was pushed this frame: -1, 0 or 1.
+		int PadDX()
+		{
+			return (gamepad.DPadRightPressed || gamepad.LeftThumbStickRightPressed ? 1 : 0) - (gamepad.DPadLeftPressed || gamepad.LeftThumbStickLeftPressed ? 1 : 0);
+		}
+
+		int PadDY()
+		{
+			return (gamepad.DPadDownPressed || gamepad.LeftThumbStickDownPressed ? 1 : 0) - (gamepad.DPadUpPressed || gamepad.LeftThumbStickUpPressed ? 1 : 0);
+		}
+
+		// The ways from the ship around the islands, each ending on a port, pickup or ship.
+		protected MapPath ComputeWay(MapPathPoint dest, int maxlen, out MapPath[,] bitmap)
+		{
+			return match.ComputePath(new MapPathPoint(ShipX, ShipY), dest, maxlen, TileAttributeFlags.Obstacle,
+				TileAttributeFlags.Port | TileAttributeFlags.Pickup | TileAttributeFlags.Player, out bitmap);
 		}
 
 		// The info screen (Y): left/right pick the tab (quests, players, goal), up/down a quest,
@@ -171,9 +180,7 @@ namespace At
 		{
 			targets_dirty = false;
 			PossibleTargetTiles = new List<MapPathPoint>();
-			match.ComputePath(new MapPathPoint(ShipX, ShipY), new MapPathPoint(), GetSpeed() - TileMovesInThisTurn + 1,
-				TileAttributeFlags.Obstacle, TileAttributeFlags.Port | TileAttributeFlags.Pickup | TileAttributeFlags.Player,
-				out PossibleTargetsBitmap);
+			ComputeWay(new MapPathPoint(), GetSpeed() - TileMovesInThisTurn + 1, out PossibleTargetsBitmap);
 			for (int y = 0; y < match.MapHeight; y++)
 				for (int x = 0; x < match.MapWidth; x++)
 					if (PossibleTargetsBitmap[x, y] != null && (x != ShipX || y != ShipY))
@@ -205,8 +212,7 @@ namespace At
 		public void CmdMoveTowards()
 		{
 			MapPath[,] bitmap;
-			MapPath path = match.ComputePath(new MapPathPoint(ShipX, ShipY), new MapPathPoint(CursorX, CursorY), match.MapWidth * match.MapHeight,
-				TileAttributeFlags.Obstacle, TileAttributeFlags.Port | TileAttributeFlags.Pickup | TileAttributeFlags.Player, out bitmap);
+			MapPath path = ComputeWay(new MapPathPoint(CursorX, CursorY), match.MapWidth * match.MapHeight, out bitmap);
 			if (path != null)
 				path.Trim(GetSpeed() - TileMovesInThisTurn + 1);
 			SailAlong(path);

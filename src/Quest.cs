@@ -75,14 +75,21 @@ namespace At
 				CurState = State.Finished;
 		}
 
-		// 0: accepted; -1: already accepted; -2: the offer has expired, or the player holds the four
-		// quests the info screen can list.
-		public int AcceptByPlayer(HumanPlayer h)
+		// 0: the player may accept it; -1: already accepted; -2: the offer has expired, or the player
+		// holds the four quests the info screen can list.
+		public int CheckAccept(HumanPlayer h)
 		{
 			if (Accepted.Exists(q => q.PlayerId == h.Id))
 				return -1;
-			if (Match.Turn > ExpireTurn || h.Quests.Count >= 4)
-				return -2;
+			return Match.Turn > ExpireTurn || h.Quests.Count >= 4 ? -2 : 0;
+		}
+
+		// As CheckAccept; on 0 the quest is the player's.
+		public int AcceptByPlayer(HumanPlayer h)
+		{
+			int r = CheckAccept(h);
+			if (r < 0)
+				return r;
 			PlayerQuest pq = new PlayerQuest();
 			pq.PlayerId = h.Id;
 			pq.StartTurn = Match.Turn;
