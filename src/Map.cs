@@ -588,13 +588,19 @@ namespace At
         hp.ShipY = OverrideStartPositions[next_start_position].Y;
       }
       else
-        match.FindFreePosition(out hp.ShipX, out hp.ShipY, match.Rnd, 50, (x, y, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+        FreeSea(out hp.ShipX, out hp.ShipY, 50);
       next_start_position++;
       hp.CursorX = hp.ShipX;
       hp.CursorY = hp.ShipY;
       hp.ViewX = hp.ShipX * Match.TILE_SIZE;
       hp.ViewY = hp.ShipY * Match.TILE_SIZE;
       match.AddPlayer(hp);
+    }
+
+    // Open sea far from the ships, the best of the probes.
+    void FreeSea(out int x, out int y, int probes)
+    {
+      match.FindFreePosition(out x, out y, match.Rnd, probes, (tx, ty, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
     }
 
     public void AddMonsters(int count)
@@ -614,7 +620,7 @@ namespace At
     public Monster AddMonster()
     {
       int x, y, level_min, level_max;
-      match.FindFreePosition(out x, out y, match.Rnd, 20, (tx, ty, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+      FreeSea(out x, out y, 20);
       match.GetAttackLevelsForNewMonster(out level_min, out level_max);
       Monster m = match.Game.CreateMonster(x, y, level_min, level_max);
       m.SetAI_Wander(2, 4);
@@ -628,7 +634,7 @@ namespace At
     {
       int x, y;
       Settings s = Global.Settings;
-      match.FindFreePosition(out x, out y, match.Rnd, 50, (tx, ty, f) => f == TileAttributeFlags.Nothing, p => p is HumanPlayer);
+      FreeSea(out x, out y, 50);
       Monster m = match.Game.CreateMonster(x, y, s.FinalMonsterAttackLevel, s.FinalMonsterAttackLevel, s.FinalMonsterAttackCount, true);
       if (s.FinalMonsterOneAttackWeaker)
         m.Attacks[0].level--;
