@@ -7,6 +7,11 @@ namespace At {
 	// Abstract GamePad (for External use )
 	// --------------------------------------------
 	public class AtBaseGamePad {
+		// The pad of pi; player one also plays from the PC keys.
+		public static AtBaseGamePad Pad(PlayerIndex pi) {
+			return pi == PlayerIndex.One ? new ATCompositeGamepadKeyboard(pi) : (AtBaseGamePad)new AtGamePad(pi);
+		}
+
 		/// <summary>
 		/// Defaults for a pad with no device behind it: it always reads as connected, has no player
 		/// index (-1) and reports no input. Subclasses override only what they can supply.

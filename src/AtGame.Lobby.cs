@@ -224,7 +224,7 @@ namespace At
             map_info.ai_count = byte.Parse(m.GetEnumValueById("ai"));
 
             // Made first, so B leaves even when no session could be created.
-            gamepad = new AtGamePad(NetworkPlayerIndex);
+            gamepad = AtBaseGamePad.Pad(NetworkPlayerIndex);
 
             try
             {

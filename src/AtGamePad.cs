@@ -177,6 +177,11 @@ namespace At {
 			return gp.GetPlayerIndex();
 		}
 
+		public bool GameMenuKeyReleased()
+		{
+			return kb.GameMenuKeyReleased();
+		}
+
 		public override void Clear()
 		{
 			gp.Clear();

@@ -28,7 +28,7 @@ namespace At
                 // Player one also plays from the PC keys, with or without a pad.
                 if( GamePad.GetState((PlayerIndex)i).IsConnected || i == 0 ) {
                     if( gp[i] == null ) {
-                        gp[i] = i == 0 ? new ATCompositeGamepadKeyboard(PlayerIndex.One) : new AtGamePad((PlayerIndex)i);
+                        gp[i] = AtBaseGamePad.Pad((PlayerIndex)i);
                     }
                 }                    
                 else {
@@ -47,7 +47,7 @@ namespace At
             Refresh();
         }
         public bool GameMenuKeyReleased() {
-            return ButtonReleased( Buttons.Start );
+            return ButtonReleased( Buttons.Start ) || ((ATCompositeGamepadKeyboard)gp[0]).GameMenuKeyReleased();
         } // GameMenuKeyReleased()
         /// <summary>
         /// Call this once per frame, before any of the queries below. The pressed and released

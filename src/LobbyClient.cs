@@ -242,7 +242,7 @@ namespace At
       Join jn = game.GetControlMode("Join") as Join;
       ns = jn.ns;
 
-      gamepad = new AtGamePad(NetworkPlayerIndex);
+      gamepad = AtBaseGamePad.Pad(NetworkPlayerIndex);
 
       ns.GameStarted += new EventHandler<GameStartedEventArgs>(GameStarted);
       ns.GameEnded += new EventHandler<GameEndedEventArgs>(GameEnded);

@@ -741,7 +741,7 @@ namespace At
 			private MenuActionHandler action;
 			public int editing_name = -1;
 			public string editing_string = null;
-			AtGamePad gamepad;
+			AtBaseGamePad gamepad;
 			public bool show_tutorial_msg;
 			public bool tutorial_msg_shown;
 			
@@ -757,7 +757,7 @@ namespace At
 				base.OnEnter(player_index);
 				tutorial_msg_shown = false;
 				start_time = game.RealTime;
-				gamepad = new AtGamePad(player_index);
+				gamepad = AtBaseGamePad.Pad(player_index);
 			}
 
 			public override void Draw()
@@ -812,7 +812,7 @@ namespace At
 
 				if (gamepad.ButtonReleased(Buttons.A))
 				{
-					action(gamepad.PlayerIndex);
+					action((PlayerIndex)gamepad.GetPlayerIndex());
 				}
 				
 				if (gamepad.ButtonReleased(Buttons.Y))
@@ -866,7 +866,7 @@ namespace At
 			private double start_time;
 			public int editing_name = -1;
 			public string editing_string;
-			AtGamePad gamepad;
+			AtBaseGamePad gamepad;
 			
 			public bool show_tutorial_msg;
 			public bool tutorial_msg_shown;
@@ -895,7 +895,7 @@ namespace At
 					game.SaveSettings();
 				}
 				start_time = game.RealTime;
-				gamepad = new AtGamePad(player_index);
+				gamepad = AtBaseGamePad.Pad(player_index);
 			}
 
 			public override void Draw()
@@ -936,7 +936,7 @@ namespace At
 
 				if (gamepad.ButtonReleased(Buttons.A))
 				{
-					action(gamepad.PlayerIndex, cur_character);
+					action((PlayerIndex)gamepad.GetPlayerIndex(), cur_character);
 				}
 				
 				if (gamepad.DPadDownPressed || gamepad.LeftThumbStickDownPressed)
@@ -985,14 +985,14 @@ namespace At
 			/// GamepadsChange run only when the set of pads changes.
 			/// </summary>
 			int gp_code = 0;
-			AtGamePad[] gamepads;
+			AtBaseGamePad[] gamepads;
 			bool[] ready;
 			
 			public MenuLocalLobby(AtGame g, MenuActionHandler h) : base()
 			{
 				game = g;
 				action = h;
-				gamepads = new AtGamePad[4];
+				gamepads = new AtBaseGamePad[4];
 				ready = new bool[4];
 			}
 			
@@ -1017,7 +1017,7 @@ namespace At
 					if (characters[i] < 0)
 						gamepads[i] = null;
 					else
-						gamepads[i] = new AtGamePad((PlayerIndex)i);
+						gamepads[i] = AtBaseGamePad.Pad((PlayerIndex)i);
 				}
 			}
 
@@ -1038,7 +1038,7 @@ namespace At
 				bool all_ready = true;
 				for (int p = 0; p < gamepads.Length; p++)
 				{
-					AtGamePad gamepad = gamepads[p];
+					AtBaseGamePad gamepad = gamepads[p];
 					if (gamepad == null)
 						continue;
 					gamepad.Update();

@@ -504,7 +504,7 @@ namespace At
     {
       for (int i = 0; i < characters.Length; i++)
         if (characters[i] >= 0)
-          AddShip(new HumanPlayer(Player.GetSignedInPlayerName((PlayerIndex)i), characters[i], PlayerColor(false, i), Pad((PlayerIndex)i)));
+          AddShip(new HumanPlayer(Player.GetSignedInPlayerName((PlayerIndex)i), characters[i], PlayerColor(false, i), AtBaseGamePad.Pad((PlayerIndex)i)));
     }
 
     /// <summary>
@@ -514,13 +514,7 @@ namespace At
     {
       for (int i = 0; i < characters.Length; i++)
         if (characters[i] >= 0)
-          AddShip(new HumanPlayer(match.Game.CurrentSettings.GetPlayerName(i), characters[i], PlayerColor(false, i), Pad(player_index)));
-    }
-
-    // Player one also plays from the PC keys.
-    static AtBaseGamePad Pad(PlayerIndex pi)
-    {
-      return pi == PlayerIndex.One ? new ATCompositeGamepadKeyboard(pi) : (AtBaseGamePad)new AtGamePad(pi);
+          AddShip(new HumanPlayer(match.Game.CurrentSettings.GetPlayerName(i), characters[i], PlayerColor(false, i), AtBaseGamePad.Pad(player_index)));
     }
 
     /// <summary>
@@ -533,7 +527,7 @@ namespace At
       for (int i = 0; i < ns.AllGamers.Count; i++)
       {
         NetworkGamer g = ns.AllGamers[i];
-        HumanPlayer hp = new HumanPlayer(g.Gamertag, characters[g.Id], PlayerColor(false, i), g.IsLocal ? Pad(pi) : new PlaybackGamepad(g));
+        HumanPlayer hp = new HumanPlayer(g.Gamertag, characters[g.Id], PlayerColor(false, i), g.IsLocal ? AtBaseGamePad.Pad(pi) : new PlaybackGamepad(g));
         AddShip(hp);
         g.Tag = hp;
         hp.sscr = new ServerScreen(match.Game, hp);

@@ -22,7 +22,7 @@ namespace At
 		public delegate void Action();
 		public Action BuyRestore = null;
 		public Action LeaveRestore = null;
-		public AtGamePad gamepad = null;
+		public AtBaseGamePad gamepad = null;
 
 		public Upsell(AtGame g)
 		: base(g, "Upsell")
@@ -89,7 +89,7 @@ namespace At
 		{
 			// The gamepad exists only between Enter and Leave, so Update must not run outside that
 			// span.
-			gamepad = new At.AtGamePad(player_index);
+			gamepad = At.AtBaseGamePad.Pad(player_index);
 		}
 
 		public override void Leave(GameTime gameTime)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -63,6 +64,23 @@ namespace At.Tests
 			}
 			Assert.Empty(input.hooks);
 			return output.ToString();
+		}
+
+		// Runs the built program in its own process, fed the script; returns its exit code.
+		public static int RunProgram(string script, out string log)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "At.dll"));
+			psi.WorkingDirectory = AppContext.BaseDirectory;
+			psi.RedirectStandardInput = true;
+			psi.RedirectStandardOutput = true;
+			using (Process p = Process.Start(psi))
+			{
+				p.StandardInput.Write(script);
+				p.StandardInput.Close();
+				log = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return p.ExitCode;
+			}
 		}
 
 		// Runs body on a loaded game in a new match on an empty w x h map with the given ports.

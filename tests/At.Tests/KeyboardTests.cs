@@ -30,5 +30,38 @@ namespace At.Tests
 				m => { foreach (Pickup p in new ValidPickups(m).ToList()) p.Destroy(); });
 			GameRun.InOrder(log, "player.Id=0 Command.Id=HumanCursorMove Command.Data=10 1 2", "player.Id=0 Command.Id=HumanMove", "player.Id=0 Command.Id=StartMove");
 		}
+
+		[Fact]
+		public void KeysAloneStartACampaignMatchAndEscapeTogglesTheGameMenu()
+		{
+			bool opened = false, closed = true;
+			string log = GameRun.Play("pads 0\nwait 10\nkey:Enter\nwait 5\nkey:Enter\n\nkey:Enter\n\nkey:Enter\nwait 3\nkey:Enter\nwait 10\n"
+				+ "key:Escape\nwait 2\n#do\nkey:Escape\nwait 2\n", after: g => closed = !g.GameMenuActive, hooks: g => opened = g.GameMenuActive);
+			Assert.Contains("PlayersInTurn 1:\n0 Player1 At.HumanPlayer\n", log);
+			Assert.True(opened);
+			Assert.True(closed);
+		}
+
+		[Fact]
+		public void KeySOnTheUpsellScreenEndsTheProgramAndKeyDReturns()
+		{
+			const string ToExit = "pads 0\nwait 10\nkey:Enter\nwait 5\nkey:Up\n\nkey:Enter\nwait 5\n";
+			string log;
+			Assert.Equal(0, GameRun.RunProgram(ToExit + "key:S\nwait 5\nkey:Down\n\n", out log));
+			Assert.Equal(1, GameRun.Count(log, "cue: MenuMovement"));
+
+			string mode = null;
+			GameRun.Play(ToExit + "key:D\nwait 5\n", after: g => mode = GameRun.Mode(g));
+			Assert.Equal("MainMenu", mode);
+		}
+
+		[Fact]
+		public void KeysDriveTheHotSeatLobby()
+		{
+			// Multiplayer > Hot seat > the parameter menu's "Start game"; seat two gets character 1.
+			string log = GameRun.Play("pads 2\nwait 10\nkey:Enter\nwait 5\nkey:Down\n\nkey:Enter\n\nkey:Enter\n\n"
+				+ string.Concat(Enumerable.Repeat("key:Down\n\n", 5)) + "key:Enter\nwait 3\nkey:Right\n\nkey:Up\n\nkey:Up\n\nkey:Enter\nwait 10\n");
+			Assert.Contains("PlayersInTurn 1:\n0 Player1 At.HumanPlayer\n1 Player2 At.HumanPlayer\n", log);
+		}
 	}
 }

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using At;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
@@ -105,19 +103,9 @@ namespace At.Tests
 		[Fact]
 		public void ProgramEndsWithExitCodeZeroWhenItsInputEnds()
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "At.dll"));
-			psi.WorkingDirectory = System.AppContext.BaseDirectory;
-			psi.RedirectStandardInput = true;
-			psi.RedirectStandardOutput = true;
-			using (Process p = Process.Start(psi))
-			{
-				p.StandardInput.Write(ToMainMenu + "DPadDown\n\n");
-				p.StandardInput.Close();
-				string log = p.StandardOutput.ReadToEnd();
-				p.WaitForExit();
-				Assert.Equal(0, p.ExitCode);
-				Assert.Contains("cue: MenuMovement", log);
-			}
+			string log;
+			Assert.Equal(0, GameRun.RunProgram(ToMainMenu + "DPadDown\n\n", out log));
+			Assert.Contains("cue: MenuMovement", log);
 		}
 	}
 }
