@@ -41,8 +41,7 @@ namespace At.Tests
 		[Fact]
 		public void GeneratedMapsOfEachSizeStartInTheFullVersion()
 		{
-			Settings s = Global.Settings;
-			int[,] sizes = { { s.GeneratedEasySmallMapWidth, s.GeneratedEasySmallMapHeight }, { s.GeneratedEasyMediumMapWidth, s.GeneratedEasyMediumMapHeight }, { s.GeneratedEasyLargeMapWidth, s.GeneratedEasyLargeMapHeight } };
+			int[,] sizes = { { 20, 20 }, { 28, 22 }, { 36, 28 } };
 			for (int i = 0; i < 3; i++)
 			{
 				Match m = null;

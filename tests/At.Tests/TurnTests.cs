@@ -114,7 +114,7 @@ namespace At.Tests
 					Assert.Equal(2, Human(m).ExtraSpeedTurn);
 					Assert.Equal(Match.State.PlayerAttack, m.state);
 				});
-			GameRun.InOrder(log, "Command.Id=PickupExtraSpeed", "Command.Id=PlayerOp", "Match SignalCommand: SpawnMonster", "CommandStartFight.Execute");
+			GameRun.InOrder(log, "Command.Id=PickupExtraSpeed", "msg=A fair wind! You can sail further next turn.", "Command.Id=PlayerOp", "Match SignalCommand: SpawnMonster", "CommandStartFight.Execute");
 		}
 
 		// A pad whose buttons in released are released every frame.
