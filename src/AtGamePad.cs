@@ -23,7 +23,7 @@ namespace At {
 		}
 
 		public override int GetPlayerIndex() { return (int)PlayerIndex; }
-		public override bool IsDisconnected() {return gamepad_state.IsConnected; }
+		public override bool IsDisconnected() {return !gamepad_state.IsConnected; }
 		/// <summary>
 		/// Zeroes both snapshots, so no press or release edge is reported until the next Update
 		/// reads the device.

@@ -3224,10 +3224,12 @@ public class GameControlMode : ControlMode
     private void GamerLeft(object sender, GamerLeftEventArgs e)
     {
         HumanPlayer hp = (e.Gamer.Tag as HumanPlayer);
-        if (game.match != null)
+        // A client has no match and its gamers carry no player: the host tells it.
+        if (game.match == null || hp == null)
         {
-            hp.Destroy();
+            return;
         }
+        hp.Destroy();
         
         string str = string.Format(game.GetText("PlayerLeftGame"), hp.Name);
         foreach (HumanPlayer hm in new ValidHumanPlayers(game.match))

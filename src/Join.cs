@@ -63,7 +63,15 @@ namespace At
                     {
                         ns.Dispose();
                     }
-                    ns = Microsoft.Xna.Framework.Net.NetworkSession.Join(ncol[server_list[cur_server].ncol_index]);
+                    try
+                    {
+                        ns = Microsoft.Xna.Framework.Net.NetworkSession.Join(ncol[server_list[cur_server].ncol_index]);
+                    }
+                    catch (System.Exception)
+                    {
+                        // The session ended or filled up after the search: stay in the list.
+                        return;
+                    }
                     LobbyClient lc = game.GetControlMode("LobbyClient") as LobbyClient;
                     lc.NetworkPlayerIndex = NetworkPlayerIndex;
                     game.SwitchControlMode("LobbyClient");
@@ -179,7 +187,8 @@ namespace At
             try
             {
                 ncol = Microsoft.Xna.Framework.Net.NetworkSession.EndFind(ar);
-                server_list = new System.Collections.Generic.List<ServerRec>();
+                // Filled and sorted aside: Update and Draw on the frame thread see only the whole list.
+                System.Collections.Generic.List<ServerRec> list = new System.Collections.Generic.List<ServerRec>();
                 for (int i = 0; i < ncol.Count; ++i)
                 {
                     Microsoft.Xna.Framework.Net.AvailableNetworkSession s = ncol[i];
@@ -187,10 +196,11 @@ namespace At
                     r.name = s.HostGamertag;
                     r.ncol_index = i;
                     r.ping = (int)s.QualityOfService.AverageRoundtripTime.TotalMilliseconds;
-                    server_list.Add(r);
+                    list.Add(r);
                 }
                 // Lowest ping first. Subtracting pings cannot overflow for millisecond values.
-                server_list.Sort(delegate(ServerRec a, ServerRec b) { return a.ping - b.ping; });
+                list.Sort(delegate(ServerRec a, ServerRec b) { return a.ping - b.ping; });
+                server_list = list;
             }
             catch (System.Exception)
             {

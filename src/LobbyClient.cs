@@ -98,18 +98,19 @@ namespace At
             case NetworkCommand.MAP_INFO:
               {
                 // host sends map (all the static info)
-                characters = new Dictionary<byte, byte>();
                 map_info.ReadFrom(pr);
                 // Count is one byte, so at most 255 gamers.
                 int count = (int)pr.ReadByte();
 
-                // Characters are matched to gamers by position, so both sides must list AllGamers
-                // in the same order and count.
+                // Characters are matched to gamers by position. A gamer who joined or left while
+                // this packet was on its way makes the counts differ: the characters are kept
+                // until the host's next MAP_INFO, which it sends on every join and leave.
                 if (ns.AllGamers.Count != count)
                 {
-                  throw new InvalidOperationException();
+                  break;
                 }
 
+                characters = new Dictionary<byte, byte>();
                 for (int i = 0; i < count; i++)
                 {
                   NetworkGamer g = ns.AllGamers[i]; // id is now important!

@@ -45,6 +45,7 @@ namespace At {
 				if (gp.ButtonDown(Buttons.B)) bits |= 1<<1;
 				if (gp.ButtonDown(Buttons.X)) bits |= 1<<2;
 				if (gp.ButtonDown(Buttons.Y)) bits |= 1<<3;
+				if (gp.ButtonDown(Buttons.Back)) bits |= 1<<4;
 				// The shifts follow the enum positions: DPD=5, DPU=6, DPR=7, DPL=8, LTD=9, LTU=10,
 				// LTR=11 and LTL=12. This is why Left and Right appear in swapped order.
 				if (gp.LeftThumbStickDown) bits |= 1<<9;

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using At;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
@@ -217,12 +218,29 @@ namespace At.Tests
 		}
 
 		[Fact]
+		public void JoiningAGameThatEndedAfterTheSearchLeavesTheClientInTheListAndBLeaves()
+		{
+			// The client's search finds the host's game; the host leaves it before the client's A.
+			Run(Client(ToSystemLink + "DPadDown\n\n"), Create, Client("A\nwait 3\n"), ClientCues("MenuConfirmation", 4), Pause(300),
+				"B\n\nwait 3\n", Client("A\n\nwait 3\nB\n\nwait 5\nDPadDown\n\n"), ClientCues("MenuMovement", 5));
+			Assert.Equal(5, GameRun.Count(ClientLog, "cue: MenuMovement"));
+		}
+
+		[Fact]
 		public void PlayTheClientsPadReachesTheHostItHearsItsCuesAndGameOverReachesBoth()
 		{
+			// The client's Back reaches the host's copy of its pad.
+			bool back = false;
+			Action hear_back = () =>
+			{
+				ClientScreen cs = Game.GetGameControlMode().LocalPlayerClientScreen;
+				ClientScreen.GamepadStateReceived r = cs.ServerGamepadReceiver;
+				cs.ServerGamepadReceiver = (id, s) => { back |= s.One(RecorderGamepad.State.EButtons.Back); r(id, s); };
+			};
 			// The host confirms its two messages and ends its turn (A on the ship); the client's turn
 			// opens a message, which the client's A confirms on the host. Then the host wins.
-			string log = Run(ToMatch(
-				"A\n\nA\n\nA\n\n", ClientCues("WindowOpens", 1), Client("A\n\n"), ClientCues("Confirmation", 1),
+			string log = Run(ToMatch(hear_back,
+				"A\n\nA\n\nA\n\n", ClientCues("WindowOpens", 1), Client("Back\n\n"), Until(() => back), Client("A\n\n"), ClientCues("Confirmation", 1),
 				(Action)(() => Ship(0).Money = 1000), Until(() => Game.match.GameOver), Pause(300),
 				Client(ClientToMainMenu), ClientCues("MenuMovement", 5), HostLogs("Player2 has left the game.")));
 			Assert.Contains("ShowPlayerMessage: player=1, msg=Turn 1: your move, Player2.", log);
@@ -232,6 +250,22 @@ namespace At.Tests
 			// is told on the host.
 			Assert.Equal(5, GameRun.Count(ClientLog, "cue: MenuMovement"));
 			Assert.Contains("ShowPlayerMessage: player=0, msg=Player2 has left the game.", log);
+			Assert.True(back);
+		}
+
+		[Fact]
+		public void AThirdGamerLeavingTheMatchIsToldOnTheClient()
+		{
+			// A third gamer, this test's own session (joined off the host's frame thread, which
+			// answers it), is ready; it leaves once the match runs.
+			Task<NetworkSession> third = null;
+			string log = Run(Joined((Action)(() => third = Task.Run(() =>
+				NetworkSession.Join(NetworkSession.EndFind(NetworkSession.BeginFind(NetworkSessionType.SystemLink, 1, null, null, null)).Single()))),
+				Until(() => third.IsCompleted), (Action)(() => third.Result.LocalGamers[0].IsReady = true),
+				Until(() => HostSession.AllGamers.Count == 3 && HostSession.AllGamers[2].IsReady), Client("A\n\n"), Until(() => HostSession.AllGamers[1].IsReady),
+				"A\n\n", Until(() => GameRun.Mode(Game) == "GameControlMode"), Pause(300), (Action)(() => third.Result.Dispose()),
+				HostLogs("Player3 has left the game."), Pause(500)));
+			Assert.Contains("ShowPlayerMessage: player=1, msg=Player3 has left the game.", log);
 		}
 
 		[Fact]
