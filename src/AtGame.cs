@@ -456,9 +456,10 @@ namespace At
                     {
                         Sprite ss = sprite_batch[i];
 
-                        // A new batch starts whenever the texture or technique changes.
-                        // Interleaving two textures therefore costs one draw call per switch.
-                        if (ss.tex != spr.tex || ss.effect != spr.effect)
+                        // A new batch starts whenever the texture or technique changes, or the
+                        // buffers are full. Interleaving two textures therefore costs one draw
+                        // call per switch.
+                        if (ss.tex != spr.tex || ss.effect != spr.effect || i - batch_start == buffer_vertices.Length / 4)
                         {
                             SpriteDrawBatch(batch_start, i - batch_start);
 
@@ -1244,7 +1245,7 @@ namespace At
         public void LoadCards()
         {
             XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(CardDefs));
-            FileStream f = new FileStream(Content.RootDirectory + "/def/cards.xml", FileMode.Open, FileAccess.Read);
+            using FileStream f = new FileStream(Content.RootDirectory + "/def/cards.xml", FileMode.Open, FileAccess.Read);
             CardDefinitions = serializer.Deserialize(f) as CardDefs;
             CardDefinitionsByName = new Dictionary<string, CardDef>();
             foreach (CardDef ca in CardDefinitions.All)
@@ -1262,7 +1263,7 @@ namespace At
         public void LoadMonsters()
         {
             XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(MonsterDefs));
-            FileStream f = new FileStream(Content.RootDirectory + "/def/monsters.xml", FileMode.Open, FileAccess.Read);
+            using FileStream f = new FileStream(Content.RootDirectory + "/def/monsters.xml", FileMode.Open, FileAccess.Read);
             MonsterDefinitions = serializer.Deserialize(f) as MonsterDefs;
         }
 
@@ -1277,7 +1278,7 @@ namespace At
         public void LoadDecorations()
         {
             XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(Decorations));
-            FileStream f = new FileStream(Content.RootDirectory + "/def/decorations.xml", FileMode.Open, FileAccess.Read);
+            using FileStream f = new FileStream(Content.RootDirectory + "/def/decorations.xml", FileMode.Open, FileAccess.Read);
             DecorationDefinitions = serializer.Deserialize(f) as Decorations;
         }
 
@@ -1293,7 +1294,7 @@ namespace At
         public void LoadStains()
         {
             XmlSerializer serializer = Helpers.CreateXmlSerializer(typeof(Stains));
-            FileStream f = new FileStream(Content.RootDirectory + "/def/stains.xml", FileMode.Open, FileAccess.Read);
+            using FileStream f = new FileStream(Content.RootDirectory + "/def/stains.xml", FileMode.Open, FileAccess.Read);
             StainDefinitions = serializer.Deserialize(f) as Stains;
         }
 

@@ -60,8 +60,7 @@ public class AtgFont
 	        FontGraphicsTop2 = top2;
             SpecialCharGrow = special_char_grow;
 
-            // The stream is never closed here, so the file stays open while this font exists.
-            FileStream fs = new FileStream("Content/Font/" + name + ".abc", FileMode.Open, FileAccess.Read);
+            using FileStream fs = new FileStream("Content/Font/" + name + ".abc", FileMode.Open, FileAccess.Read);
 
 
             // Shared 4-byte buffer: the 2-byte reads fill only its first two bytes, and every
@@ -273,7 +272,7 @@ public class AtgFont
 
 
             // word wrap: try to add to the previous word
-            if (line.Width + base_space + word_width > width)
+            if (line.Width > 0 && line.Width + base_space + word_width > width)
             {
                 line = new TextLine();
                 lines.Add(line);

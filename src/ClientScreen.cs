@@ -120,7 +120,7 @@ namespace At
 
         public double MessageStartTime;
 
-        private int CurrentTargetTileIndex;
+        private int CurrentTargetTileIndex = -1;
 
         public void SignalNoLocalGamer()
         {
@@ -241,7 +241,7 @@ namespace At
                 x_speed = Math.Sign(dx) * Math.Min(max_lin_sp, (int)(Math.Abs(dx) * lin_mul));
                 if (Math.Abs(dx) > view_focusl_lin_bound)
                 {
-                    dx -= view_focusl_lin_bound;
+                    dx -= view_focusl_lin_bound * Math.Sign(dx);
                     x_speed += Math.Sign(dx) * Math.Min(max_nonlin_sp, Math.Abs(dx) * nonlin_mul);
                 }
                 ViewX += dt * x_speed;
@@ -254,7 +254,7 @@ namespace At
                 y_speed = Math.Sign(dy) * Math.Min(max_lin_sp, (int)(Math.Abs(dy) * lin_mul));
                 if (Math.Abs(dy) > view_focusl_lin_bound)
                 {
-                    dy -= view_focusl_lin_bound;
+                    dy -= view_focusl_lin_bound * Math.Sign(dy);
                     y_speed += Math.Sign(dy) * Math.Min(max_nonlin_sp, Math.Abs(dy) * nonlin_mul);
                 }
                 ViewY += dt * y_speed;
@@ -526,8 +526,9 @@ namespace At
             m.button_count = r.ReadInt32();
             m.big = r.ReadBoolean();
             m.msg = r.ReadString();
+            // Behind the message on show, or first when none is.
             if (at_front)
-                Messages.Insert(1, m);
+                Messages.Insert(Math.Min(1, Messages.Count), m);
             else
                 Messages.Add(m);
             if (Messages.Count == 1)

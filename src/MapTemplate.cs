@@ -168,8 +168,9 @@ namespace At
 		/// </summary>
 		public static MapTemplates LoadFromXMLFile(string path) {
             XmlSerializer s = Helpers.CreateXmlSerializer(typeof(MapTemplates));
-			FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
-			return s.Deserialize(XmlReader.Create(stream)) as MapTemplates;
+			using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
+			using XmlReader reader = XmlReader.Create(stream);
+			return s.Deserialize(reader) as MapTemplates;
 		}
 	}
 }

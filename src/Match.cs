@@ -212,8 +212,7 @@ namespace At
 			int max_dist = 0;
 			for (int iProbes = 0; iProbes < num_probes; iProbes++)
 			{
-				// The shared Rnd is used here and the rnd argument is ignored.
-				int index = Rnd.Next(tile_list.Count);
+				int index = rnd.Next(tile_list.Count);
 				MapPathPoint t = tile_list[index];
 
 				//remove from list
@@ -483,7 +482,8 @@ namespace At
 						};
 						ShowPlayerMessage(Game.GetText("TutorialWin"), win_handler, cur_hp, 1, true, false, false);
 					}
-					else
+					// Once the tutorial's win message is shown, its handler ends the match.
+					else if (TutorialMessageShownWin == false)
 						SignalCommand(new CommandGameOver(win_id));
 				}
 			}

@@ -536,7 +536,7 @@ namespace At
 			if (MovementIsFast) {
 				SetVisible(match.t);			// @before
 				foreach (MapPathPoint p in MovementPath.points) {
-					SetVisibleRadius(p.x, p.y, VisibleRadius);
+					SetVisibleRadius(p.x + 1, p.y + 1, VisibleRadius);
 				}
 				if (g.IsHost) {
 					SignalCommand(new CommandEndMove());
@@ -1406,7 +1406,7 @@ namespace At
 
 			public override void Execute(AtGame game, Player player)
 			{
-				player.SetVisibleRadius(x, y, r);
+				player.SetVisibleRadius(x + 1, y + 1, r);
 			}
 		}
 

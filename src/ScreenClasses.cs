@@ -216,7 +216,7 @@ namespace At
             Log.Out("Screen.LoadFromXMLFile: " + path + "\n");
 
             XmlSerializer s = Helpers.CreateXmlSerializer(typeof(Screen));
-            System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             Screen return_value = (s.Deserialize(fs) as Screen);
 
             // Filtering runs before the dictionary is built so dropped entries cannot be looked up
@@ -260,7 +260,7 @@ namespace At
         public static Screens LoadFromXMLFile(string path)
         {
             XmlSerializer s = Helpers.CreateXmlSerializer(typeof(Screens));
-            System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             Screens return_value = (s.Deserialize(fs) as Screens);
 
             // This loader registers only plain regions; text and icon regions are not added to

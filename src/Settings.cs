@@ -313,17 +313,26 @@ namespace At
         public static Settings Settings;
 
         /// <summary>
-        /// Any failure, such as a missing file, bad XML or a null result, falls back to defaults.
-        /// In that case the three price tables stay empty, because only this success path fills
-        /// them.
+        /// Any failure, such as a missing file, bad XML or a null result, falls back to defaults,
+        /// whose prices then fill the three price tables.
         /// </summary>
         public static void LoadFromXml(string path)
         {
             try
             {
                 XmlSerializer s = Helpers.CreateXmlSerializer(typeof(Settings));
-                System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                Settings = s.Deserialize(XmlReader.Create(stream)) as Settings;
+                try
+                {
+                    using System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                    using XmlReader reader = XmlReader.Create(stream);
+                    Settings = s.Deserialize(reader) as Settings;
+                }
+                catch (Exception)
+                {
+                    Settings = null;
+                }
+                if (Settings == null)
+                    Settings = new Settings();
                 // The table is rebuilt from scratch, so values from the file always replace any
                 // table data it contained.
                 Settings.SpeedUpgradePricesTable = new List<int>();

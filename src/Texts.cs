@@ -121,11 +121,11 @@ namespace At
 
 			try
 			{
-				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+				using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				XmlReaderSettings settings = new XmlReaderSettings();
 				settings.DtdProcessing = DtdProcessing.Parse;
 				settings.XmlResolver = null;
-				XmlReader xr = XmlReader.Create(fs, settings);
+				using XmlReader xr = XmlReader.Create(fs, settings);
 				TextDB db = ser.Deserialize(xr) as TextDB;
 
 				// convert texts into dictionary

@@ -218,6 +218,9 @@ namespace At.Tests
 				m.Turn = 31;
 				m.Update(0);
 				m.FlushLocalCommands();
+				// The next frame, with the message still open, waits for it too.
+				m.Update(0);
+				m.FlushLocalCommands();
 				Assert.False(m.GameOver);
 				PlayerMessage pm = m.PlayerMessages.Single();
 				Assert.Equal(g.GetText("TutorialWin"), pm.msg);
@@ -227,6 +230,7 @@ namespace At.Tests
 				Assert.Equal(m.single_human_player.Id, m.WinnerId);
 
 				m.GameOver = false;
+				m.TutorialMessageShownWin = false;
 				m.ActivateTutorialMessages(false);
 				m.WinCondition = new FinishQuestsWinningCondition(m, 1);
 				m.TotalQuests = 0;

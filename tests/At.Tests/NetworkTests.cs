@@ -281,7 +281,20 @@ namespace At.Tests
 		public void OpsGiveTheScreenItsPlayerIdAndMapOneFrameAfterAnotherAndABrokenFrameIsRefused()
 		{
 			// The host alone is everyone: its ready starts a match of one, drawn from its own ops.
-			Run(Create + "A\n\n", Until(() => GameRun.Mode(Game) == "GameControlMode"), "wait 3\n");
+			ClientScreen fresh = null;
+			Run(Create + "A\n\n", Until(() => GameRun.Mode(Game) == "GameControlMode"), "wait 3\n", (Action)(() =>
+			{
+				// A new screen drawn with its map and no target tiles or cursor yet; a message for
+				// the front with none on show.
+				ServerScreen ss = Ship(0).sscr;
+				fresh = new ClientScreen(Game);
+				ss.Read();
+				ss.InitMap();
+				ss.AddMessage(new PlayerMessage { msg = "front" }, true);
+				fresh.Execute(ss.Read());
+				fresh.Draw(0, 0);
+			}));
+			Assert.Equal("front", fresh.Messages.Single().msg);
 			HumanPlayer hp = Ship(0);
 			Match m = Game.match;
 			ClientScreen cs = Game.GetGameControlMode().LocalPlayerClientScreen;

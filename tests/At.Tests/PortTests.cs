@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using At;
 using Xunit;
 
@@ -44,6 +45,7 @@ namespace At.Tests
 				after: g => h = g.match.single_human_player);
 			Assert.Equal(new[] { 6, 6, 4, 0 }, new[] { h.GetAttackByType(AttackType.STONE).level, h.Cargo, h.Speed, h.Money });
 			Assert.Equal(1, GameRun.Count(log, "cue: ErrorWarning"));
+			Assert.Equal(8, GameRun.Count(log, "Command.Id=HumanUpgrade"));
 		}
 
 		[Fact]
@@ -121,6 +123,17 @@ namespace At.Tests
 		[Fact]
 		public void UpgradesCostTheirTablePriceAndAreRefusedAtTheTop()
 		{
+			// Without Content/def/Settings.xml the defaults, which it repeats, give the prices.
+			string def = Path.Combine(AppContext.BaseDirectory, "Content", "def", "Settings.xml");
+			File.Move(def, def + ".aside");
+			try
+			{
+				InPort((g, m, h) => Assert.Equal(new[] { 5, 15, 5 }, new[] { h.UpgradePrice(4), h.UpgradePrice(3), h.UpgradePrice(1) }), NewPort(1, -1, 1, 1, 1));
+			}
+			finally
+			{
+				File.Move(def + ".aside", def);
+			}
 			InPort((g, m, h) =>
 			{
 				h.Money = 100;
