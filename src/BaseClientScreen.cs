@@ -24,14 +24,14 @@ namespace At
 				// Frames are read back to back until the stream ends; a wrong marker aborts the
 				// whole batch with an exception.
 				uint sstart = r.ReadUInt32();
-				if (sstart!=4011067823u)
+				if (sstart!=RemoteOps.MagicBegin)
 					throw new RemoteOpsBadStreamException();
 				ushort op = r.ReadUInt16();
 				// ExecuteOp must read exactly the payload for its op, or the end marker check
 				// fails.
 				ExecuteOp(op, r);
 				uint send = r.ReadUInt32();
-				if (send!=2948625713u)
+				if (send!=RemoteOps.MagicEnd)
 					throw new RemoteOpsBadStreamException();
 			}
 

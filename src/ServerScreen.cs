@@ -50,8 +50,8 @@ namespace At
 
 			// Op 0 sends the whole map; the counts come before each list so the reader knows how
 			// many items follow.
-			w.Write(4011067823u);
-			w.Write((ushort)0);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.InitMap);
 			w.Write(human_player.Id);
 			w.Write(human_player.Icon);
 			Map m = game.match.Map;
@@ -70,18 +70,18 @@ namespace At
 			for(int j=0;j<sl.Count;j++)
 				sl[j].WriteTo(w);
 
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void CursorMoved()
 		{
 			BinaryWriter w = data_writer;
 
-			w.Write(4011067823u);
-			w.Write((ushort)1);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.CursorMoved);
 			w.Write(human_player.CursorX);
 			w.Write(human_player.CursorY);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void SetTargetTiles()
@@ -89,12 +89,12 @@ namespace At
 			BinaryWriter w = data_writer;
 			List<byte> path = new List<byte>();
 
-			w.Write(4011067823u);
-			w.Write((ushort)2);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.SetTargetTiles);
 			// A null target list goes out as count 0, and an empty path table follows, so the
 			// reader always sees both counts.
 			if (human_player.PossibleTargetTiles == null)
-				w.Write((int)0);
+				w.Write(0);
 			else
 			{
 				List<MapPathPoint> targets = human_player.PossibleTargetTiles;
@@ -129,15 +129,15 @@ namespace At
 			for (int j = 0; j < path.Count; j++)
 				w.Write(path[j]);
 
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void SetVisitedPorts()
 		{
 			BinaryWriter w = data_writer;
 
-			w.Write(4011067823u);
-			w.Write((ushort)3);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.SetVisitedPorts);
 			w.Write(human_player.VisitedPorts.Count);
 			for (int j = 0; j < human_player.VisitedPorts.Count; j++)
 			{
@@ -147,15 +147,15 @@ namespace At
 				w.Write(p.Y * 1024 + p.X);
 			}
 
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void AddTileAnimation(TileAnimation ta)
 		{
 			BinaryWriter w = data_writer;
 
-			w.Write(4011067823u);
-			w.Write((ushort)4);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.AddTileAnimation);
 
 			w.Write(ta.Duration);
 			w.Write(ta.FrameDuration);
@@ -163,46 +163,46 @@ namespace At
 			w.Write(ta.X);
 			w.Write(ta.Y);
 
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void PlayersChanged(Dictionary<uint, RemotePlayerInfo> rpi)
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)5);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.PlayersChanged);
 			w.Write(rpi.Count);
 			foreach (KeyValuePair<uint, RemotePlayerInfo> kv in rpi)
 				kv.Value.WriteTo(w);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void GameScreenChanged(RemoteGameScreenInfo i)
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)6);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.GameScreenChanged);
 			i.WriteTo(w);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void AddVisibleTile(int tx, int ty, float dx, float dy)
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)7);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.AddVisibleTile);
 			w.Write((byte)tx);
 			w.Write((byte)ty);
 			w.Write(dx);
 			w.Write(dy);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void PlayerStartMove(Player p)
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)8);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.PlayerStartMove);
 			w.Write(p.Id);
 			w.Write(p.MovementIsFast);
 			int c = p.MovementPath.points.Count;
@@ -213,27 +213,27 @@ namespace At
 				w.Write((byte)pp.x);
 				w.Write((byte)pp.y);
 			}
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void AddMessage(PlayerMessage m, bool first)
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)9);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.AddMessage);
 			w.Write(first);
 			w.Write(m.button_count);
 			w.Write(m.big);
 			w.Write(m.msg);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void RemoveMessage()
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)10);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.RemoveMessage);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		/// <summary>
@@ -262,8 +262,8 @@ namespace At
 			}
 
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)11);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.SetCurrentPlayer);
 			w.Write(CurrentPlayerId);
 			// Icon, type and name follow only for a real player and are read in that order.
 			if (CurrentPlayerId != 0xffffffff)
@@ -272,14 +272,14 @@ namespace At
 				w.Write(CurrentPlayerType);
 				w.Write(CurrentPlayerName);
 			}
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		public void ShowPlayerInfo()
 		{
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)12);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.ShowPlayerInfo);
 			bool show_info = human_player.ShowInfo;
 			w.Write(show_info);
 			if (show_info)
@@ -338,7 +338,7 @@ namespace At
 					break;
 				}
 			}
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 
 		private RemotePlayerInFight last_in_fight;
@@ -386,14 +386,14 @@ namespace At
 			if(send)
 			{
 				BinaryWriter w = data_writer;
-				w.Write(4011067823u);
-				w.Write((ushort)14);
+				w.Write(RemoteOps.MagicBegin);
+				w.Write(RemoteOps.PlayerInFight);
 				w.Write(fight);
 				if(fight)
 					last_in_fight.WriteTo(w);
 				else
 					last_in_fight = null;
-				w.Write(2948625713u);
+				w.Write(RemoteOps.MagicEnd);
 			}
 			return;
 		}
@@ -428,34 +428,34 @@ namespace At
 			if (send)
 			{
 				BinaryWriter w = data_writer;
-				w.Write(4011067823u);
-				w.Write((ushort)13);
+				w.Write(RemoteOps.MagicBegin);
+				w.Write(RemoteOps.PlayerInPort);
 				w.Write(port);
 				if (port)
 					last_in_port.WriteTo(w);
 				else
 					last_in_port = null;
-				w.Write(2948625713u);
+				w.Write(RemoteOps.MagicEnd);
 			}
 		}
 
         public void PlaySoundCue(string str)
         {
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)16);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.PlaySoundCue);
 			w.Write(str);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
         }
 
 		public void GameOver(uint winner_id)
 		{
 			RemoteGameOverInfo rgi = new RemoteGameOverInfo(this, winner_id);
 			BinaryWriter w = data_writer;
-			w.Write(4011067823u);
-			w.Write((ushort)17);
+			w.Write(RemoteOps.MagicBegin);
+			w.Write(RemoteOps.GameOver);
 			rgi.Write(w);
-			w.Write(2948625713u);
+			w.Write(RemoteOps.MagicEnd);
 		}
 	}
 }
