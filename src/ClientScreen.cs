@@ -307,75 +307,75 @@ namespace At
         {
             switch (op)
             {
-                case (ushort)RemoteOps.InitMap:
+                case RemoteOps.InitMap:
                     OnInitMap(r);
                     break;
 
-                case (ushort)RemoteOps.CursorMoved:
+                case RemoteOps.CursorMoved:
                     OnCursorMoved(r);
                     break;
 
-                case (ushort)RemoteOps.SetTargetTiles:
+                case RemoteOps.SetTargetTiles:
                     OnSetTargetTiles(r);
                     break;
 
-                case (ushort)RemoteOps.SetVisitedPorts:
+                case RemoteOps.SetVisitedPorts:
                     OnSetVisitedPorts(r);
                     break;
 
-                case (ushort)RemoteOps.AddTileAnimation:
+                case RemoteOps.AddTileAnimation:
                     OnAddTileAnimation(r);
                     break;
 
-                case (ushort)RemoteOps.PlayersChanged:
+                case RemoteOps.PlayersChanged:
                     OnPlayersChanged(r);
                     break;
 
-                case (ushort)RemoteOps.GameScreenChanged:
+                case RemoteOps.GameScreenChanged:
                     OnGameScreenChanged(r);
                     break;
 
-                case (ushort)RemoteOps.AddVisibleTile:
+                case RemoteOps.AddVisibleTile:
                     OnAddVisibleTile(r);
                     break;
 
-                case (ushort)RemoteOps.PlayerStartMove:
+                case RemoteOps.PlayerStartMove:
                     OnPlayerStartMove(r);
                     break;
 
-                case (ushort)RemoteOps.AddMessage:
+                case RemoteOps.AddMessage:
                     OnAddMessage(r);
                     break;
 
-                case (ushort)RemoteOps.RemoveMessage:
+                case RemoteOps.RemoveMessage:
                     OnRemoveMessage(r);
                     break;
 
-                case (ushort)RemoteOps.SetCurrentPlayer:
+                case RemoteOps.SetCurrentPlayer:
                     OnSetCurrentPlayer(r);
                     break;
 
-                case (ushort)RemoteOps.ShowPlayerInfo:
+                case RemoteOps.ShowPlayerInfo:
                     OnShowPlayerInfo(r);
                     break;
 
-                case (ushort)RemoteOps.PlayerInPort:
+                case RemoteOps.PlayerInPort:
                     OnPlayerInPort(r);
                     break;
 
-                case (ushort)RemoteOps.PlayerInFight:
+                case RemoteOps.PlayerInFight:
                     OnPlayerInFight(r);
                     break;
 
-                case (ushort)RemoteOps.PlayerGamepad:
+                case RemoteOps.PlayerGamepad:
                     OnPlayerGamepad(r);
                     break;
 
-                case (ushort)RemoteOps.PlaySoundCue:
+                case RemoteOps.PlaySoundCue:
                     OnPlaySoundCue(r);
                     break;
 
-                case (ushort)RemoteOps.GameOver:
+                case RemoteOps.GameOver:
                     OnGameOver(r);
                     break;
             }
@@ -835,7 +835,7 @@ namespace At
                 {
                     prect[j] = s.GetRegion("Player" + j).GetRectangle(padding, screen_size, s);
                 }
-                FRectangle numper_rect = s.GetRegion("Number").GetRectangle(padding, screen_size, s) - prect[0];
+                FRectangle number_rect = s.GetRegion("Number").GetRectangle(padding, screen_size, s) - prect[0];
                 FRectangle name_rect = s.GetRegion("Name").GetRectangle(padding, screen_size, s) - prect[0];
                 FRectangle wealth_rect = s.GetRegion("Wealth").GetRectangle(padding, screen_size, s) - prect[0];
                 FRectangle ship_rect = s.GetRegion("Ship").GetRectangle(padding, screen_size, s) - prect[0];
@@ -849,8 +849,7 @@ namespace At
                     Icon icon = game.GetIcon(goi.PlayerMapIcon[p]);
                     FRectangle srcRect = icon.ComputeFRectangle(icon.TextureHandle.Width, icon.TextureHandle.Height);
                     game.SpriteDraw(icon.TextureHandle, rect, srcRect, Color.White, 0, 0);
-                    Color color;
-                    color = new Color();
+                    Color color = new Color();
                     if (!String.IsNullOrEmpty(goi.PlayerMapIconMask[p]))
                     {
                         color.PackedValue = goi.PlayerMapIconMaskColor[p];
@@ -859,7 +858,7 @@ namespace At
                         game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, color, SpriteEffect.Overlay, 0);
                     }
 
-                    game.DrawTextToRectangle((p + 1).ToString(), numper_rect + prect[p], game.game_font, 2, 2, font_color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
+                    game.DrawTextToRectangle((p + 1).ToString(), number_rect + prect[p], game.game_font, 2, 2, font_color, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
                     game.DrawTextToRectangle(goi.PlayerName[p], name_rect + prect[p], game.game_font, 2, 2, font_color, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
                     game.DrawTextToRectangle(goi.PlayerWealth[p].ToString(), wealth_rect + prect[p], game.game_font, 2, 2, font_color, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
                     game.DrawIconToRectangle((goi.PlayerArtefacts[p] & 1) != 0 ? "artefact_0" : "artefact_0_nf", artefact_0_rect + prect[p], tex_color, AlignFlags.HCenter | AlignFlags.VCenter | AlignFlags.FillKeepRatio);
@@ -899,11 +898,11 @@ namespace At
             }            
             if (!String.IsNullOrEmpty(button_text))
             {
-                FRectangle btn_rect = new FRectangle(dest_rect.X + (float)(dest_rect.Width * 0.05f), dest_rect.Y + (float)(dest_rect.Height * 0.05f), dest_rect.Width - (float)(dest_rect.Width * 2 * 0.05f), dest_rect.Height - (float)(dest_rect.Height * 2 * 0.05f));
+                FRectangle btn_rect = new FRectangle(dest_rect.X + dest_rect.Width * 0.05f, dest_rect.Y + dest_rect.Height * 0.05f, dest_rect.Width - dest_rect.Width * 2 * 0.05f, dest_rect.Height - dest_rect.Height * 2 * 0.05f);
                                         game.DrawTextToRectangle(button_text, btn_rect, game.game_font, 0, 0, new Color(255, 255, 255, col.A), AlignFlags.VCenter | (flip ? AlignFlags.Right : AlignFlags.Left), 1.0f);
             }
             game.SpecialCharsAnimationEnabled = saved_animation_enable_state;
-            FRectangle lvl_rect = new FRectangle(dest_rect.X + dest_rect.Width / 2, dest_rect.Y + (float)(dest_rect.Height * 0.15f), 0, 0);
+            FRectangle lvl_rect = new FRectangle(dest_rect.X + dest_rect.Width / 2, dest_rect.Y + dest_rect.Height * 0.15f, 0, 0);
                                             saved_animation_enable_state = game.SpecialCharsAnimationEnabled;
             game.SpecialCharsAnimationEnabled = false;
             game.DrawTextToRectangle(level_str, lvl_rect, game.menu_font, 0, 0, number_color, AlignFlags.HCenter | AlignFlags.VCenter, 0.4f);
@@ -977,18 +976,17 @@ namespace At
                     FRectangle bottom_rect = s.GetRegion("VictimIcon").GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
                     bottom_rect.Y += (float)Math.Sin(2 * game.RealTime + ((PlayerInFight.VictimId % 100) * 1.5)) * 4;
                     float bottom_rect_angle = (float)Math.Sin(1 * game.RealTime + ((PlayerInFight.VictimId % 100) * 0.5)) * 0.02f;
-                    DrawAction draw_clouds = () =>
+                    DrawAction draw_waves = () =>
                     {
-                        FRectangle cloud_rect;
-                        cloud_rect = new FRectangle(clip_area_rect.X, clip_area_rect.Y + clip_area_rect.Height - 128, 1024, 128);
+                        FRectangle wave_rect = new FRectangle(clip_area_rect.X, clip_area_rect.Y + clip_area_rect.Height - 128, 1024, 128);
                         double alpha_angle = 2 * game.RealTime + 2.34;
-                        cloud_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 - 100;
-                        cloud_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + (float)Math.Sin(alpha_angle) * 4;
-                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
+                        wave_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 - 100;
+                        wave_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + (float)Math.Sin(alpha_angle) * 4;
+                        game.DrawIconToRectangle("wave", wave_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
                         alpha_angle = 2 * game.RealTime + 4.45;
-                        cloud_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 + 64 - 100;
-                        cloud_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + 32 + (float)Math.Sin(alpha_angle) * 4;
-                        game.DrawIconToRectangle("wave", cloud_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
+                        wave_rect.X = clip_area_rect.X + (float)Math.Cos(alpha_angle) * 8 + 64 - 100;
+                        wave_rect.Y = clip_area_rect.Y + clip_area_rect.Height - 128 + 32 + (float)Math.Sin(alpha_angle) * 4;
+                        game.DrawIconToRectangle("wave", wave_rect, Color.White, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, 0);
                     };
                     Combat.State combat_state = (Combat.State)PlayerInFight.CombatState;
                     switch (combat_state)
@@ -1027,7 +1025,7 @@ namespace At
                                 FRectangle dest_rect = rect_src.GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
                                 DrawCard(dest_rect, bottom_col, font_color_n, PlayerInFight.PIVictimAttackButton[i], true, !victim_active, PlayerInFight.PIVictimAttackLevel[i], PlayerInFight.PIVictimAttackIcon[i]);
                             }
-                            draw_clouds();
+                            draw_waves();
                             break;
 
 
@@ -1118,16 +1116,16 @@ namespace At
 
                             attacker_active = true;
                             Color attacker_color = attacker_active ? Color.White : Color.Gray;
-                            attacker_color.A = (byte)Math.Min(col.A, cards_alpha);
-                            Color attacker_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, (byte)Math.Min(col.A, cards_alpha));
+                            attacker_color.A = Math.Min(col.A, cards_alpha);
+                            Color card_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, Math.Min(col.A, cards_alpha));
                             FRectangle top_chosen_card_rect = new FRectangle(0, 0, 0, 0);
-                            for (byte i = 0; i < PlayerInFight.FAttacerAttackCount; i++)
+                            for (byte i = 0; i < PlayerInFight.FAttackerAttackCount; i++)
                             {
                                 BaseRegion rect_src = s.GetRegion(String.Format("TopAttack{0}", i));
                                 FRectangle dest_rect = rect_src.GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
                                 if (i != PlayerInFight.FAttackerChosenAttackIndex)
                                 {
-                                    DrawCard(dest_rect, attacker_color, attacker_number_color, PlayerInFight.FAttackerAttackButton[i], false, !attacker_active, PlayerInFight.FAttackerAttackLevel[i], PlayerInFight.FAttackerAttackIcon[i]);
+                                    DrawCard(dest_rect, attacker_color, card_number_color, PlayerInFight.FAttackerAttackButton[i], false, !attacker_active, PlayerInFight.FAttackerAttackLevel[i], PlayerInFight.FAttackerAttackIcon[i]);
                                 }
                                 else
                                 {
@@ -1137,7 +1135,7 @@ namespace At
 
                             victim_active = true;
                             Color victim_color = victim_active ? Color.White : Color.Gray;
-                            victim_color.A = (byte)Math.Min(col.A, cards_alpha);
+                            victim_color.A = Math.Min(col.A, cards_alpha);
                             FRectangle bottom_chosen_card_rect = new FRectangle(0, 0, 0, 0);
                             for (byte i = 0; i < PlayerInFight.FVictimAttackCount; i++)
                             {
@@ -1145,14 +1143,14 @@ namespace At
                                 FRectangle dest_rect = rect_src.GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
                                 if (i != PlayerInFight.FVictimChosenAttackIndex)
                                 {
-                                    DrawCard(dest_rect, victim_color, attacker_number_color, PlayerInFight.FVictimAttackButton[i], true, !victim_active, PlayerInFight.FVictimAttackLevel[i], PlayerInFight.FVictimAttackIcon[i]);
+                                    DrawCard(dest_rect, victim_color, card_number_color, PlayerInFight.FVictimAttackButton[i], true, !victim_active, PlayerInFight.FVictimAttackLevel[i], PlayerInFight.FVictimAttackIcon[i]);
                                 }
                                 else
                                 {
                                     bottom_chosen_card_rect = dest_rect;
                                 }
                             }
-                            draw_clouds();
+                            draw_waves();
                             float smoothed_fap = GameControlMode.Smooth(two_circle_parameter, 3);
                             // ATTACKER MOVING CARD
                             if (PlayerInFight.FAttackerMovingCardLevel != 255)
@@ -1163,10 +1161,10 @@ namespace At
                                 Color tex_col = new Color(1.0f, 1.0f, 1.0f, fader);
 
                                 FRectangle cur_rect = top_chosen_card_rect.Lerp(end_rect, smoothed_fap);
-                                attacker_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, (byte)(fader * 255));
+                                card_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, (byte)(fader * 255));
                                 if (!PlayerInFight.FAttackerWon && smoothed_fap >= 1.0f)
                                 {
-                                    DrawVanishingCard(cur_rect, tex_col, attacker_number_color, null, false, false, PlayerInFight.FAttackerMovingCardLevel, PlayerInFight.FAttackerMovingCardIcon);
+                                    DrawVanishingCard(cur_rect, tex_col, card_number_color, null, false, false, PlayerInFight.FAttackerMovingCardLevel, PlayerInFight.FAttackerMovingCardIcon);
                                 }
                                 else
                                 {
@@ -1183,10 +1181,10 @@ namespace At
                                 Color tex_col = new Color(1.0f, 1.0f, 1.0f, fader);
 
                                 FRectangle cur_rect = bottom_chosen_card_rect.Lerp(end_rect, smoothed_fap);
-                                attacker_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, (byte)(fader * 255));
+                                card_number_color = new Color(font_color_n.R, font_color_n.G, font_color_n.B, (byte)(fader * 255));
                                 if (PlayerInFight.FAttackerWon && smoothed_fap >= 1.0f)
                                 {
-                                    DrawVanishingCard(cur_rect, tex_col, attacker_number_color, null, true, false, PlayerInFight.FVictimMovingCardLevel, PlayerInFight.FVictimMovingCardIcon);
+                                    DrawVanishingCard(cur_rect, tex_col, card_number_color, null, true, false, PlayerInFight.FVictimMovingCardLevel, PlayerInFight.FVictimMovingCardIcon);
                                 }
                                 else
                                 {
@@ -1225,7 +1223,7 @@ namespace At
                 game.DrawTextToRegion(s, game.texts["TradePaidPrice"], "TradePaidPriceLabel", game.game_font, text_padding, text_padding, font_color);
                 try
                 {
-                    for (byte i = 0; i < 3; i++)
+                    for (byte i = 0; i < (int)MatchGood.Count; i++)
                     {
                         Color active_col;
                         Color off_col;
@@ -1261,8 +1259,7 @@ namespace At
                 game.DrawTextToRegion(s, game.texts["Trade"], "TradeLabel", game.game_font, text_padding, text_padding, font_grey, AlignFlags.HCenter | AlignFlags.VCenter, 1.2f);
                 game.DrawTextToRegion(s, game.texts["Upgrade"], "UpgradeLabel", game.game_font, text_padding, text_padding, font_color, AlignFlags.HCenter | AlignFlags.VCenter, 1.2f);
                 game.DrawTextToRegion(s, game.texts["Quests"], "QuestsLabel", game.game_font, text_padding, text_padding, font_grey, AlignFlags.HCenter | AlignFlags.VCenter, 1.2f);
-                Color sel_color;
-                sel_color = PlayerInPort.UIndex == 0 ? font_color : font_grey;
+                Color sel_color = PlayerInPort.UIndex == 0 ? font_color : font_grey;
                 sel_color.A = a;
                 game.DrawIconToRegion(s, String.Format("upgrade_icon_{0}", PlayerInPort.UAttack), "UpgradeIcon0", sel_color, AlignFlags.HCenter | AlignFlags.VCenter);
                 int p = PlayerInPort.UAttackPrice;
@@ -1310,7 +1307,7 @@ namespace At
                     sel_color = PlayerInPort.UIndex == 3 ? font_color : font_grey;
                     sel_color.A = a;
                     string art = String.Format("artefact_{0}", PlayerInPort.UArtefactInPort);
-                    game.DrawIconToRegion(s, art, "UpgradeIcon3", p == 0 ? new Color(sel_color.R, sel_color.G, sel_color.B, (byte)128) : sel_color, AlignFlags.HCenter | AlignFlags.VCenter);
+                    game.DrawIconToRegion(s, art, "UpgradeIcon3", p == 0 ? new Color(sel_color.R, sel_color.G, sel_color.B, 128) : sel_color, AlignFlags.HCenter | AlignFlags.VCenter);
                     if (p >= 0 && p > PlayerInPort.UMoney)
                     {
                         sel_color = game.GetFontColor(a, TextColor.TradeUnable);
@@ -1342,8 +1339,7 @@ namespace At
                 game.DrawTextToRegion(s, game.texts["QuestExpire"], "QuestLabelExpire", game.game_font, text_padding, text_padding, font_color, AlignFlags.HCenter | AlignFlags.VCenter, 0.8f);
                 for (byte i = 0; i < PlayerInPort.QCount; i++)
                 {
-                    Color sel_color;
-                    sel_color = PlayerInPort.QIndex == i ? font_color : font_grey;
+                    Color sel_color = PlayerInPort.QIndex == i ? font_color : font_grey;
                     sel_color.A = a;
 
                     if (PlayerInPort.QAccepted[i])
@@ -1412,7 +1408,7 @@ namespace At
             {
                 return;
             }
-            float opacity = (float)game.GetDialogOpacity(ShowPlayerInfo.ShowTime);
+            float opacity = game.GetDialogOpacity(ShowPlayerInfo.ShowTime);
             byte a = (byte)(opacity * 255);
 
             Color font_color = game.GetFontColor(a, TextColor.Normal);
@@ -1435,8 +1431,7 @@ namespace At
                     game.DrawTextToRegion(s, game.texts["QuestEnd"], "QuestLabelExpire", game.game_font, text_padding, text_padding, font_color, AlignFlags.HCenter | AlignFlags.VCenter, 0.8f);
                     for (byte i = 0; i < ShowPlayerInfo.QCount; i++)
                     {
-                        Color sel_color;
-                        sel_color = ShowPlayerInfo.QSel == i ? font_color : font_grey;
+                        Color sel_color = ShowPlayerInfo.QSel == i ? font_color : font_grey;
 
                         if (!String.IsNullOrEmpty(ShowPlayerInfo.QDest[i]))
                         {
@@ -1463,7 +1458,7 @@ namespace At
                     prect[1] = s.GetRegion("Player1").GetRectangle(padding, screen_size, s);
                     prect[2] = s.GetRegion("Player2").GetRectangle(padding, screen_size, s);
                     prect[3] = s.GetRegion("Player3").GetRectangle(padding, screen_size, s);
-                    FRectangle numper_rect = s.GetRegion("Number").GetRectangle(padding, screen_size, s) - prect[0];
+                    FRectangle number_rect = s.GetRegion("Number").GetRectangle(padding, screen_size, s) - prect[0];
                     FRectangle name_rect = s.GetRegion("Name").GetRectangle(padding, screen_size, s) - prect[0];
                     FRectangle wealth_rect = s.GetRegion("Wealth").GetRectangle(padding, screen_size, s) - prect[0];
                     FRectangle ship_rect = s.GetRegion("Ship").GetRectangle(padding, screen_size, s) - prect[0];
@@ -1487,7 +1482,7 @@ namespace At
                         Icon mask_icon = game.GetIcon(ShowPlayerInfo.PMask[p]);
                         FRectangle mrect = mask_icon.ComputeFRectangle(mask_icon.TextureHandle.Width, mask_icon.TextureHandle.Height);
                         game.SpriteDraw(mask_icon.TextureHandle, rect, mrect, ShowPlayerInfo.PColor[p], SpriteEffect.Overlay, 0);
-                        game.DrawTextToRectangle((p + 1).ToString(), numper_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
+                        game.DrawTextToRectangle((p + 1).ToString(), number_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 1.2f);
                         game.DrawTextToRectangle(ShowPlayerInfo.PName[p], name_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
                         game.DrawTextToRectangle(ShowPlayerInfo.PWealth[p].ToString(), wealth_rect + prect[p], game.game_font, 2, 2, col, AlignFlags.Left | AlignFlags.VCenter, 0.8f);
                         byte pa = ShowPlayerInfo.PArtefactMask[p];
@@ -1518,7 +1513,7 @@ namespace At
         private void DrawMessage(RemoteMessage m, double start_time)
         {
             GameControlMode gcm = game.GetGameControlMode();
-            float opacity = (float)game.GetDialogOpacity(start_time);
+            float opacity = game.GetDialogOpacity(start_time);
             Color tex_col = new Color(255, 255, 255, (byte)(opacity * 255));
             Color font_color = game.GetFontColor((byte)(opacity * 255), TextColor.Normal);
             gcm.FadeExistingGraphics(opacity);
@@ -1590,8 +1585,7 @@ namespace At
             int x, y, w, h;
             gcm.GetGameViewport(out x, out y, out w, out h);
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
             int view_x = (int)ViewX;
             int view_y = (int)ViewY;
             const double static_length = 3.5;
@@ -1608,7 +1602,7 @@ namespace At
                     opacity = (float)((1 - (elapsed - (static_length - fade_length)) / (fade_length))); 
                 dest.Width = 128;
                 dest.Height = 128;
-                Color col = new Color((byte)255, (byte)255, (byte)255, (byte)(128f*opacity));
+                Color col = new Color(255, 255, 255, (byte)(128f*opacity));
                 for (int i = 0; i < fp.path.points.Count - 1; i++)
                 {
                     MapPathPoint p = fp.path.points[i];
@@ -1647,10 +1641,10 @@ namespace At
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
             int view_x = (int)this.ViewX;
             int view_y = (int)this.ViewY;
-            int first_tile_x = (int)(view_x / 128);
-            int last_tile_x = (int)((view_x + w + 128 + 128) / 128);
-            int first_tile_y = Math.Max(0, (int)(view_y / 128 - 1));
-            int last_tile_y = (int)((view_y + h + 128 + 128) / 128);
+            int first_tile_x = view_x / 128;
+            int last_tile_x = (view_x + w + 128 + 128) / 128;
+            int first_tile_y = Math.Max(0, view_y / 128 - 1);
+            int last_tile_y = (view_y + h + 128 + 128) / 128;
             FRectangle dest = new FRectangle(0, 0, 128, 128);
 
             Texture2D[] sheets = new Texture2D[8];
@@ -1725,7 +1719,7 @@ namespace At
                                 mc_time_f /= mc_time;
                                 mc_time_f = Math.Max(0, mc_time_f);
                                 mc_time_f = Math.Min(1, mc_time_f);
-                                Color col = new Color((byte)255, (byte)255, (byte)255, (byte)((1 - mc_time_f) * 255));
+                                Color col = new Color(255, 255, 255, (byte)((1 - mc_time_f) * 255));
                                 for (int i = 0; i < tile_cloud_density; i++)
                                 {
                                     float val = (float)rand.NextDouble();
@@ -1751,8 +1745,8 @@ namespace At
                                     }
                                     float speed = mc_speed_min + i * mc_speed_mul;
                                     int cloud_index = rand.Next(8);
-                                    dest.X = ff_val + dst_x + (float)(128.0 * rand.NextDouble()) + (float)mc_time_f * emc.dx * speed;
-                                    dest.Y = as_ff_val + dst_y + (float)(128.0 * rand.NextDouble()) + (float)mc_time_f * emc.dy * speed;
+                                    dest.X = ff_val + dst_x + (float)(128.0 * rand.NextDouble()) + mc_time_f * emc.dx * speed;
+                                    dest.Y = as_ff_val + dst_y + (float)(128.0 * rand.NextDouble()) + mc_time_f * emc.dy * speed;
                                     game.SpriteDraw(sheets[cloud_index], dest, sheets_regions[cloud_index], col);
                                 }
                             }
@@ -1776,8 +1770,7 @@ namespace At
             int x, y, w, h;
             gcm.GetGameViewport(out x, out y, out w, out h);
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
             int view_x = (int)ViewX;
             int view_y = (int)ViewY;
             RemoteTargetTile tile = null;
@@ -1903,7 +1896,7 @@ namespace At
             {
                 cursor_icon = "cursor_no_action";
             }
-            game.DrawIcon(cursor_icon, dest, new Color((byte)255, (byte)255, (byte)255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.Normal);
+            game.DrawIcon(cursor_icon, dest, new Color(255, 255, 255, (byte)(Global.Settings.CursorMinOpacity + (byte)(t * (255 - Global.Settings.CursorMinOpacity)))), SpriteEffect.Normal);
             gd.Viewport = saved_viewport;
             game.SpriteEnd();
         }
@@ -1913,8 +1906,7 @@ namespace At
             game.SpriteBegin();
             GraphicsDevice gd = game.GraphicsDevice;
             GameControlMode gcm = game.GetGameControlMode();
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
             int x, y, w, h;
             gcm.GetGameViewport(out x, out y, out w, out h);
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
@@ -1986,8 +1978,7 @@ namespace At
             game.SpriteBegin();
             GraphicsDevice gd = game.GraphicsDevice;
             GameControlMode gcm = game.GetGameControlMode();
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
             int x, y, w, h;
             gcm.GetGameViewport(out x, out y, out w, out h);
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
@@ -2067,7 +2058,7 @@ namespace At
                     }
                     if (show_info)
                     {
-                        for (int i = 0; i < 3; i++)
+                        for (int i = 0; i < (int)MatchGood.Count; i++)
                         {
                             String n = String.Format("good{0}", i);
                             FRectangle to_rect = s.GetRegion(n).GetRectangle(new Vector2(0f, 0f), game.GetVirtualScreenSize(), s);
@@ -2101,7 +2092,7 @@ namespace At
             Icon attack_hl = game.GetIcon("cursor_attack_h");
             Icon take_hl = game.GetIcon("cursor_take_h");
 
-            Color col = new Color((byte)255, (byte)255, (byte)255, (byte)255);
+            Color col = new Color(255, 255, 255, 255);
 
 
             foreach (RemoteTargetTile tile in PossibleTargetTiles)
@@ -2129,8 +2120,7 @@ namespace At
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
             int view_x = (int)ViewX;
             int view_y = (int)ViewY;
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
 
             foreach (Island it in Islands)
             {
@@ -2155,8 +2145,7 @@ namespace At
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
             int view_x = (int)ViewX;
             int view_y = (int)ViewY;
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
 
             foreach (GraphicObject item in glist)
             {
@@ -2184,8 +2173,7 @@ namespace At
             float map_width = tile_w * MapWidth;
             float x = minimap_rect.X + (minimap_rect.Width - map_width) / 2;
             float y = minimap_rect.Y + (minimap_rect.Height - map_height) / 2;
-            FRectangle rect;
-            rect = new FRectangle(0, 0, 0, 0);
+            FRectangle rect = new FRectangle(0, 0, 0, 0);
             foreach (Island it in Islands)
             {
                 rect.X = x + (1 + it.X) * tile_w - tile_w / 2;
@@ -2233,7 +2221,7 @@ namespace At
                 }
                 else if (!String.IsNullOrEmpty(pi.mask))
                 {
-                    Color mask = new Color(pi.mask_color.R, pi.mask_color.G, pi.mask_color.B, (byte)255);
+                    Color mask = new Color(pi.mask_color.R, pi.mask_color.G, pi.mask_color.B, 255);
                     game.DrawIcon(ship_icon, rect, mask, SpriteEffect.Normal);
                 }
             }
@@ -2248,27 +2236,27 @@ namespace At
             for (int i = 0; i < MapHeight + 2; i++)
             {
                 rect.Y = y + i * tile_w;
-                ssrect.Y = (float)(rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
+                ssrect.Y = (rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
                 for (int j = 0; j < MapWidth + 2; j++)
                 {
                     if (Clouds[j, i])
                     {
                         rect.X = x + j * tile_w;
-                        ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
+                        ssrect.X = (rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
                         game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
                     }
                 }
             }
             rect = new FRectangle(minimap_rect.X, minimap_rect.Y, x - minimap_rect.X, minimap_rect.Height);
-            ssrect.Y = (float)(rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
-            ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
+            ssrect.Y = (rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
+            ssrect.X = (rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
             ssrect.Width = rect.Width / minimap_rect.Width * srcRect.Width;
             ssrect.Height = rect.Height / minimap_rect.Height * srcRect.Height;
             game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
 
             rect = new FRectangle(x + map_width + tile_w, minimap_rect.Y, minimap_rect.X - tile_w + minimap_rect.Width - (x + map_width), minimap_rect.Height);
-            ssrect.Y = (float)(rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
-            ssrect.X = (float)(rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
+            ssrect.Y = (rect.Y - minimap_rect.Y) / minimap_rect.Height * srcRect.Height + srcRect.Y;
+            ssrect.X = (rect.X - minimap_rect.X) / minimap_rect.Width * srcRect.Width + srcRect.X;
             ssrect.Width = rect.Width / minimap_rect.Width * srcRect.Width;
             ssrect.Height = rect.Height / minimap_rect.Height * srcRect.Height;
             game.SpriteDraw(cloud_icon.TextureHandle, rect, ssrect, scol, SpriteEffect.Normal);
@@ -2329,17 +2317,15 @@ namespace At
             Viewport saved_viewport = gcm.SetupGameViewport(x, y, w, h);
             int view_x = (int)ViewX;
             int view_y = (int)ViewY;
-            int first_tile_x = (int)(view_x / 128);
-            int last_tile_x = (int)((view_x + w + 128) / 128);
-            int first_tile_y = (int)(view_y / 128);
-            int last_tile_y = (int)((view_y + h + 128) / 128);
-            FRectangle dest;
-            dest = new FRectangle(0, 0, 128, 128);
+            int first_tile_x = view_x / 128;
+            int last_tile_x = (view_x + w + 128) / 128;
+            int first_tile_y = view_y / 128;
+            int last_tile_y = (view_y + h + 128) / 128;
+            FRectangle dest = new FRectangle(0, 0, 128, 128);
             int i;
             for (i = 0; i < 4; i++)
             {
-                int j;
-                for (j = 0; j < 3; j++)
+                for (int j = 0; j < 3; j++)
                 {
                     dest.X = x + 128 - view_x + 2048 * j - 128;
                     dest.Y = y + 128 - view_y + 1024 * i - 128;

@@ -140,7 +140,7 @@ public class GameControlMode : ControlMode
         const float opacity = 1f;
         float dialog_opacity = game.GetDialogOpacity(game.match.ShowAttackScreenStartTime);
         byte alpha = (byte)(opacity * 255*dialog_opacity);
-        Color dialog_color      = new Color(255,255,255,(byte)alpha);
+        Color dialog_color      = new Color(255,255,255,alpha);
         Color font_color        = game.GetFontColor(alpha, TextColor.Normal);
         Color font_color_inactive = game.GetFontColor(alpha, TextColor.Grey);
         Color font_color_number   = game.GetFontColor(alpha, TextColor.CardNumber);
@@ -178,10 +178,10 @@ public class GameControlMode : ControlMode
         var clip_area = scr.GetRegion("ClipArea");
         FRectangle clip_rect = clip_area.GetRectangle(new Vector2(0,0),game.GetVirtualScreenSize(), scr);
         // The clip window is truncated to whole pixels and stored as left, right, top, bottom.
-        game.ClipWindow = new Vector4((float)((int)(clip_rect.X)),
-                                      (float)((int)(clip_rect.X+clip_rect.Width)),
-                                      (float)((int)(clip_rect.Y)),
-                                      (float)((int)(clip_rect.Y+clip_rect.Height)));
+        game.ClipWindow = new Vector4((int)(clip_rect.X),
+                                      (int)(clip_rect.X+clip_rect.Width),
+                                      (int)(clip_rect.Y),
+                                      (int)(clip_rect.Y+clip_rect.Height));
 
 
         var attacker_pic = scr.GetRegion("AttackerIcon");
@@ -251,7 +251,7 @@ public class GameControlMode : ControlMode
                     game.DrawTextToRegion(scr, game.match.combat.attacker.Name, "TopName", game.game_font, text_scale, text_scale, attack_active ? font_color : font_color_inactive, AlignFlags.VCenter | AlignFlags.HCenter);
 
                     // draw cards
-                    Color number_color = new Color(font_color_number.R, font_color_number.G, font_color_number.B, (byte)Math.Min(alpha2, dialog_color.A));
+                    Color number_color = new Color(font_color_number.R, font_color_number.G, font_color_number.B, Math.Min(alpha2, dialog_color.A));
                     for (int i = 0 ; i < attacks.Count ; i++)
                     {
                         var attack_rect = scr.GetRegion(string.Format("TopAttack{0}", i));
@@ -275,7 +275,7 @@ public class GameControlMode : ControlMode
                     game.DrawIconToRegion(scr, combat.victim.Icon, "BottomPicture", c, AlignFlags.FillKeepRatio);
                     game.DrawIconToRectangle(game.match.combat.victim.BigIcon, victim_pic_rect, dialog_color, AlignFlags.FillKeepRatio, SpriteEffect.NormalClipped, victim_rotation_angle);
                     game.DrawTextToRegion(scr, combat.victim.Name, "BottomName", game.game_font, text_scale, text_scale, attack_active ? font_color : font_color_inactive, AlignFlags.VCenter | AlignFlags.HCenter);
-                    Color number_color = new Color(font_color_number.R, font_color_number.G, font_color_number.B, (byte)Math.Min(alpha2, dialog_color.A));
+                    Color number_color = new Color(font_color_number.R, font_color_number.G, font_color_number.B, Math.Min(alpha2, dialog_color.A));
                     for (int i = 0 ; i < attacks.Count ; i++)
                     {
                         var attack_rect = scr.GetRegion(string.Format("BottomAttack{0}", i));
@@ -591,16 +591,16 @@ public class GameControlMode : ControlMode
                 {
                     // range maps a price onto 0 to 255 using integer division. Example: MaxPrice
                     // 10 gives range 25, so a price of 10 is shown as brightness 250.
-                    uint range = (uint)Byte.MaxValue/(uint)Global.Settings.MaxPrice;
+                    uint range = Byte.MaxValue/(uint)Global.Settings.MaxPrice;
                     int pr   = Global.Settings.PriceRange;
                     int mp   = Global.Settings.MaxPrice;
 
                     byte brightness =           (byte)
-                        ( (long)range
+                        ( range
                         * map.PriceByDistance(map.Distance(tx-1,ty-1,center.x,center.y), pr, mp-1)
                         ); 
 
-                    game.SpriteDraw(tex_white, rect, new Color(brightness, brightness, brightness, (byte)255));
+                    game.SpriteDraw(tex_white, rect, new Color(brightness, brightness, brightness, 255));
                 }
             }
         }
@@ -849,8 +849,7 @@ public class GameControlMode : ControlMode
                 {
                     for (int i = 0 ; i < DENSITY ; i++)
                     {
-                        float r;
-                        r = (float)rb.NextDouble();
+                        float r = (float)rb.NextDouble();
                         float dy;
                         
                         // Only a fraction P1 of clouds sway vertically. r is rescaled to 0..1 so
@@ -898,12 +897,11 @@ public class GameControlMode : ControlMode
                             time_from_become_visible = Math.Max(0, time_from_become_visible);
                             time_from_become_visible = Math.Min(1, time_from_become_visible);
 
-                            Color attenuated_color = new Color(255,255,255, (byte)((float)(1-time_from_become_visible)*255));
+                            Color attenuated_color = new Color(255,255,255, (byte)((1-time_from_become_visible)*255));
 
                             for (int i = 0 ; i < DENSITY ; i++)
                             {
-                                float r;
-                                r = (float)rb.NextDouble();
+                                float r = (float)rb.NextDouble();
                                 float dy;
                                 
                                 if (r < P1)
@@ -1148,13 +1146,13 @@ public class GameControlMode : ControlMode
                     rect.X = scr_x + tx*128 - view_x;
                     FRectangle uv_rect = src_rect;
                     // The source rectangle is turned into UVs by dividing by the texture's actual
-                    // width and height. The variable names do not fix those sizes.
-                    float recip128 = 1.0f/tex.Width;
-                    float recip96 = 1.0f/tex.Height;
-                    uv_rect.X *= recip128;
-                    uv_rect.Width *= recip128;
-                    uv_rect.Y *= recip96;
-                    uv_rect.Height *= recip96;
+                    // width and height.
+                    float recip_w = 1.0f/tex.Width;
+                    float recip_h = 1.0f/tex.Height;
+                    uv_rect.X *= recip_w;
+                    uv_rect.Width *= recip_w;
+                    uv_rect.Y *= recip_h;
+                    uv_rect.Height *= recip_h;
                     game.SpriteDraw(tex, rect, uv_rect, Color.White);
                 }
             }
@@ -1282,7 +1280,7 @@ public class GameControlMode : ControlMode
 
             if (show_info)
             {
-                for (int j = 0 ; j < 3 ; j++)
+                for (int j = 0 ; j < (int)MatchGood.Count ; j++)
                 {
                     string rname = string.Format("good{0}", j);
                     FRectangle r = scr.GetRegion(rname).GetRectangle(new Vector2(0,0),game.GetVirtualScreenSize(), scr);
@@ -1315,14 +1313,14 @@ public class GameControlMode : ControlMode
         double move_duration = 3.5;
         double arrow_fade = 0.5;
 
-        foreach (Player api_player in new ValidPlayers(game.match.Players))
+        foreach (Player player in new ValidPlayers(game.match.Players))
         {
-            if (api_player.MovementPath == null) continue;
-            if (api_player.MovementIsFast == false) continue;
+            if (player.MovementPath == null) continue;
+            if (player.MovementIsFast == false) continue;
 
             // A fast movement path is shown for 3.5 s, fading out over the last 0.5 s. Example: at
             // d = 3.25 the alpha is 0.5.
-            double d = ma.t-api_player.MovementStart;
+            double d = ma.t-player.MovementStart;
             if (d >= move_duration) continue;
 
             float alpha = 1;
@@ -1335,10 +1333,10 @@ public class GameControlMode : ControlMode
             rect.Height = 128;
             // The path arrows are at most half opaque (alpha 128).
             Color col = new Color(255, 255, 255, (byte)(128*alpha));
-            for (int i = 0 ; i < api_player.MovementPath.points.Count-1 ; i++)
+            for (int i = 0 ; i < player.MovementPath.points.Count-1 ; i++)
             {
-                MapPathPoint prv = api_player.MovementPath.points[i];
-                MapPathPoint nxt = api_player.MovementPath.points[i+1];
+                MapPathPoint prv = player.MovementPath.points[i];
+                MapPathPoint nxt = player.MovementPath.points[i+1];
 
                 rect.X = scr_x + (prv.x+1)*128 - view_x;
                 rect.Y = scr_y + (prv.y+1)*128 - view_y;
@@ -1565,7 +1563,7 @@ public class GameControlMode : ControlMode
 
             // This value is a vertical bob of up to ±2 px, added to Y. Masking the Id gives each
             // player its own phase.
-            float wobble_angle = 2.0f*(float)Math.Sin(game.match.t*2.2f + (pi.Id & 0xFFFF));
+            float wobble_y = 2.0f*(float)Math.Sin(game.match.t*2.2f + (pi.Id & 0xFFFF));
 
             {
                 int tile_x, tile_y;
@@ -1578,7 +1576,7 @@ public class GameControlMode : ControlMode
                     int icon_size = pi.GetIconSize();
                     Vector2 pos = 128f*pi.GetPosition();
                     rect.X = scr_x + (int)pos.X - view_x + border_without_icons + 128 - icon_size/2;
-                    rect.Y = scr_y + (int)pos.Y - view_y + border_without_icons + 128 - icon_size/2 + wobble_angle;
+                    rect.Y = scr_y + (int)pos.Y - view_y + border_without_icons + 128 - icon_size/2 + wobble_y;
 
                     rect.Width = icon_size;
                     rect.Height = icon_size;
@@ -1692,7 +1690,7 @@ public class GameControlMode : ControlMode
                 if (i is HumanPlayer)
                 {
                     var q = i as HumanPlayer;
-                    c = new Color(q.MapIconMaskColor.R, q.MapIconMaskColor.G, q.MapIconMaskColor.B, (byte)255);
+                    c = new Color(q.MapIconMaskColor.R, q.MapIconMaskColor.G, q.MapIconMaskColor.B, 255);
                     game.DrawIcon(ship_icon, r, c, SpriteEffect.Normal);
                 }
                 else
@@ -1789,37 +1787,37 @@ public class GameControlMode : ControlMode
             }
         }
 
-        double smoothness = 20.0;
-        int speed_threshold          = 1200;
-        const int speed_smoothness         = 10;
-        int hard_acceleration_threshold    = 1500;
-        const int hard_acceleration_smoothness  = 10;
-        const int hard_acceleration_threshold2  = 200;
+        double speed_per_pixel = 20.0;
+        int max_speed          = 1200;
+        const int hard_speed_per_pixel         = 10;
+        int max_hard_speed    = 1500;
+        const int dead_zone  = 10;
+        const int hard_acceleration_threshold  = 200;
 
         // Camera speed has three parts. The first 10 px of overflow are a dead zone. The rest
         // moves the view at 20 px/s per pixel, capped at 1200 px/s. Past a further 200 px, another
         // 10 px/s per pixel is added, capped at 1500 px/s. Example: an overflow of 100 gives 90*20
         // = 1800, capped to 1200, which moves the view about 19 px in a 16 ms frame.
-        if (Math.Abs(x_overflow) > hard_acceleration_smoothness)
+        if (Math.Abs(x_overflow) > dead_zone)
         {
-            x_overflow -= hard_acceleration_smoothness * Math.Sign(x_overflow); 
-            int dx_sp = Math.Sign(x_overflow) * Math.Min(speed_threshold, (int)(Math.Abs(x_overflow)*smoothness));
-            if (Math.Abs(x_overflow) > hard_acceleration_threshold2)
+            x_overflow -= dead_zone * Math.Sign(x_overflow); 
+            int dx_sp = Math.Sign(x_overflow) * Math.Min(max_speed, (int)(Math.Abs(x_overflow)*speed_per_pixel));
+            if (Math.Abs(x_overflow) > hard_acceleration_threshold)
             {
-                x_overflow -= hard_acceleration_threshold2;
-                dx_sp += Math.Sign(x_overflow) * Math.Min(hard_acceleration_threshold, Math.Abs(x_overflow) * speed_smoothness);
+                x_overflow -= hard_acceleration_threshold;
+                dx_sp += Math.Sign(x_overflow) * Math.Min(max_hard_speed, Math.Abs(x_overflow) * hard_speed_per_pixel);
             }
             view_x += dt*dx_sp;
         }
 
-        if (Math.Abs(y_overflow) > hard_acceleration_smoothness)
+        if (Math.Abs(y_overflow) > dead_zone)
         {
-            y_overflow -= hard_acceleration_smoothness * Math.Sign(y_overflow); 
-            int dy_sp = Math.Sign(y_overflow) * Math.Min(speed_threshold, (int)(Math.Abs(y_overflow)*smoothness));
-            if (Math.Abs(y_overflow) > hard_acceleration_threshold2)
+            y_overflow -= dead_zone * Math.Sign(y_overflow); 
+            int dy_sp = Math.Sign(y_overflow) * Math.Min(max_speed, (int)(Math.Abs(y_overflow)*speed_per_pixel));
+            if (Math.Abs(y_overflow) > hard_acceleration_threshold)
             {
-                y_overflow -= hard_acceleration_threshold2;
-                dy_sp += Math.Sign(y_overflow) * Math.Min(hard_acceleration_threshold, Math.Abs(y_overflow) * speed_smoothness);
+                y_overflow -= hard_acceleration_threshold;
+                dy_sp += Math.Sign(y_overflow) * Math.Min(max_hard_speed, Math.Abs(y_overflow) * hard_speed_per_pixel);
             }
 
             view_y += dt*dy_sp;
@@ -1873,7 +1871,7 @@ public class GameControlMode : ControlMode
 
                 // Each matched entry is removed from the old dictionary as it is found. After the
                 // loop, the old dictionary holds only players who are no longer alive. If any are
-                // left, line 1761 counts that as a change, so a departure alone still triggers
+                // left, the check below counts that as a change, so a departure alone still triggers
                 // PlayersChanged.
                 if (remote_player_info.ContainsKey(p.Id))
                 {
@@ -2197,7 +2195,7 @@ public class GameControlMode : ControlMode
             // screen.
             try
             {
-                for (int i = 0 ; i < 3 ; i++)
+                for (int i = 0 ; i < (int)MatchGood.Count ; i++)
                 {
                     Color row_color;
                     Color unable_color;
@@ -2293,7 +2291,7 @@ public class GameControlMode : ControlMode
                 c = p.UpgradeMenuIndex == 3 ? font_color : font_color_inactive;
                 c.A = alpha;
                 string artefact_icon = string.Format("artefact_{0}", port.ArtefactInPort);
-                game.DrawIconToRegion(scr, artefact_icon, "UpgradeIcon3", price == 0 ? new Color(c.R, c.G, c.B, (byte)128) : c, AlignFlags.HCenter|AlignFlags.VCenter);
+                game.DrawIconToRegion(scr, artefact_icon, "UpgradeIcon3", price == 0 ? new Color(c.R, c.G, c.B, 128) : c, AlignFlags.HCenter|AlignFlags.VCenter);
                 if (price >= 0 && price > p.Money)
                 {
                     c = game.GetFontColor(alpha, TextColor.TradeUnable);
@@ -2747,7 +2745,7 @@ public class GameControlMode : ControlMode
                 game.DrawIconToRegion(scr, "rect_small", string.Format("Cargo_{0}", cargo_slot++), Color.White, AlignFlags.Fill);
             }
 
-            for (int i = 0 ; i < Math.Min(3, hp.Attacks.Count) ; i++)
+            for (int i = 0 ; i < Math.Min((int)AttackType.COUNT, hp.Attacks.Count) ; i++)
             {
                 game.DrawTextToRegion(scr, string.Format("{0}", hp.Attacks[i].level), string.Format("Attack{0}", (int)hp.Attacks[i].type), game.game_font, text_scale, text_scale, font_color);
             }
@@ -2877,7 +2875,7 @@ public class GameControlMode : ControlMode
             if (game.GameMenuActive)
             {
                 // Special character animation is turned off while the menu is open and turned back
-                // on at line 2743.
+                // on once the dialogs below are drawn.
                 game.SpecialCharsAnimationEnabled = false;
             }
 
@@ -3196,18 +3194,17 @@ public class GameControlMode : ControlMode
                     // never reaches the server as ship input.
                     if (!game.GameMenuActive)
                     {
-                        PacketWriter packetWriter;
-                        packetWriter = new PacketWriter();
+                        PacketWriter packetWriter = new PacketWriter();
 
-                        // Packet layout is a leading marker, the value 15, the sending player id,
+                        // Packet layout is a leading marker, the PlayerGamepad op, the sending player id,
                         // the gamepad state, then a trailing marker. The server must read the
                         // fields in this order with the same widths (uint, ushort, id, state,
                         // uint).
-                        packetWriter.Write((uint)0xEF1409AF);
-                        packetWriter.Write((ushort)15);
+                        packetWriter.Write(RemoteOps.MagicBegin);
+                        packetWriter.Write(RemoteOps.PlayerGamepad);
                         packetWriter.Write(LocalPlayerClientScreen.PlayerId);
                         new_state.WriteTo(packetWriter);
-                        packetWriter.Write((uint)0xAFC07531);
+                        packetWriter.Write(RemoteOps.MagicEnd);
                         lng.SendData(packetWriter, SendDataOptions.ReliableInOrder, server);
                     }
                 };

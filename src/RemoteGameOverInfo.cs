@@ -103,7 +103,7 @@ namespace At {
 				PlayerWealth[i] = wealth;
 				PlayerArtefacts[i] = artefacts;
 			}
-			PlayerCount = (byte)System.Math.Min((int)count, capacity);
+			PlayerCount = (byte)System.Math.Min(count, capacity);
 		}
 	}
 }

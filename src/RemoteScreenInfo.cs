@@ -370,10 +370,10 @@ namespace At
         /// <summary>
         /// Three trade rows. Every array here has length 3, and all loops use that fixed count.
         /// </summary>
-        public byte[] TPaidPrice = new byte[3];
-        public byte[] TBuy = new byte[3];
-        public byte[] TState = new byte[3];
-        public bool[] TCanBuy = new bool[3];
+        public byte[] TPaidPrice = new byte[(int)MatchGood.Count];
+        public byte[] TBuy = new byte[(int)MatchGood.Count];
+        public byte[] TState = new byte[(int)MatchGood.Count];
+        public bool[] TCanBuy = new bool[(int)MatchGood.Count];
 
         // upgrade
         public byte UIndex;
@@ -431,7 +431,7 @@ namespace At
                 case 0:
                     TRow = (byte)human_player.PortMenuRow;
 
-                    for( int i = 0; i < 3; i++ )
+                    for( int i = 0; i < (int)MatchGood.Count; i++ )
                     {
                         // PortTradeMenu must hold at least three rows.
                         PortTradeMenuRow tr = human_player.PortTradeMenu[i];
@@ -511,7 +511,7 @@ namespace At
 
                 case 0:
                     TRow = r.ReadByte();
-                    for( int i = 0; i < 3; i++ )
+                    for( int i = 0; i < (int)MatchGood.Count; i++ )
                     {
                         TPaidPrice[i] = r.ReadByte();
                         TBuy[i] = r.ReadByte();
@@ -573,7 +573,7 @@ namespace At
 
                 case 0:
                     w.Write( TRow );
-                    for( int i = 0; i < 3; i++ )
+                    for( int i = 0; i < (int)MatchGood.Count; i++ )
                     {
                         w.Write( TPaidPrice[i] );
                         w.Write( TBuy[i] );
@@ -639,7 +639,7 @@ namespace At
                 case 0:
                     if( this.TRow != p.TRow )
                         return false;
-                    for( int i = 0; i < 3; i++ )
+                    for( int i = 0; i < (int)MatchGood.Count; i++ )
                     {
                         if( TPaidPrice[i] != p.TPaidPrice[i] ||
                             TBuy[i] != p.TBuy[i] ||
@@ -756,7 +756,7 @@ namespace At
         // Fight
 
         public bool FAttackerWon;
-        public byte FAttacerAttackCount;        
+        public byte FAttackerAttackCount;        
         public byte FVictimAttackCount;        
         public byte FAttackerChosenAttackIndex;        
         public byte FVictimChosenAttackIndex;        
@@ -929,11 +929,11 @@ namespace At
                     // for that side.
                     if( c.draw_attacker_attacks_left == null )
                     {
-                        FAttacerAttackCount = 0;
+                        FAttackerAttackCount = 0;
                     }
                     else
                     {                            
-                        FAttacerAttackCount = (byte)c.draw_attacker_attacks_left.Count;
+                        FAttackerAttackCount = (byte)c.draw_attacker_attacks_left.Count;
                         for( int i = 0; i < c.draw_attacker_attacks_left.Count; i++ )
                         {
                             Attack a = c.draw_attacker_attacks_left[i];
@@ -1024,9 +1024,9 @@ namespace At
                 case (byte)Combat.State.WaitAfterFight:
 
                 FAttackerWon = r.ReadBoolean();
-                FAttacerAttackCount = r.ReadByte();                
+                FAttackerAttackCount = r.ReadByte();                
                 FVictimAttackCount = r.ReadByte();
-                for( byte i = 0; i < FAttacerAttackCount; i++ )
+                for( byte i = 0; i < FAttackerAttackCount; i++ )
                 {
                     FAttackerAttackLevel[i] = r.ReadByte();
                     FAttackerAttackButton[i] = r.ReadString();
@@ -1107,9 +1107,9 @@ namespace At
                 w.Write( FAttackerWon );
                 // Each side's count is followed by that many level, button and icon triples. The
                 // chosen indexes and the moving cards come after them.
-                w.Write( FAttacerAttackCount );                
+                w.Write( FAttackerAttackCount );                
                 w.Write( FVictimAttackCount );
-                for( byte i = 0; i < FAttacerAttackCount; i++ )
+                for( byte i = 0; i < FAttackerAttackCount; i++ )
                 {
                     w.Write( FAttackerAttackLevel[i] );
                     w.Write( FAttackerAttackButton[i] );
@@ -1215,12 +1215,12 @@ namespace At
                     case (byte)Combat.State.FightAnimation:
                     case (byte)Combat.State.WaitAfterFight:
                         if( FAttackerWon != p.FAttackerWon ||
-                            FAttacerAttackCount != p.FAttacerAttackCount ||
+                            FAttackerAttackCount != p.FAttackerAttackCount ||
                             FVictimAttackCount != p.FVictimAttackCount )
                         {
                             return false;
                         }
-                        for( byte i = 0; i < FAttacerAttackCount; i++ )
+                        for( byte i = 0; i < FAttackerAttackCount; i++ )
                         {
                             if( FAttackerAttackLevel[i] != p.FAttackerAttackLevel[i] ||
                                 FAttackerAttackButton[i] != p.FAttackerAttackButton[i] ||

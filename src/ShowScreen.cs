@@ -21,11 +21,8 @@ namespace At
 
     public override void Update(GameTime gameTime)
     {
-      bool btn_next = false;
-      bool btn_prev = false;
-
-      btn_next = game.gamepads.ButtonReleased(Buttons.A);
-      btn_prev = game.gamepads.ButtonReleased(Buttons.B);
+      bool btn_next = game.gamepads.ButtonReleased(Buttons.A);
+      bool btn_prev = game.gamepads.ButtonReleased(Buttons.B);
 
       if (btn_next)
       {
