@@ -175,7 +175,7 @@ namespace At
             if (NetIsOk)
             {
                 Player local = ns.LocalGamers[0].Tag as Player;
-                return (object)p == (object)local;
+                return p == local;
             }
             return true;
         }
@@ -317,17 +317,17 @@ namespace At
 
         private void SetTextColors()
         {
-            TextColors = new Color[10];
-            TextColors[0] = Global.Settings.NormalTextColor;
-            TextColors[1] = Global.Settings.GreyTextColor;
-            TextColors[2] = Global.Settings.DisabledTextColor;
-            TextColors[3] = Global.Settings.TradeActiveTextColor;
-            TextColors[4] = Global.Settings.TradeUnableTextColor;
-            TextColors[5] = Global.Settings.CardNumberColor;
-            TextColors[6] = Global.Settings.RulerColor;
-            TextColors[7] = Global.Settings.AcceptedQuest;
-            TextColors[8] = Global.Settings.AcceptedQuestGrey;
-            TextColors[9] = Global.Settings.TutorialTextColor;
+            TextColors = new Color[(int)TextColor.Count];
+            TextColors[(int)TextColor.Normal] = Global.Settings.NormalTextColor;
+            TextColors[(int)TextColor.Grey] = Global.Settings.GreyTextColor;
+            TextColors[(int)TextColor.Disabled] = Global.Settings.DisabledTextColor;
+            TextColors[(int)TextColor.TradeActive] = Global.Settings.TradeActiveTextColor;
+            TextColors[(int)TextColor.TradeUnable] = Global.Settings.TradeUnableTextColor;
+            TextColors[(int)TextColor.CardNumber] = Global.Settings.CardNumberColor;
+            TextColors[(int)TextColor.Ruler] = Global.Settings.RulerColor;
+            TextColors[(int)TextColor.AcceptedQuest] = Global.Settings.AcceptedQuest;
+            TextColors[(int)TextColor.AcceptedQuestGrey] = Global.Settings.AcceptedQuestGrey;
+            TextColors[(int)TextColor.TutorialTextColor] = Global.Settings.TutorialTextColor;
         }
 
         public Color GetFontColor(TextColor tc)
@@ -637,8 +637,8 @@ namespace At
             if ((flags & AlignFlags.FillKeepRatio) != 0)
             {
                 r = i.ComputeRectangle(i.TextureHandle.Width, i.TextureHandle.Height);
-                float w = (float)tr.Width / r.Width;
-                float h = (float)tr.Height / r.Height;
+                float w = tr.Width / r.Width;
+                float h = tr.Height / r.Height;
                 float s = Math.Min(w, h);
 
                 wh.X = r.Width * s;
@@ -707,8 +707,6 @@ namespace At
         {
             int num_icons = 0;
 
-            string rt = "";
-
             int start = 0;
 
             float x = 0;
@@ -718,8 +716,6 @@ namespace At
             {
                 string t = text.Substring(start, I - start);
                 Vector2 siz = f.MeasureString(t);
-
-                rt += t;
 
                 TextArea text_area = new TextArea();
                 text_area.text_start = start;
@@ -755,8 +751,6 @@ namespace At
             }
 
             string st = text.Substring(start);
-
-            rt += st;
 
             TextArea last_text_area = new TextArea();
             last_text_area.text_start = start;
@@ -809,7 +803,7 @@ namespace At
                 float pressed_opacity = 0;
                 float scale = 1;
 
-                int gx = code - (char)0xF000;
+                int gx = code - 0xF000;
                 Buttons j = SpecialCharsButtons[gx];
                 if (j != 0 && SpecialCharsAnimationEnabled)
                 {
@@ -1431,14 +1425,14 @@ namespace At
             // When game menu active, we change the ratio in music and sounds
             bool lowvol = (match != null && GameMenuActive);
             
-            var a1 = audio_engine.GetCategory("Music");
-            a1.SetVolume((lowvol? 0.3f: 1.0f) * CurrentSettings.MusicVolume);
+            var music_category = audio_engine.GetCategory("Music");
+            music_category.SetVolume((lowvol? 0.3f: 1.0f) * CurrentSettings.MusicVolume);
 
-            var a2 = audio_engine.GetCategory("Sounds");
-            a2.SetVolume(lowvol ? 0.0f : CurrentSettings.SoundVolume);
+            var sounds_category = audio_engine.GetCategory("Sounds");
+            sounds_category.SetVolume(lowvol ? 0.0f : CurrentSettings.SoundVolume);
 
-            var a3 = audio_engine.GetCategory("MenuSounds");
-            a3.SetVolume(CurrentSettings.SoundVolume);
+            var menu_sounds_category = audio_engine.GetCategory("MenuSounds");
+            menu_sounds_category.SetVolume(CurrentSettings.SoundVolume);
         }
 
         public void SaveSettings()
@@ -1563,7 +1557,7 @@ namespace At
                 DrawLogo(255, null);
                 if (MainRT != null)
                 {
-                    GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
+                    GraphicsDevice.SetRenderTarget(0, null);
                     spriteBatch.Begin(SpriteBlendMode.None);
                     spriteBatch.Draw(MainRT.GetTexture(), new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White);
                     spriteBatch.End();
@@ -1587,7 +1581,7 @@ namespace At
 
                 if (MainRT != null)
                 {
-                    gd.SetRenderTarget(0, (RenderTarget2D)null);
+                    gd.SetRenderTarget(0, null);
                     spriteBatch.Begin(SpriteBlendMode.None);
                     spriteBatch.Draw(MainRT.GetTexture(), new Rectangle(0, 0, gd.Viewport.Width, gd.Viewport.Height), Color.White);
                     spriteBatch.End();
@@ -1610,16 +1604,14 @@ namespace At
 
         public Cue PlayMusicCue(string name)
         {
-            Cue c;
-            c = GetMusicCue(name);
+            Cue c = GetMusicCue(name);
             c.Play();
             return c;
         }
 
         public Cue PlaySoundCue(string name)
         {
-            Cue c;
-            c = GetSoundCue(name);
+            Cue c = GetSoundCue(name);
             c.Play();
             return c;
         }
@@ -1800,7 +1792,7 @@ namespace At
             // With unique attacks, the type starts at a random d in 0..2 and steps by +1 or -1 mod
             // 3. Adding 3 keeps the value non-negative, so 3 attacks cover every type once.
             // Example: d = 0 with a = -1 gives 0, 2, 1.
-            int d = rnd.Next(3);
+            int d = rnd.Next((int)AttackType.COUNT);
             int a = (rnd.NextDouble() < 0.5) ? -1 : +1;
             // Level-1 monsters always get 3 attacks, whatever num_attacks was passed in.
             if (level_min == 1)
@@ -1812,11 +1804,11 @@ namespace At
                 if (force_unique_attacks)
                 {
                     attack = (AttackType)d;
-                    d = (d + a + 3) % 3;
+                    d = (d + a + (int)AttackType.COUNT) % (int)AttackType.COUNT;
                 }
                 else
                 {
-                    attack = (AttackType)rnd.Next(3);
+                    attack = (AttackType)rnd.Next((int)AttackType.COUNT);
                 }
                 // The attack level falls in max(1, level_min) up to min(7, level_max). If
                 // level_min is above that cap, Random.Next throws.
@@ -1872,7 +1864,7 @@ namespace At
             {
                 if (index < 0 || index > 5 || diff < 0 || diff > 2)
                     throw new InvalidOperationException();
-                FinishedMaps |= (uint)1 << ((index * 3) + diff);
+                FinishedMaps |= 1u << ((index * 3) + diff);
             }
 
             /// <summary>

@@ -42,7 +42,7 @@ public class AtgFont
 	{
         if(c >= 0xF000 && c < 0xF000 + 64)
         {
-            return SpecialGlyphs[(int)(c - 0xF000)];
+            return SpecialGlyphs[c - 0xF000];
         }
 
 		return Glyphs[c > MaxGlyph? 0 : TransTable[c]];
@@ -101,9 +101,7 @@ public class AtgFont
                     return BitConverter.ToInt16(tmp, 0);
                 };
 
-                uint dev;
-
-				if((dev = ReadDword()) != 5)
+				if(ReadDword() != 5)
                 {
 					throw new InvalidOperationException("bad font version");
                 }
@@ -115,7 +113,7 @@ public class AtgFont
 				LineSpacing = ReadFloat();
                 
 
-				MaxGlyph = (uint)ReadWord();
+				MaxGlyph = ReadWord();
 				// The table holds MaxGlyph + 1 entries so code MaxGlyph itself is mapped.
 				TransTable = new char[MaxGlyph + 1];
 				for(int i = 0; i <= MaxGlyph; i++)
@@ -208,12 +206,12 @@ public class AtgFont
 
     // Moves the text up by the unused top of the glyphs, scaled, so the visible letters start at
     // the box top.
-    float shadow_hack = -opt.ScaleY * FontGraphicsTop2;
+    float glyph_top_shift = -opt.ScaleY * FontGraphicsTop2;
 
     float left = opt.Left;
     float right = opt.Right;
-    float top = opt.Top + shadow_hack;
-    float bottom = opt.Bottom + shadow_hack;
+    float top = opt.Top + glyph_top_shift;
+    float bottom = opt.Bottom + glyph_top_shift;
     string text = opt.Text;
 
     // Nothing is emitted for null or empty text.
@@ -230,7 +228,7 @@ public class AtgFont
 
     Glyph space_glyph = GetGlyph(' ');
     // Word gap used for wrapping and between words, scaled like the glyphs.
-    float base_space = (float)(space_glyph.Offset + space_glyph.Advance) * opt.ScaleX;
+    float base_space = (space_glyph.Offset + space_glyph.Advance) * opt.ScaleX;
     List<TextLine> lines = new List<TextLine>();
     // Wrapping drops the original whitespace and newlines; words are joined by single spaces.
     if ((flags & WriteOpt.Flag.WrapText) != 0)
@@ -256,16 +254,16 @@ public class AtgFont
                 break;
 
             // find word end
-            int n = i;
+            int word_start = i;
             while (i < text.Length && !TextWrapIsWs(text[i]))
                 i++;
 
             // figure out word width
-            int word_length = i - n;
+            int word_length = i - word_start;
             float word_width = 0;
             for (int j = 0; j < word_length;j++ )
             {
-                Glyph g = GetGlyph(text[j + n]);
+                Glyph g = GetGlyph(text[j + word_start]);
                 word_width += g.Offset + g.Advance;
             }
             word_width *= opt.ScaleX;
@@ -294,7 +292,7 @@ public class AtgFont
             // add the word now
             line.Width += word_width;
             for (int j = 0; j < word_length; j++)
-                line.Text.Add(text[n + j]);
+                line.Text.Add(text[word_start + j]);
         }
     }
     else

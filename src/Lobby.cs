@@ -97,7 +97,7 @@ namespace At
                     // class change is read and ignored.
                     NetworkCommand cmd = (NetworkCommand)pr.ReadByte();
 
-                    switch ((NetworkCommand)cmd)
+                    switch (cmd)
                     {
                         case NetworkCommand.LOBBY_PLAYER_CLASS_CHANGE:
                             // Stores the byte the sender chose; it is not range-checked here, so
@@ -155,10 +155,7 @@ namespace At
 
         public override void Draw(GameTime gameTime)
         {
-            GraphicsDevice degice = game.GraphicsDevice;
             int spacing = 2;
-            SpriteBatch sb = game.spriteBatch;
-            AtgFont sf = game.menu_font;
 
             game.SpriteBegin();
 
@@ -167,10 +164,6 @@ namespace At
             if (menu_window != null)
             {
                 game.DrawScreen(game.GetVirtualScreenRectangle(), menu_window);
-
-                string text;
-
-                text = game.GetText("MainMenuGameName");
 
                 if (NetIsOk)
                 {
@@ -214,7 +207,7 @@ namespace At
 
             // The chosen item of the parent menu decides the session type: matching the create
             // text gives PlayerMatch, anything else gives SystemLink.
-            bool join = pm.menu_items[pm.active_menu_item].text == game.GetText("MpMenuOnlineNetGameCreate");
+            bool online = pm.menu_items[pm.active_menu_item].text == game.GetText("MpMenuOnlineNetGameCreate");
             match = null;
 
             map_info = new LobbyMapInfo();
@@ -228,7 +221,7 @@ namespace At
 
             try
             {
-                if (join)
+                if (online)
                 {
                     ns = NetworkSession.Create(NetworkSessionType.PlayerMatch, 1, 4);
                 }
@@ -310,7 +303,7 @@ namespace At
             if (e.Gamer.IsLocal)
                 return;
 
-            characters[e.Gamer.Id] = (byte)0;
+            characters[e.Gamer.Id] = 0;
 
             MapInfoChanged = true;
         }
@@ -338,7 +331,7 @@ namespace At
             {
                 NetworkGamer g = ns.AllGamers[i];
                 byte cpos = characters[g.Id];
-                p.Write((byte)cpos);
+                p.Write(cpos);
             }
 
             ns.LocalGamers[0].SendData(p, SendDataOptions.ReliableInOrder);

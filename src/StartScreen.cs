@@ -55,25 +55,21 @@ namespace At
 
         public override void Draw(GameTime gameTime)
         {
-            GraphicsDevice degice = game.GraphicsDevice;
-            SpriteBatch sb = game.spriteBatch;
-            AtgFont sf = game.menu_font;
-
             double t = gameTime.ElapsedRealTime.TotalSeconds;
             // Capped so a long frame cannot jump the window far past the texture edge.
             t = Math.Min(t, 0.1);
 
             /* draw background */
 
-            Screen snd_screen = game.GetScreen("Start");
-            if (snd_screen != null)
+            Screen start_screen = game.GetScreen("Start");
+            if (start_screen != null)
             {
                 game.SpriteBegin();
 
-                BaseRegion bg_region = snd_screen.GetRegion("background");
+                BaseRegion bg_region = start_screen.GetRegion("background");
                 if (bg_region != null)
                 {
-                    FRectangle bg_frect = bg_region.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), snd_screen);
+                    FRectangle bg_frect = bg_region.GetRectangle(new Vector2(0, 0), game.GetVirtualScreenSize(), start_screen);
 
                     Icon bgi = game.GetIcon("main_menu_background");
 
@@ -112,7 +108,7 @@ namespace At
                     game.sprite_batch.Add(new AtGame.Sprite(bgi.TextureHandle, bg_frect, tex_frect, Color.White));
                 }
 
-                game.DrawScreen(game.GetVirtualScreenRectangle(), snd_screen);
+                game.DrawScreen(game.GetVirtualScreenRectangle(), start_screen);
 
                 game.SpriteEnd();
 

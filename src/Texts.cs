@@ -42,7 +42,7 @@ namespace At
 		/// <returns>Full string with replaced special chars</returns>
 		public string ReplaceSpecialChars(string s, Dictionary<string, string> replace_dict)
 		{
-			int default_start = 0;
+			int search_start = 0;
 			// Text between placeholders is copied through unchanged; each "[name]" is swapped for
 			// its dictionary value.
 			string output = "";
@@ -50,18 +50,18 @@ namespace At
 			while (true)
 			{
 				// search for opening bracket
-				int ob = s.IndexOf('[', default_start);
+				int ob = s.IndexOf('[', search_start);
 
 				// not found
 				if (ob == -1)
 				{
 					// end parsing and return string
-					output += s.Substring(default_start);
+					output += s.Substring(search_start);
 					break;
 				}
 
 				// add string before opening bracket to output
-				output += s.Substring(default_start, ob - default_start);
+				output += s.Substring(search_start, ob - search_start);
 
 				// find closing bracket
 				int cb = s.IndexOf(']', ob + 1);
@@ -74,7 +74,7 @@ namespace At
 				}
 				
 				// set next search position to closing backet + 1
-				default_start = cb + 1;
+				search_start = cb + 1;
 
 				// search dict for special char
 				string sc = s.Substring(ob + 1, cb - ob - 1).ToLower();
