@@ -9,7 +9,7 @@ namespace At {
 	public class AtBaseGamePad {
 		// The pad of pi; player one also plays from the PC keys.
 		public static AtBaseGamePad Pad(PlayerIndex pi) {
-			return pi == PlayerIndex.One ? new ATCompositeGamepadKeyboard(pi) : (AtBaseGamePad)new AtGamePad(pi);
+			return pi == PlayerIndex.One ? new ATCompositeGamepadKeyboard(pi) : new AtGamePad(pi);
 		}
 
 		/// <summary>

@@ -101,7 +101,7 @@ namespace At
 		// paper beats stone.
 		public static int GetBonus(AttackType a, AttackType b)
 		{
-			return (int)b == ((int)a + 2) % 3 ? 2 : 0;
+			return (int)b == ((int)a + 2) % (int)AttackType.COUNT ? 2 : 0;
 		}
 
 		// The round is won at random, with the chance Player.GetWinProbability gives from levels and bonus.

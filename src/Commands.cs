@@ -95,10 +95,10 @@ namespace At
 	{
 		public uint player_id;
 
-		public CommandKillPlayer(uint id)
+		public CommandKillPlayer(uint player_id)
 		{
 			this.id = (int)Net.Command.Id.KillPlayer;
-			player_id = id;
+			this.player_id = player_id;
 		}
 
 		public override void Execute(AtGame game, Player player)

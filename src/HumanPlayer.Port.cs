@@ -39,9 +39,9 @@ namespace At
 		}
 
 		// A message shown in port; the port menu comes back once it is confirmed.
-		void ShowPortMessage(string text)
+		void ShowPortMessage(string text_id)
 		{
-			match.ShowPlayerMessage(match.Game.GetText(text), delegate (int b) { match.ChangeState(Match.State.PlayerInPort); }, this, 1, true, false, false);
+			match.ShowPlayerMessage(match.Game.GetText(text_id), delegate (int b) { match.ChangeState(Match.State.PlayerInPort); }, this, 1, true, false, false);
 		}
 
 		// Left and right choose the tab, up and down the row; A buys, upgrades or accepts the

@@ -266,7 +266,7 @@ namespace At
 		{
 			int[] levels = { Global.Settings.PlayerAttack0, Global.Settings.PlayerAttack1, Global.Settings.PlayerAttack2 };
 			ClearAttacks();
-			for (int t = 0; t < 3; t++)
+			for (int t = 0; t < (int)AttackType.COUNT; t++)
 				AddAttack(levels[t], AtGame.Instance.CardDefinitions.All.Find(cd => (int)cd.Type == t));
 		}
 
@@ -291,7 +291,7 @@ namespace At
 		public override void AttackLost(Player winner)
 		{
 			if (winner is Monster) {
-				for (int i = 0; i < 3; i++) {
+				for (int i = 0; i < (int)MatchGood.Count; i++) {
 					int k = MonsterAttackGoodDecrease(Goods[i]);
 					if (k > 0)
 						GoodsPriceSum[i] -= GoodsPriceSum[i] * k / Goods[i];

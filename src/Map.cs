@@ -311,18 +311,18 @@ namespace At
       w.Write((byte)StaticGoodsPrices[2]);
     }
 
-    public void ReadFrom(BinaryReader p)
+    public void ReadFrom(BinaryReader r)
     {
-      X = p.ReadInt32();
-      Y = p.ReadInt32();
-      Name = p.ReadString();
-      MapName = p.ReadString();
-      Icon = p.ReadString();
-      UpgradeAttack = (AttackType) p.ReadByte();
-      ArtefactInPort = p.ReadInt32();
-      StaticGoodsPrices[0] = p.ReadByte();
-      StaticGoodsPrices[1] = p.ReadByte();
-      StaticGoodsPrices[2] = p.ReadByte();
+      X = r.ReadInt32();
+      Y = r.ReadInt32();
+      Name = r.ReadString();
+      MapName = r.ReadString();
+      Icon = r.ReadString();
+      UpgradeAttack = (AttackType) r.ReadByte();
+      ArtefactInPort = r.ReadInt32();
+      StaticGoodsPrices[0] = r.ReadByte();
+      StaticGoodsPrices[1] = r.ReadByte();
+      StaticGoodsPrices[2] = r.ReadByte();
     }
   }
 

@@ -28,7 +28,7 @@ namespace At
 			TrialTurns = -1;
 			ArtefactPurchases[0] = ArtefactPurchases[1] = ArtefactPurchases[2] = 0;
 			GameOver = false;
-			WinnerId = 0xffffffff;
+			WinnerId = uint.MaxValue;
 
 			// default map width and height
 			MapWidth = 8;
@@ -521,8 +521,6 @@ namespace At
 			if (IslandsDirty == true)
 				IslandsUpdate();
 
-			Game.GetGameControlMode();
-
 			// Purge dead players
 			// Executed on the server and then at the client commands are executed that causes this player removal
 			// as part of random command set, so no need of special commands here
@@ -577,10 +575,8 @@ namespace At
 			{
 				if (GameOver == true)
 				{
-					bool do_exit = false;
-
 					// if it's network game we might wait for host commands
-					do_exit = Game.gamepads.ButtonReleased(Buttons.A);
+					bool do_exit = Game.gamepads.ButtonReleased(Buttons.A);
 					// A 4-second guard after game over keeps a held A press from skipping the
 					// result screen.
 					if (Game.RealTime - GameOverStartTime < 4)
@@ -909,11 +905,11 @@ namespace At
 			HumanPlayer result = null;
 			foreach (HumanPlayer hp in new ValidHumanPlayers(this))
 			{
-				int h = hp.Wealth;
-			    if (h > max_wealth)
+				int wealth = hp.Wealth;
+			    if (wealth > max_wealth)
 				{
 					result = hp;
-					max_wealth = h;
+					max_wealth = wealth;
 				}
 			}
 
@@ -963,8 +959,8 @@ namespace At
 
 			// Levels are clamped to 1..6 and min is kept at or below max, e.g. median 6 with
 			// biases +1..+2 gives 6..6.
-			m_min = (int)Math.Max(1, m_min);
-			m_max = (int)Math.Min(6, m_max);
+			m_min = Math.Max(1, m_min);
+			m_max = Math.Min(6, m_max);
 			m_min = Math.Min(m_min, m_max);
 
 			a_min = m_min;
@@ -1263,7 +1259,7 @@ namespace At
 
 			// The seed comes only from the centre, so the same centre always scans ring tiles in
 			// the same order and gets the same result, e.g. centre (2, 3) seeds 2 + 3 * 137 = 413.
-			Random rnd = new Random((int)(cx + cy * 137));
+			Random rnd = new Random(cx + cy * 137);
 			for (int r = 1; r <= max_r; r++)
 			{
 				// Ring r has side 2r + 1; with i from 0 to 2r - 1 each of the four points walks
@@ -1282,24 +1278,24 @@ namespace At
 				    //(2)+++++++++(3)
 					
 					//set some positions
-					stX[0] = (int)(cx - r); stY[0] = (int)(cy - r + i);
-					stX[1] = (int)(cx + r - i); stY[1] = (int)(cy - r);
-					stX[2] = (int)(cx - r + i); stY[2] = (int)(cy + r);
-					stX[3] = (int)(cx + r); stY[3] = (int)(cy + r - i);
+					stX[0] = cx - r; stY[0] = cy - r + i;
+					stX[1] = cx + r - i; stY[1] = cy - r;
+					stX[2] = cx - r + i; stY[2] = cy + r;
+					stX[3] = cx + r; stY[3] = cy + r - i;
 					for (int k = 0; k < 5; k++)
 					{
-						// Five random pair swaps shuffle the four ring points; if num and num1
+						// Five random pair swaps shuffle the four ring points; if swap_a and swap_b
 						// match twice the swap does nothing for that round, which is harmless.
-						int num = rnd.Next(4);
-						int num1 = rnd.Next(4);
-						if (num == num1)
-							num1 = rnd.Next(4);
-						int temp = stX[num];
-						stX[num] = stX[num1];
-						stX[num1] = temp;
-						temp = stY[num];
-						stY[num] = stY[num1];
-						stY[num1] = temp;
+						int swap_a = rnd.Next(4);
+						int swap_b = rnd.Next(4);
+						if (swap_a == swap_b)
+							swap_b = rnd.Next(4);
+						int temp = stX[swap_a];
+						stX[swap_a] = stX[swap_b];
+						stX[swap_b] = temp;
+						temp = stY[swap_a];
+						stY[swap_a] = stY[swap_b];
+						stY[swap_b] = temp;
 					}
 
 					//iterate through all edges in random order now, instead of clockwose
@@ -1340,9 +1336,9 @@ namespace At
 
 			p.Write((Byte)state);
 
-			p.Write((int)MinPrice);
-			p.Write((int)MaxPrice);
-			p.Write((int)MaxCount);
+			p.Write(MinPrice);
+			p.Write(MaxPrice);
+			p.Write(MaxCount);
 
 			// write map dimentions
 			p.Write(MapWidth);
@@ -1360,8 +1356,7 @@ namespace At
 			p.Write(Players.Count);
 			foreach (Player player in new ValidPlayers(Players))
 			{
-				string s = player.GetType().FullName;
-				p.Write(s);
+				p.Write(player.GetType().FullName);
 				player.WriteTo(p);
 			}
 		}
@@ -1406,8 +1401,8 @@ namespace At
 			MapHeight = Map.Height;
 
 			Players = new Dictionary<uint, Player>();
-			int num = p.ReadInt32();
-			for (int i = 0; i < num; i++)
+			int player_count = p.ReadInt32();
+			for (int i = 0; i < player_count; i++)
 			{
 				string full_type_name = p.ReadString();
 
@@ -1460,8 +1455,7 @@ namespace At
 			TurnLastQuestSpawned = Turn;
 
 			//generate quests
-			int quests_count = 0;
-			quests_count = (from port in Map.Ports
+			int quests_count = (from port in Map.Ports
 							select port.Quests.Count).Sum();
 			if (quests_count >= QuestMaxCount)
 				return;

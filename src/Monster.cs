@@ -67,7 +67,7 @@ namespace At
 
 			do
 			{
-				int with_level;
+				int attack_index;
 
 				// find randominzed attack with level to match desired one
 				if (change < 0)
@@ -84,16 +84,16 @@ namespace At
 					if (valid.Count == 0)
 						return;
 
-					with_level = valid[rnd.Next(valid.Count)];
+					attack_index = valid[rnd.Next(valid.Count)];
 				}
 				else
 				{
 					// can tank any random attack
-					with_level = rnd.Next(Attacks.Count);
+					attack_index = rnd.Next(Attacks.Count);
 				}
 
 				// change attack level
-				Attacks[with_level].level += change;
+				Attacks[attack_index].level += change;
 
 			}
 			while (level != DisplayLevel);
@@ -355,8 +355,8 @@ namespace At
 					MapPath best_dir_path = null;
 					float best_dir_dot = -1;
 					// Unit heading vector; e.g. 90 degrees gives (0, 1), towards larger y.
-					float dir_x = (float)Math.Cos(((double)WanderDirection) * Math.PI * 2.0 / 360.0);
-					float dir_y = (float)Math.Sin(((double)WanderDirection) * Math.PI * 2.0 / 360.0);
+					float dir_x = (float)Math.Cos(WanderDirection * Math.PI * 2.0 / 360.0);
+					float dir_y = (float)Math.Sin(WanderDirection * Math.PI * 2.0 / 360.0);
 
 					// collect free tiles
 					SearchPathBitmap(

@@ -25,14 +25,14 @@ namespace At
 
         bool MovedInThisTurn;
 
-        public override void WriteTo(System.IO.BinaryWriter p)
+        public override void WriteTo(System.IO.BinaryWriter w)
         {
-            base.WriteTo(p);
+            base.WriteTo(w);
         }
 
-        public override void ReadFrom(System.IO.BinaryReader p)
+        public override void ReadFrom(System.IO.BinaryReader r)
         {
-            base.ReadFrom(p);
+            base.ReadFrom(r);
         }
 
         public Pickup(int x, int y, string icon)
@@ -40,7 +40,7 @@ namespace At
             Speed = 0;
             Cargo = 0;
             Money = 0;
-            Goods[0] = Goods[1] = Goods[2] = 0;
+            Goods[(int)MatchGood.Tea] = Goods[(int)MatchGood.Spice] = Goods[(int)MatchGood.Fruit] = 0;
 
             ShipX = x;
             ShipY = y;
@@ -174,7 +174,7 @@ namespace At
 
                 if (match.IsLooserBonusActive(hp))
                 {
-                    credits = (int)Math.Ceiling((double)(credits * Global.Settings.LooserBonusMultiplier));
+                    credits = (int)Math.Ceiling(credits * Global.Settings.LooserBonusMultiplier);
                 }
 
                 hp.SignalCommand(new CommandPickupMoney(this.Id, credits));
@@ -194,12 +194,12 @@ namespace At
 
             if (hp != null)
             {
-                int cargo_type = match.Rnd.Next(3);
+                int cargo_type = match.Rnd.Next((int)MatchGood.Count);
                 int count = match.Rnd.Next(Global.Settings.PickupCargoMin, Global.Settings.PickupCargoMax + 1);
 
                 if (match.IsLooserBonusActive(hp))
                 {
-                    count = (int)Math.Ceiling((double)(count * Global.Settings.LooserBonusMultiplier));
+                    count = (int)Math.Ceiling(count * Global.Settings.LooserBonusMultiplier);
                     // The bonus cap applies only to boosted cargo.
                     count = Math.Min(count, Global.Settings.LooserBonusCargoMax);
                 }
@@ -279,7 +279,7 @@ namespace At
 
                 do
                 {
-                    match.FindFreePosition(out mx, out my, (Random)null);
+                    match.FindFreePosition(out mx, out my, null);
                     dx = mx - hp.ShipX;
                     dy = my - hp.ShipY;
                 }
@@ -338,7 +338,7 @@ namespace At
                             Monster real_mon = match.GetPlayerAt(mx, my, null) as Monster;
                             hp.SignalCommand(new CommandStartFight(real_mon.Id));
                         },
-                        (Player)hp);
+                        hp);
                 }
             }
         }

@@ -14,10 +14,10 @@ namespace At
 		/// </summary>
 		public override void Taken(Player p)
 		{
-			HumanPlayer x = p as HumanPlayer;
-			if (x != null)
+			HumanPlayer hp = p as HumanPlayer;
+			if (hp != null)
 			{
-				x.SignalCommand(new Player.CommandPickupExtraSpeed(Id));
+				hp.SignalCommand(new Player.CommandPickupExtraSpeed(Id));
 			}
 		}
 	}

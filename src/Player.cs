@@ -84,7 +84,7 @@ namespace At
 		public string CurrentCursor = null;
 		public int CursorX = 0, CursorY = 0;
 
-		public int[] Goods = new int[3];
+		public int[] Goods = new int[(int)MatchGood.Count];
 
 		public MapPathPoint LastPosition;
 		
@@ -262,7 +262,7 @@ namespace At
 					return a;
 				}
 			}
-			return new Attack(0, (CardDef)null);
+			return new Attack(0, null);
 		}
 
 		public bool InRange(int x, int y)
@@ -484,7 +484,6 @@ namespace At
 		public virtual void MoveEnd()
 		{
 			AtGame g = match.Game;
-			g.GetGameControlMode();
 
 			if (movement_cue != null && movement_cue.IsPlaying) {
 				movement_cue.Stop(AudioStopOptions.AsAuthored);
@@ -527,7 +526,6 @@ namespace At
 		public virtual void Move()
 		{
 			AtGame g = match.Game;
-			g.GetGameControlMode();
 
 			CurrentCursor = null;
 
@@ -552,10 +550,10 @@ namespace At
 					int seg_i = (int)Math.Floor(seg_t);
 					MapPathPoint start = MovementPath.points[seg_i];
 					if (seg_i + 1 < MovementPath.points.Count) {
-						MapPathPoint i_1 = MovementPath.points[seg_i + 1];
+						MapPathPoint next = MovementPath.points[seg_i + 1];
 						double k = seg_t - seg_i;
-						MovementX = (float)(start.x + (i_1.x - start.x) * k);
-						MovementY = (float)(start.y + (i_1.y - start.y) * k);
+						MovementX = (float)(start.x + (next.x - start.x) * k);
+						MovementY = (float)(start.y + (next.y - start.y) * k);
 					} else {
 						MovementX = MovementPath.points[MovementPath.points.Count - 1].x;
 						MovementY = MovementPath.points[MovementPath.points.Count - 1].y;
@@ -861,7 +859,7 @@ namespace At
 		{
 			LooserMsg = "";
 			if (winner is Monster) {
-				for (int i = 0; i < 3; i++) {
+				for (int i = 0; i < (int)MatchGood.Count; i++) {
 					int k = HumanPlayer.MonsterAttackGoodDecrease(Goods[i]);
 					if (k > 0) {
 						if (LooserMsg.Length > 0)
@@ -1135,11 +1133,11 @@ namespace At
 
 				HumanPlayer human_player = player as HumanPlayer;
 				Match m = game.match;
-				int bc = human_player.Cargo - human_player.Goods[0] - human_player.Goods[1] - human_player.Goods[2];
+				int free_space = human_player.Cargo - human_player.Goods[0] - human_player.Goods[1] - human_player.Goods[2];
 				int discarded = 0;
-				if (amount > bc) {
-					discarded = amount - bc;
-					amount = bc;
+				if (amount > free_space) {
+					discarded = amount - free_space;
+					amount = free_space;
 				}
 				Log.Out("CommandPickupCargo.Execute: discarded={0} real_amount={1}\n", discarded, amount);
 

@@ -42,7 +42,7 @@ namespace At
 		{
 			Game = g;
             int border = 0;
-			RootRect = new Rect(128 * -border, 128 * (map.Width + border), 128 * -border, 128 * (map.Height + border));
+			RootRect = new Rect(Match.TILE_SIZE * -border, Match.TILE_SIZE * (map.Width + border), Match.TILE_SIZE * -border, Match.TILE_SIZE * (map.Height + border));
 		}
 
 		/// <summary>
@@ -110,19 +110,19 @@ namespace At
 						r.X2 = (x + wd);
 						r.Y1 = y;
 						r.Y2 = (y + ht);
-						int minokd = GetMinDist(r, AllStains);
+						int dist_to_other = GetMinDist(r, AllStains);
 						// The test is <=, so even with spacing 0 a candidate must be at least 1
 						// pixel clear. Stains therefore never overlap.
-						if (minokd <= distOther) {
+						if (dist_to_other <= distOther) {
 							continue;
 						}
-						int minok2d = GetMinDist(r, CurStains);
-						if (minok2d <= distSame) {
+						int dist_to_same = GetMinDist(r, CurStains);
+						if (dist_to_same <= distSame) {
 							continue;
 						}
 						// Of the candidates that pass, the one farthest from any stain wins. This
 						// spreads the stains out.
-						int mind = Math.Min(minokd, minok2d);
+						int mind = Math.Min(dist_to_other, dist_to_same);
 						if (mind > maxD) {
 							maxD = mind;
 							r2.X1 = r.X1;

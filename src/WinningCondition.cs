@@ -275,20 +275,20 @@ namespace At
         HumanPlayer wealthiest = null;
         // Starts at zero with a strict greater-than, so players with zero wealth never lead and
         // ties keep the first player found.
-        int wealthyst = 0;
+        int max_wealth = 0;
         foreach(HumanPlayer hp in new ValidHumanPlayers(this.Match))
         {
           int pw = WealthWinnningCondition.ComputeWealth(hp);
-          if(pw > wealthyst)
+          if(pw > max_wealth)
           {
             wealthiest = hp;
-            wealthyst = pw;
+            max_wealth = pw;
           }
         }
 
         // Only the single wealthiest player is compared with the target, e.g. target 500 and best
         // wealth 480 gives no winner.
-        if(wealthiest != null && wealthyst >= TargetWealth)
+        if(wealthiest != null && max_wealth >= TargetWealth)
         {
           WinnerId = wealthiest.Id;
         }
