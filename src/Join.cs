@@ -101,7 +101,7 @@ namespace At
         {
             GraphicsDevice device = game.GraphicsDevice;
             SpriteBatch spriteBatch = game.spriteBatch;
-            AtgFont minecraftFont = game.menu_font;
+            AtgFont menuFont = game.menu_font;
 
             game.SpriteBegin();
 

@@ -100,7 +100,7 @@ namespace At
                 // host sends map (all the static info)
                 map_info.ReadFrom(pr);
                 // Count is one byte, so at most 255 gamers.
-                int count = (int)pr.ReadByte();
+                int count = pr.ReadByte();
 
                 // Characters are matched to gamers by position. A gamer who joined or left while
                 // this packet was on its way makes the counts differ: the characters are kept

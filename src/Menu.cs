@@ -334,7 +334,7 @@ public override void Draw() {
         double delta = game.RealTime - start_time;
         // The bottom text fades in over the first second, reaching 255 at delta 1.0 and staying
         // there.
-        Byte col_ch = (Byte)Math.Min((double)255.0f, (delta * 1.0f) * 255.0);
+        Byte col_ch = (Byte)Math.Min(255.0, (delta * 1.0f) * 255.0);
         Rectangle rc = game.GetVirtualScreenRectangle();
         int btn_width = rc.Width / 13;
         int btn_height = rc.Height / 13;
@@ -684,9 +684,9 @@ public override void BuildMenu()
     // Each change writes all three sliders back as fractions, for example 70 becomes 0.7, then
     // applies and saves immediately.
     settings_menu.Eval = delegate(string id) {
-        game.CurrentSettings.MusicVolume = (float)(mvol_slider.GetValue() * 0.01f);
-        game.CurrentSettings.SoundVolume = (float)(svol_slider.GetValue() * 0.01f);
-        game.CurrentSettings.Saturation = (float)(saturation_slider.GetValue() * 0.01f);
+        game.CurrentSettings.MusicVolume = mvol_slider.GetValue() * 0.01f;
+        game.CurrentSettings.SoundVolume = svol_slider.GetValue() * 0.01f;
+        game.CurrentSettings.Saturation = saturation_slider.GetValue() * 0.01f;
         game.ApplySettings();
         game.SaveSettings();
     };

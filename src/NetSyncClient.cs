@@ -17,7 +17,6 @@ namespace At
 		}
 		public override void Update(GameTime gameTime)
 		{
-			_ = gameTime.TotalRealTime.TotalSeconds;
 			base.Update(gameTime);
 			if (ns != null && !ns.IsDisposed)
 			{
@@ -27,24 +26,24 @@ namespace At
 					GameControlMode gameControlMode = game.GetControlMode("GameControlMode") as GameControlMode;
 					// Only the first local gamer's incoming data is read.
 					LocalNetworkGamer localNetworkGamer = ns.LocalGamers[0];
-					bool flag = true;
+					bool keep_reading = true;
 					// The loop stops right after the switch message, leaving later packets queued
 					// for the next mode to read.
-					while (localNetworkGamer.IsDataAvailable && flag)
+					while (localNetworkGamer.IsDataAvailable && keep_reading)
 					{
 						localNetworkGamer.ReceiveData(pr, out NetworkGamer sender);
-						uint num = pr.ReadUInt32();
-						if (num == NetSyncServer.GAME_PREPARE)
+						uint marker = pr.ReadUInt32();
+						if (marker == NetSyncServer.GAME_PREPARE)
 						{
 							game.match = null;
 							gameControlMode.SetupNetworkGame(ns, NetworkPlayerIndex);
 						}
-						else if (num == NetSyncServer.GAME_START)
+						else if (marker == NetSyncServer.GAME_START)
 						{
-							flag = false;
+							keep_reading = false;
 							game.SwitchControlMode("GameControlMode");
 						}
-						else if (num == 4011067823u)
+						else if (marker == RemoteOps.MagicBegin)
 						{
 							// Rewinds so Execute sees the whole packet, including the leading
 							// message id just read.
@@ -57,9 +56,6 @@ namespace At
 		}
 		public override void Draw(GameTime gameTime)
 		{
-			_ = game.GraphicsDevice;
-			_ = game.spriteBatch;
-			_ = game.menu_font;
 			game.SpriteBegin();
 			Screen screen = game.GetScreen("Lobby");
 			if (screen != null)

@@ -108,15 +108,15 @@ namespace At
       Menu cur_menu = m.cur_menu;
 
       // The goal is passed by enum index, but map size, map and ai are read by enum value string.
-      int goal_status = cur_menu.GetEnumIndexById("goal");
-      match.SetWinningCondition(goal_status);
+      int goal_index = cur_menu.GetEnumIndexById("goal");
+      match.SetWinningCondition(goal_index);
 
       string map_size = cur_menu.GetEnumValueById("map_size");
-      string map = cur_menu.GetEnumValueById("map");
+      string map_name = cur_menu.GetEnumValueById("map");
       Map newmap = new Map();
 
       // "generated" is a reserved menu value; anything else is treated as a template name.
-      if (map == "generated")
+      if (map_name == "generated")
       {
         Map.CreateOptions co = new Map.CreateOptions();
         co.SetSize(map_size);
@@ -125,7 +125,7 @@ namespace At
       }
       else
       {
-        newmap.CreateFromTemplate(game, map);
+        newmap.CreateFromTemplate(game, map_name);
       }
 
       match.MapInit(game, newmap);
@@ -138,7 +138,7 @@ namespace At
       newmap.AddNetworkHumanPlayers(l.NetworkPlayerIndex, ns, characters);
 
       // Template-specific setup that needs the players in place; it runs for generated maps too.
-      newmap.CreateFromTemplateAfterInit(game, map);
+      newmap.CreateFromTemplateAfterInit(game, map_name);
 
 
 
